@@ -1,0 +1,661 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using DalmeTix.Services;
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+
+namespace DalmeTix.Controls;
+
+internal sealed partial class MunicipalDirectoryPanel
+{
+    private void ShowHousehold(Button anchor, Entry? entry = null)
+    {
+        // No new form opens while another operation runs or after the panel's lifetime has been
+        // cancelled.
+        if (busy || lifetime.IsCancellationRequested)
+        {
+            return;
+        }
+
+        var form = new StackPanel { Width = 510, Spacing = 10 };
+        var flyout = new Flyout
+        {
+            Content = form,
+            Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft
+        };
+        form.Children.Add(new TextBlock
+        {
+            Text = entry == null ? T("Ново домаќинство", "New household") : T("Уреди домаќинство", "Edit household"),
+            FontSize = 19
+        });
+        // Entries without a resident id have a free-text holder name, and that name is only shown
+        // here.
+        if (entry != null && entry.ResidentId is null)
+        {
+            form.Children.Add(new TextBlock
+            {
+                Text = T("Претходно внесен носител", "Previously entered holder") + " · " + entry.Name,
+                TextWrapping = TextWrapping.Wrap
+            });
+        }
+        var lookup = Row(form);
+        var search = new TextBox
+        {
+            Header = T("Пребарај жител", "Find a resident"),
+            PlaceholderText = T("Име, населено место или адреса", "Name, settlement or address"),
+            Width = 330,
+            MaxLength = 240
+        };
+        var lookupButton = new Button { Content = T("Пребарај", "Search"), VerticalAlignment = VerticalAlignment.Bottom };
+        lookup.Children.Add(search);
+        lookup.Children.Add(lookupButton);
+
+        var holder = new ComboBox
+        {
+            Header = NameLabel + " *",
+            HorizontalAlignment = HorizontalAlignment.Stretch
+        };
+        form.Children.Add(holder);
+
+        var member = new ComboBox
+        {
+            Header = T("Додај член (незадолжително)", "Add a member (optional)"),
+            HorizontalAlignment = HorizontalAlignment.Stretch
+        };
+        form.Children.Add(member);
+
+        var searchStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        form.Children.Add(searchStatus);
+        var settlement = Field(form, T("Населено место", "Settlement"), 120, entry?.Settlement)!;
+        var address = Field(form, AddressLabel, 240, entry?.Address)!;
+        var addressLine = Row(form);
+        TextBox addressDetail = Field(addressLine, T("Влез / стан", "Entrance / apartment"), 80, entry?.AddressDetail, false)!;
+        // NaN leaves the box empty for a new household instead of showing the minimum.
+        NumberBox members = new()
+        {
+            Header = T("Број на членови", "Number of members"),
+            Minimum = 1,
+            Maximum = 999,
+            Value = entry?.MemberCount ?? double.NaN,
+            Width = 160
+        };
+        addressLine.Children.Add(members);
+        var feedback = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        form.Children.Add(feedback);
+        var buttons = Row(form);
+        var save = new Button { Content = T("Зачувај", "Save") };
+        var cancel = new Button { Content = T("Откажи", "Cancel") };
+        buttons.Children.Add(save);
+        buttons.Children.Add(cancel);
+
+        // A holder option exists only when the entry links a resident id. Its settlement and
+        // address are left empty.
+        var currentHolder = entry?.ResidentId is { } residentId
+            ? new ResidentOption(residentId, entry.Name, "", "")
+            : null;
+        IReadOnlyList<ResidentOption> options = new List<ResidentOption>();
+        Guid requestId = default;
+
+        void RenderOptions(IReadOnlyList<ResidentOption> candidates, ResidentOption? selectedHolder, string? selectedMember = null)
+        {
+            // The holder list shows only the candidates, and the member list prepends "No member".
+            // The two lists use indexes that differ by one.
+            holder.ItemsSource = candidates.Select(option => option.Label).ToArray();
+            member.ItemsSource = new[] { T("Без член", "No member") }.Concat(
+                candidates.Select(option => option.Label)).ToArray();
+            holder.Tag = candidates.ToArray();
+            // When an existing holder is set, it goes first in options, and DistinctBy on Id drops
+            // the duplicate if the search returns the same resident again.
+            options = currentHolder == null
+                ? candidates
+                : candidates.Prepend(currentHolder).DistinctBy(option => option.Id).ToArray();
+            holder.IsEnabled = options.Count > 0;
+            // FindIndex returns -1 when the preselected holder is not among the options, and -1
+            // leaves the holder box with no selection.
+            holder.SelectedIndex = selectedHolder == null ? -1 : options.ToList().FindIndex(option => option.Id == selectedHolder.Id);
+            // The member list has "No member" at index 0, so candidate i sits at index i + 1. A
+            // label that is not found gives -1 + 1 = 0, which selects "No member". For example,
+            // the third candidate (i = 2) is selected at index 3.
+            member.SelectedIndex = selectedMember == null ? 0 : Math.Max(
+                0,
+                candidates.Count == 0 ? -1 : candidates.ToList().FindIndex(option => option.Label == selectedMember) + 1);
+        }
+
+        Task SearchResidentsAsync() => RunAsync(async () =>
+        {
+            var found = (await ReadResidentsAsync(false, search.Text.Trim())).Select(row =>
+            {
+                List<string> details =
+                [
+                    row.Settlement,
+                    row.Address + (string.IsNullOrWhiteSpace(row.AddressDetail) ? "" : $", {row.AddressDetail}"),
+                    T("домаќинство", "household") + ": " + row.HouseholdSummary,
+                    T("член", "member") + ": " + row.MemberSummary,
+                    T("носител", "holder") + ": " + row.HolderSummary,
+                    T("ЕМБГ", "EMBG") + ": " + row.IdentityNumber
+                ];
+                return new ResidentOption(row.Id, row.FullName, row.Settlement, row.Address)
+                {
+                    Details = details.Where(item => !string.IsNullOrWhiteSpace(item)).ToArray()
+                };
+            }).ToArray();
+
+            // Each search starts a new request key, so a save after new results is not treated as
+            // a repeat of an earlier save.
+            requestId = Guid.NewGuid();
+            RenderOptions(found, null);
+            searchStatus.Text = found.Length > 0
+                ? T("Можете да изберете жител што ќе се додаде како член.",
+                    "You can choose a resident to add as a member.")
+                : T("Нема обработени резултати.", "No processed results were found.");
+        });
+
+        holder.SelectionChanged += (_, _) =>
+        {
+            // requestId is a fresh Guid while options hold resident ids, so this check normally
+            // fails. A change of holder therefore normally gives the next save a new request key.
+            if (!options.ToList().Any(option => option.Id == requestId))
+            {
+                requestId = Guid.NewGuid();
+            }
+        };
+
+        if (currentHolder != null)
+        {
+            RenderOptions([], currentHolder);
+        }
+
+        lookupButton.Click += async (_, _) => await SearchResidentsAsync();
+
+        search.KeyDown += async (_, args) =>
+        {
+            if (args.Key != Windows.System.VirtualKey.Enter)
+            {
+                return;
+            }
+
+            args.Handled = true;
+            await SearchResidentsAsync();
+        };
+
+        flyout.Opened += async (_, _) =>
+        {
+            // The outer catch keeps an XNetApiException from escaping this async event handler.
+            try
+            {
+                await RunAsync(async () =>
+                {
+                    try
+                    {
+                        var rows = await ReadResidentsAsync();
+                        RenderOptions(
+                            rows.Select(row =>
+                            {
+                                List<string> details =
+                                [
+                                    row.Settlement,
+                                    row.Address + (string.IsNullOrWhiteSpace(row.AddressDetail) ? "" : $", {row.AddressDetail}"),
+                                    T("домаќинство", "household") + ": " + row.HouseholdSummary,
+                                    T("член", "member") + ": " + row.MemberSummary,
+                                    T("носител", "holder") + ": " + row.HolderSummary,
+                                    T("ЕМБГ", "EMBG") + ": " + row.IdentityNumber
+                                ];
+                                return new ResidentOption(row.Id, row.FullName, row.Settlement, row.Address)
+                                {
+                                    Details = details.Where(item => !string.IsNullOrWhiteSpace(item)).ToArray()
+                                };
+                            })
+                                .ToArray(),
+                            currentHolder);
+                        searchStatus.Text = T("Отворете го списокот за избор на жител или остави го полето слободно.",
+                            "Open the list to choose a resident, or leave it empty.");
+                    }
+                    catch (XNetApiException ex) when (ex.Code == "dalmetix-no-data")
+                    {
+                        RenderOptions([], currentHolder);
+                        searchStatus.Text = T("Сè уште нема внесени жители. Внесете прво жител во жителите.",
+                            "No residents have been added yet. Add a resident first in Residents.");
+                    }
+                }, feedback);
+            }
+            catch (XNetApiException)
+            {
+            }
+        };
+        // The flyout stays open while a write is running, so its result and feedback still have a
+        // visible form.
+        flyout.Closing += (_, args) => args.Cancel = busy;
+        cancel.Click += (_, _) => flyout.Hide();
+
+        // This sets the key before any save can run, so a save with no search and no selection
+        // change still has a key.
+        requestId = Guid.NewGuid();
+        save.Click += async (_, _) =>
+        {
+            // The holder box's Tag holds the candidates from the last render. options is the
+            // fallback when Tag holds no list.
+            IReadOnlyList<ResidentOption> candidates = holder.Tag is IReadOnlyList<ResidentOption> tagged
+                ? tagged
+                : options;
+            // Saving without a selection is allowed only when the entry already has a linked
+            // holder. That holder's name is used below.
+            if ((holder.SelectedIndex < 0 && member.SelectedIndex <= 0) && currentHolder == null)
+            {
+                feedback.Text = T("Изберете носител.", "Choose a holder.");
+                return;
+            }
+
+            if (member.SelectedIndex > 0 && candidates.Count == 0)
+            {
+                feedback.Text = T("Нема жител за додавање како член.", "No resident is available to add as a member.");
+                return;
+            }
+
+            // member.SelectedIndex - 1 is the candidate index, so equal positions mean the same
+            // resident was picked in both boxes.
+            if (member.SelectedIndex > 0 && holder.SelectedIndex >= 0 && holder.SelectedIndex == member.SelectedIndex - 1)
+            {
+                feedback.Text = T("Членот не може да биде исто лице како носителот.",
+                    "Member cannot be the same resident as the holder.");
+                return;
+            }
+
+            (ResidentOption holder, string tag)? selected = holder.SelectedIndex >= 0 && holder.SelectedIndex < options.Count
+                ? (options[holder.SelectedIndex], options[holder.SelectedIndex].Label)
+                : null;
+            (ResidentOption member, string tag)? selectedMember = member.SelectedIndex > 0 && member.SelectedIndex - 1 < candidates.Count
+                ? (candidates[member.SelectedIndex - 1], candidates[member.SelectedIndex - 1].Label)
+                : null;
+
+            var batchId = Guid.NewGuid();
+            // A new household reuses requestId, so clicking Save again with the same selections
+            // sends the same key. An edit gets a new key on every click.
+            var key = entry == null ? requestId : Guid.NewGuid();
+            var worked = await RunAsync(() => workspace.WriteAsync(
+                "directory.household.save",
+                new HouseholdRequest(
+                    entry?.HouseholdId,
+                    entry?.Version ?? 0,
+                    selected?.holder.Name ?? currentHolder!.Name,
+                    selected?.holder.Id ?? (Guid?)null,
+                    settlement.Text,
+                    address.Text,
+                    addressDetail.Text,
+                    members.Value,
+                    [
+                        ..(selectedMember == null ? [] :
+                            new[]
+                            {
+                                new HouseholdMemberChange(
+                                    selectedMember.Value.member.Id,
+                                    selectedMember.Value.member.Name,
+                                    "member")
+                            })
+                    ],
+                    batchId),
+                lifetime.Token,
+                requestId: key), feedback);
+            if (worked)
+            {
+                flyout.Hide();
+                await LoadAsync();
+            }
+        };
+        flyout.ShowAt(anchor);
+    }
+
+    private void AddPermissions(DirectoryList list)
+    {
+        var editor = new StackPanel { Spacing = 8 };
+        body.Children.Add(new Expander
+        {
+            Header = T("Овластувања за овој список", "Permissions for this list"),
+            Content = editor
+        });
+        foreach (var grant in list.Grants)
+        {
+            var row = Row(editor);
+            var person = list.People.FirstOrDefault(item => item.UserId == grant.UserId);
+            row.Children.Add(new TextBlock
+            {
+                Text = $"{person?.Label ?? grant.UserId.ToString()} · {grant.ValidTo:d} · {grant.Act}"
+            });
+            Button(row, T("Одземи", "Revoke"), async () =>
+            {
+                // A revoke sends only the user and allowed = false, with no reference or expiry.
+                await workspace.WriteAsync("directory.grant",
+                    new { kind = Kind, userId = grant.UserId, allowed = false }, lifetime.Token);
+                await LoadAsync();
+            });
+        }
+        // Without any people, the grant form is skipped. Existing grants are still listed above
+        // with their revoke buttons.
+        if (list.People.Length == 0)
+        {
+            return;
+        }
+        var personPicker = new ComboBox
+        {
+            Header = T("Вработен", "Employee"),
+            ItemsSource = list.People.Select(person => person.Label).ToArray()
+        };
+        editor.Children.Add(personPicker);
+        var entry = Row(editor);
+        TextBox act = Field(entry, T("Референца на овластувањето", "Authorization reference"), 240)!;
+        var until = new CalendarDatePicker
+        {
+            Header = T("Важи до *", "Valid until *"),
+            PlaceholderText = T("Избери датум", "Select date")
+        };
+        entry.Children.Add(until);
+        Button(editor, T("Додели пристап", "Grant access"), async () =>
+        {
+            // Without a chosen person and date, this throws the same invalid-data code that
+            // Required uses. The Button helper runs the action through RunAsync.
+            if (personPicker.SelectedIndex < 0 || until.Date is not { } expiry)
+            {
+                throw new XNetApiException("dalmetix-invalid-data");
+            }
+
+            // The expiry is sent in invariant yyyy-MM-dd form, so the user's culture does not
+            // change the format.
+            await workspace.WriteAsync("directory.grant", new
+            {
+                kind = Kind,
+                userId = list.People[personPicker.SelectedIndex].UserId,
+                allowed = true,
+                act = Required(act),
+                validTo = expiry.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+            }, lifetime.Token);
+            await LoadAsync();
+        });
+    }
+
+    /// <summary>
+    /// Every action button runs through RunAsync, so exceptions thrown inside action are handled
+    /// there.
+    /// </summary>
+    private void Button(Panel parent, string label, Func<Task> action)
+    {
+        var button = new Button { Content = label };
+        button.Click += async (_, _) => await RunAsync(action);
+        parent.Children.Add(button);
+    }
+
+    private static StackPanel Row(Panel parent)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
+        parent.Children.Add(row);
+        return row;
+    }
+
+    private static TextBox Field(Panel parent, string header, int max, string? value = null, bool required = true)
+    {
+        var field = new TextBox
+        {
+            Header = required ? header + " *" : header,
+            MaxLength = max,
+            Text = value ?? "",
+            MinWidth = 260
+        };
+        parent.Children.Add(field);
+        return field;
+    }
+
+    /// <summary>
+    /// The value is returned trimmed. Empty or whitespace-only text throws invalid-data.
+    /// </summary>
+    private static string Required(TextBox field)
+    {
+        var value = field.Text.Trim();
+        if (string.IsNullOrWhiteSpace(value))
+        {
+            throw new XNetApiException("dalmetix-invalid-data");
+        }
+
+        return value;
+    }
+
+    private async Task ShowResidentHouseholdStatusAsync(Button anchor, Entry entry)
+    {
+        var form = new StackPanel { Width = 420, Spacing = 10 };
+        form.Children.Add(new TextBlock { Text = T("Статус во домаќинство", "Household status"), FontSize = 19 });
+        form.Children.Add(new TextBlock { Text = entry.Name, TextWrapping = TextWrapping.Wrap });
+        var (role, roleValue, householdId) =
+            await AddResidentHouseholdFieldsAsync(form, entry);
+        // The panel may have been cancelled while household choices were loading, so no flyout is
+        // shown then.
+        if (lifetime.IsCancellationRequested)
+        {
+            return;
+        }
+
+        ShowDirectoryFlyout(anchor, form, role, key => workspace.WriteAsync("directory.residents.household.save",
+            new
+            {
+                kind = "resident",
+                entryId = entry.EntryId,
+                version = entry.Version,
+                role = roleValue(),
+                householdId = householdId()
+            },
+            lifetime.Token, requestId: key));
+    }
+
+    private async Task<(ComboBox role, Func<string> roleValue, Func<Guid?> householdId)>
+        AddResidentHouseholdFieldsAsync(StackPanel form, Entry? entry)
+    {
+        var role = new ComboBox
+        {
+            Header = T("Улога во домаќинство", "Household role"),
+            ItemsSource = new[] { T("Без избор", "No selection"), T("Носител", "Head"), T("Член", "Member") },
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            SelectedIndex = entry?.HouseholdRole switch { "head" => 1, "member" => 2, _ => 0 }
+        };
+        form.Children.Add(role);
+        var memberFields = new StackPanel { Spacing = 8 };
+        form.Children.Add(memberFields);
+        var linkLine = Row(memberFields);
+        TextBox lookupSearch = Field(linkLine, T("Пребарај домаќинство", "Find a household"), 240, null, false)!;
+        lookupSearch.Width = 310;
+        var searchButton = new Button
+        {
+            Content = T("Пребарај", "Search"),
+            VerticalAlignment = VerticalAlignment.Bottom
+        };
+        linkLine.Children.Add(searchButton);
+        var choices = new ComboBox
+        {
+            Header = T("Домаќинство (незадолжително)", "Household (optional)"),
+            HorizontalAlignment = HorizontalAlignment.Stretch
+        };
+        memberFields.Children.Add(choices);
+        var lookupHint = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        memberFields.Children.Add(lookupHint);
+        var feedback = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        memberFields.Children.Add(feedback);
+        ResidentOption[] options = Array.Empty<ResidentOption>();
+        choices.ItemsSource = new[] { T("Без избор", "No selection") };
+        choices.SelectedIndex = 0;
+
+        void ShowMemberFields()
+        {
+            var isMember = role.SelectedIndex == 2;
+            memberFields.Visibility = isMember ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        ShowMemberFields();
+        // Households load up front only when the resident is already a member. Otherwise they load
+        // on the first search.
+        bool loaded = role.SelectedIndex == 2;
+        if (loaded)
+        {
+            await LoadHouseholdChoicesAsync(entry?.HouseholdId);
+        }
+
+        role.SelectionChanged += (_, _) => ShowMemberFields();
+        searchButton.Click += async (_, _) =>
+            await RunAsync(() => LoadHouseholdChoicesAsync(SelectedHousehold()), feedback);
+        lookupSearch.KeyDown += async (_, args) =>
+        {
+            if (args.Key != Windows.System.VirtualKey.Enter)
+            {
+                return;
+            }
+
+            args.Handled = true;
+            await RunAsync(() => LoadHouseholdChoicesAsync(SelectedHousehold()), feedback);
+        };
+
+        // Index 0, or no selection, sends an empty role.
+        string RoleValue() => role.SelectedIndex switch
+        {
+            1 => "head",
+            2 => "member",
+            _ => ""
+        };
+
+        // Index 0 is "No selection", so the options index is SelectedIndex - 1. Anything out of
+        // range returns null.
+        Guid? SelectedHousehold() =>
+            choices.SelectedIndex > 0 && choices.SelectedIndex - 1 < options.Length
+                ? options[choices.SelectedIndex - 1].Id
+                : null;
+
+        async Task LoadHouseholdChoicesAsync(Guid? selected)
+        {
+            loaded = true;
+            var rows = await ReadDataAsync<JsonElement>(Households, lifetime.Token,
+                new { kind = "household", search = lookupSearch.Text.Trim() });
+            options = rows.Select(row =>
+            {
+                var id = row.GetProperty("entry_id").GetGuid();
+                var householdSettlement = row.GetProperty("settlement").GetString() ?? "";
+                var address = row.GetProperty("address").GetString() ?? "";
+                var detail = row.GetProperty("address_detail").GetString() ?? "";
+                var holders = row.GetProperty("household_summary").GetString() ?? "";
+                var members = row.GetProperty("member_summary").GetString() ?? "";
+                // The label is the address, then the detail after a comma, then the holders after
+                // a middle dot. Members are appended only when present.
+                var label = $"{address}{(string.IsNullOrWhiteSpace(detail) ? "" : ", " + detail)} · {holders}";
+                if (!string.IsNullOrWhiteSpace(members))
+                {
+                    label += " · " + T("членови", "members") + ": " + members;
+                }
+
+                return new ResidentOption(id, label, householdSettlement, address);
+            })
+                .ToArray();
+            choices.ItemsSource = new[] { T("Без избор", "No selection") }.Concat(options.Select(option => option.Label)).ToArray();
+            // A selected id that is missing from the new rows gives -1 + 1 = 0, which is "No
+            // selection".
+            choices.SelectedIndex = selected.HasValue
+                ? Array.FindIndex(options, option => option.Id == selected.Value) + 1
+                : 0;
+            lookupHint.Text = options.Length == 0
+                ? T("Нема соодветно домаќинство.", "No matching household was found.")
+                : T("Изберете домаќинство или оставете „Без избор“.", "Choose a household, or keep \"No selection\".")
+                  + (string.IsNullOrWhiteSpace(lookupSearch.Text)
+                      ? ""
+                      : " " + T("Резултатите се филтрираат по текстот.", "Results are filtered by the text you entered."));
+            feedback.Text = "";
+        }
+
+        return (role, RoleValue, SelectedHousehold);
+    }
+
+    private async Task<Settlement[]> ReadSettlementsAsync(bool includeSummary = false, string kind = "resident")
+    {
+        var rows = await workspace.ReadAsync("directory.settlements.list", lifetime.Token,
+            new { includeSummary, kind });
+        // A null deserialization result is reported as invalid-response and not passed on as a
+        // null row list.
+        return (JsonSerializer.Deserialize<SettlementList>(rows, StructureWorkspace.Json)
+                ?? throw new XNetApiException("invalid-response")).Rows;
+    }
+
+    private async Task LoadSettlementsAsync()
+    {
+        var rows = await ReadSettlementsAsync(true);
+        // The body is cleared only after the read succeeds, so a failed read keeps the previous
+        // content.
+        body.Children.Clear();
+        var controls = Row(body);
+        var add = new Button { Content = T("Додај населено место", "Add settlement") };
+        add.Click += (_, _) => EditSettlement(add);
+        controls.Children.Add(add);
+        Button(controls, T("Освежи", "Refresh"), LoadAsync);
+        body.Children.Add(new Border
+        {
+            Padding = new Thickness(12, 2, 12, 2),
+            Child = SettlementColumns(
+                T("Назив", "Name"), T("Жители", "Residents"), T("Домаќинства", "Households"),
+                T("Улици", "Streets"), T("Предмети", "Cases"), T("Должи", "Outstanding"), true)
+        });
+        if (rows.Length == 0)
+        {
+            body.Children.Add(new TextBlock { Text = T("Сè уште нема внесени населени места.", "No settlements have been added yet.") });
+        }
+        foreach (var row in rows)
+        {
+            body.Children.Add(SettlementCard(row));
+        }
+    }
+
+    private Grid SettlementColumns(string name, string residents, string households, string streets,
+        string cases, string outstanding, bool header = false)
+    {
+        Grid grid = DirectoryCardColumns([name, residents, households, streets, cases, outstanding], header);
+        if (!header)
+        {
+            // Children 4 and 5 are the cases and outstanding cells. This relies on
+            // DirectoryCardColumns adding one TextBlock per value, in order.
+            ToolTipService.SetToolTip(grid.Children[4], T("Предметите сè уште не се поврзани со населено место.",
+                "Cases are not yet linked to settlements."));
+            ToolTipService.SetToolTip(grid.Children[5], T("Нема поврзана евиденција на задолжувања.",
+                "No receivables register is connected."));
+        }
+        return grid;
+    }
+
+    private static Grid DirectoryCardColumns(string[] values, bool header = false)
+    {
+        var grid = new Grid { ColumnSpacing = 12 };
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
+        for (var index = 1; index < values.Length; index++)
+        {
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        }
+        // One extra fixed 78-pixel column follows the value columns and gets no text. With six
+        // values this gives seven columns: 3*, 1*, 1*, 1*, 1*, 1*, 78.
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(78) });
+        for (var index = 0; index < values.Length; index++)
+        {
+            var text = new TextBlock
+            {
+                Text = values[index],
+                VerticalAlignment = VerticalAlignment.Center,
+                TextTrimming = TextTrimming.CharacterEllipsis
+            };
+            if (header)
+            {
+                text.FontWeight = FontWeights.SemiBold;
+            }
+            else if (index > 0 && values[index] == "—")
+            {
+                SetTableNumber(text, null);
+            }
+
+            Grid.SetColumn(text, index);
+            grid.Children.Add(text);
+        }
+
+        return grid;
+    }
+}

@@ -1,0 +1,417 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.UI;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+
+namespace DalmeTix.Controls;
+
+internal sealed partial class MunicipalUtilitiesPanel
+{
+    private sealed partial class lu
+    {
+        internal void dhr(
+          System.Nullable<System.Guid> selectTariff = default (System.Nullable<System.Guid>))
+        {
+            DalmeTix.Controls.MunicipalUtilitiesPanel.TariffFilter filter = new DalmeTix.Controls.MunicipalUtilitiesPanel.TariffFilter();
+            filter.owner = this;
+            System.Nullable<System.Guid> b;
+            Microsoft.UI.Xaml.Controls.ComboBoxItem c;
+            // An explicit selectTariff wins. Otherwise the current picker choice is kept, or the
+            // customer's tariff if nothing is chosen yet. This must be read before Items.Clear
+            // wipes the selection.
+            System.Nullable<System.Guid> e = selectTariff;
+            System.Nullable<System.Guid> s;
+            if (!e.HasValue)
+            {
+                c = this.tariffPicker.SelectedItem as Microsoft.UI.Xaml.Controls.ComboBoxItem;
+                // The "No tariff" item has no Tag, so keeping it yields a null Guid.
+                s = (object) c != null ? c.Tag as System.Nullable<System.Guid> : this.customer.TariffId;
+            }
+            else
+                s = e;
+            b = s;
+            this.tariffPicker.Items.Clear();
+            Microsoft.UI.Xaml.Controls.ItemCollection items = this.tariffPicker.Items;
+            Microsoft.UI.Xaml.Controls.ComboBoxItem comboBoxItem = new Microsoft.UI.Xaml.Controls.ComboBoxItem();
+            // "No tariff" is always index 0, ahead of the sorted tariffs.
+            comboBoxItem.Content = (object) this.dhp.T("Без тарифа", "No tariff");
+            items.Add((object) comboBoxItem);
+            filter.month = DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective);
+            // Only tariffs of the customer's kind that are valid from the chosen month or earlier
+            // are listed. There is one entry per Guid key, ordered by name with current-culture
+            // case-insensitive comparison.
+            foreach (DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff m in System.Linq.Enumerable.OrderBy<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, string>(System.Linq.Enumerable.Select<System.Linq.IGrouping<System.Guid, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>(System.Linq.Enumerable.GroupBy<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, System.Guid>(System.Linq.Enumerable.Where<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>) this.tariffs, new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, bool>(filter.Matches)), (System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, System.Guid>) (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dbz ?? (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dbz = new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, System.Guid>(DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dax.dek)))), (System.Func<System.Linq.IGrouping<System.Guid, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>) (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dcb ?? (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dcb = new System.Func<System.Linq.IGrouping<System.Guid, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>(DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dax.del)))), (System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, string>) (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dcc ?? (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dcc = new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, string>(DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dax.den))), (System.Collections.Generic.IComparer<string>) System.StringComparer.CurrentCultureIgnoreCase))
+            {
+                Microsoft.UI.Xaml.Controls.ComboBoxItem add = new Microsoft.UI.Xaml.Controls.ComboBoxItem();
+                add.Content = (object) m.Name;
+                add.Tag = (object) m.Id;
+                Microsoft.UI.Xaml.Controls.ComboBoxItem comboBoxItem2 = add;
+                this.tariffPicker.Items.Add((object) comboBoxItem2);
+                System.Guid id = m.Id;
+                e = b;
+                if (e.HasValue && id == e.GetValueOrDefault())
+                    this.tariffPicker.SelectedItem = (object) comboBoxItem2;
+            }
+            // When no tariff is wanted, "No tariff" is selected. When one is wanted, only a
+            // matching item is selected.
+            if (b.HasValue)
+                return;
+            this.tariffPicker.SelectedIndex = 0;
+        }
+
+        /// <summary>
+        /// Both selection handlers rebuild the list, because a change of month changes which
+        /// tariffs pass the filter.
+        /// </summary>
+        internal void dhs(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b)
+        {
+            this.dhr();
+        }
+
+        internal void dht(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b)
+        {
+            this.dhr();
+        }
+
+        internal void dhu(System.Collections.Generic.Dictionary<string, object> fields)
+        {
+            Microsoft.UI.Xaml.Controls.ComboBoxItem selectedItem = this.tariffPicker.SelectedItem as Microsoft.UI.Xaml.Controls.ComboBoxItem;
+            // An empty selection is reported as a format error instead of saving a missing tariff.
+            if (selectedItem == null)
+                throw new System.FormatException();
+            // A null tariffId comes from the "No tariff" item.
+            fields["tariffId"] = (object) ((Microsoft.UI.Xaml.FrameworkElement) selectedItem).Tag as System.Nullable<System.Guid>;
+            // The assignment always carries the chosen month as its start, even when the tariff is
+            // null.
+            fields["tariffFrom"] = (object) DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective);
+        }
+
+        internal void dhv()
+        {
+            // Leaving the creation view drops its fields and request key. A later save then goes
+            // through saveAssignment.
+            this.creation.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+            this.creation.Children.Clear();
+            this.assignment.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
+            this.newTariffFields = (System.Func<object>) null;
+            this.request = new System.Nullable<System.Guid>();
+            this.tariffPicker.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);
+        }
+
+        internal void dhw(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
+        {
+            // Ignored while a save is in progress, so the view cannot switch under a running
+            // request.
+            if (this.dhp.busy)
+                return;
+            // The new tariff form is prefilled with the customer's kind and the chosen month.
+            this.newTariffFields = this.dhp.TariffFields(this.creation, null, false, this.customer.Kind, new System.Nullable<System.DateOnly>(DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective)));
+            this.request = new System.Nullable<System.Guid>(System.Guid.NewGuid());
+            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(this.creation, this.dhp.T("Назад кон тарифата", "Back to assignment"), this.dhq ?? (this.dhq = new System.Action(this.BackToAssignment)));
+            this.assignment.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+            this.creation.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
+        }
+
+        internal void BackToAssignment()
+        {
+            // Going back is blocked while busy, for the same reason as opening the form.
+            if (this.dhp.busy)
+                return;
+            this.dhv();
+        }
+
+        internal async System.Threading.Tasks.Task<bool> dhy()
+        {
+            DalmeTix.Controls.MunicipalUtilitiesPanel.TariffMatch created = new DalmeTix.Controls.MunicipalUtilitiesPanel.TariffMatch();
+            if (this.newTariffFields == null)
+            {
+                await this.saveAssignment();
+                return true;
+            }
+            // The same request Guid is sent on every save from one open creation form, and a new
+            // one is made each time the form opens (see dhw).
+            System.Text.Json.JsonElement result = await this.dhp.workspace.WriteAsync("utilities.tariffs.save", this.newTariffFields(), this.dhp.lifetime.Token, this.request);
+            // A reply without a "recordId" Guid is treated as invalid. Nothing has changed locally
+            // yet, so the picker and the view stay as they were.
+            if (!result.TryGetProperty("recordId", out System.Text.Json.JsonElement recordId) || !recordId.TryGetGuid(out created.id))
+                throw new DalmeTix.Services.XNetApiException("invalid-response");
+            // The full tariff list is fetched again instead of adding the new record locally. If
+            // the refreshed list lacks the created id, the response counts as invalid.
+            DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff[] array = await this.dhp.FetchTariffsAsync();
+            this.tariffs.Clear();
+            this.tariffs.AddRange((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>) array);
+            DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff tariff = System.Linq.Enumerable.FirstOrDefault<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>) this.tariffs, new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, bool>(created.Matches)) ?? throw new DalmeTix.Services.XNetApiException("invalid-response");
+            // A tariff that starts after the chosen month would fail TariffFilter and be missing
+            // from the picker. So the month pickers move to its start. For example, if
+            // FirstUtilityYear were 2020, a start of 2025-03 selects year index 5 and month index
+            // 2.
+            if (tariff.ValidFrom > DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective))
+            {
+                this.effective.Item2.SelectedIndex = tariff.ValidFrom.Year - DalmeTix.Controls.MunicipalUtilitiesPanel.FirstUtilityYear;
+                this.effective.Item1.SelectedIndex = tariff.ValidFrom.Month - 1;
+            }
+            // dhr runs before dhv so that the picker is rebuilt with the new tariff selected.
+            // Focus then returns to that picker.
+            this.dhr(new System.Nullable<System.Guid>(created.id));
+            this.dhv();
+            // Returns false after creating a tariff, which leaves the user on the assignment view.
+            // Returns true only after saving the assignment.
+            bool flag1 = false;
+            return flag1;
+        }
+    }
+
+    private sealed class TariffFilter
+    {
+        public System.DateOnly month;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.lu owner;
+
+        internal bool Matches(DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff tariff)
+        {
+            // A tariff matches when it has the same kind as the customer and has started by the
+            // given month.
+            return tariff.Kind == this.owner.customer.Kind && tariff.ValidFrom <= this.month;
+        }
+    }
+
+    private sealed class TariffMatch
+    {
+        public System.Guid id;
+
+        internal bool Matches(DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff tariff)
+        {
+            return tariff.Id == this.id;
+        }
+    }
+
+    private sealed class mb
+    {
+        public DalmeTix.Controls.MunicipalUtilitiesPanel dik;
+        public Microsoft.UI.Xaml.Controls.Button prepare;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.Ledger data;
+
+        internal void dil(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
+        {
+            this.dik.OpenBillingPreparation(this.prepare);
+        }
+    }
+
+    private sealed class mc
+    {
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.Bill bill;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.mb dim;
+        public System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery, bool> deliveryFilter;
+
+        /// <summary>
+        /// Deliveries, payments and debt marks are tied to a bill only by BillId.
+        /// </summary>
+        internal bool dio(DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery delivery)
+        {
+            return delivery.BillId == this.bill.Id;
+        }
+
+        internal System.Func<System.Threading.Tasks.Task> dip(Microsoft.UI.Xaml.Controls.StackPanel form)
+        {
+            return this.dim.dik.BillingDeliveryForm(form, this.bill);
+        }
+
+        internal System.Func<System.Threading.Tasks.Task> diq(Microsoft.UI.Xaml.Controls.StackPanel form)
+        {
+            return this.dim.dik.BillingCreditForm(form, this.bill);
+        }
+
+        internal bool dir(DalmeTix.Controls.MunicipalUtilitiesPanel.Payment payment)
+        {
+            return payment.BillId == this.bill.Id;
+        }
+
+        internal bool dis(DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDebtMark item)
+        {
+            return item.BillId == this.bill.Id;
+        }
+
+        internal System.Func<System.Threading.Tasks.Task> dit(Microsoft.UI.Xaml.Controls.StackPanel form)
+        {
+            DalmeTix.Controls.MunicipalUtilitiesPanel.DiscardRequest discard = new DalmeTix.Controls.MunicipalUtilitiesPanel.DiscardRequest();
+            discard.owner = this;
+            form.Children.Add((Microsoft.UI.Xaml.UIElement) DalmeTix.Controls.MunicipalUtilitiesPanel.Text(this.bill.Name, 14));
+            // One request Guid per discard form. Repeated saves from the same form reuse it.
+            discard.request = System.Guid.NewGuid();
+            return new System.Func<System.Threading.Tasks.Task>(discard.Save);
+        }
+    }
+
+    private sealed class md
+    {
+        public Microsoft.UI.Xaml.Controls.Button view;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.mc diu;
+
+        internal void div(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
+        {
+            // A ledger without deliveries shows the bill with an empty delivery list. The filter
+            // delegate is created once and cached.
+            this.diu.dim.dik.ShowBillDocument(this.view, this.diu.bill, System.Linq.Enumerable.ToArray<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>(System.Linq.Enumerable.Where<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>) (this.diu.dim.data.Deliveries ?? System.Array.Empty<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>()), this.diu.deliveryFilter ?? (this.diu.deliveryFilter = new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery, bool>((DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery delivery) => delivery.BillId == this.diu.bill.Id)))));
+        }
+    }
+
+    private sealed class me
+    {
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDebtMark mark;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.md diw;
+
+        internal System.Func<System.Threading.Tasks.Task> dix(Microsoft.UI.Xaml.Controls.StackPanel form)
+        {
+            return this.diw.diu.dim.dik.BillingDebtForm(form, this.diw.diu.bill, this.mark);
+        }
+    }
+
+    private sealed class DiscardRequest
+    {
+        public System.Guid request;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.mc owner;
+
+        internal System.Threading.Tasks.Task Save()
+        {
+            return this.owner.dim.dik.SaveAsync("ledger.discard", (object) new bq<System.Guid>(this.owner.bill.Id), this.request);
+        }
+    }
+
+    private sealed class mg
+    {
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.Bill bill;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel dja;
+
+        internal bool djb(DalmeTix.Controls.MunicipalUtilitiesPanel.Payment payment)
+        {
+            return payment.BillId == this.bill.Id;
+        }
+
+        internal System.Func<System.Threading.Tasks.Task> djc(Microsoft.UI.Xaml.Controls.StackPanel form)
+        {
+            return this.dja.PaymentForm(form, this.bill);
+        }
+    }
+
+    private sealed class mi
+    {
+        public DalmeTix.Controls.MunicipalUtilitiesPanel djf;
+        public System.Func<Microsoft.UI.Xaml.Controls.StackPanel, DalmeTix.Controls.MunicipalUtilitiesPanel.Customer, System.Func<System.Threading.Tasks.Task>> create;
+        public Microsoft.UI.Xaml.Controls.Button button;
+        public System.Func<System.Threading.Tasks.Task> showPicker;
+
+        /// <summary>
+        /// The picker is opened through RunAsync, and the delegate is cached for later clicks.
+        /// </summary>
+        internal async void djh(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
+        {
+            await this.djf.RunAsync(this.showPicker ?? (this.showPicker = new System.Func<System.Threading.Tasks.Task>(this.ShowPickerAsync)));
+        }
+
+        internal async System.Threading.Tasks.Task ShowPickerAsync()
+        {
+            DalmeTix.Controls.MunicipalUtilitiesPanel.mj mjVar = new DalmeTix.Controls.MunicipalUtilitiesPanel.mj();
+            mjVar.djj = this;
+            Microsoft.UI.Xaml.Controls.StackPanel element = new Microsoft.UI.Xaml.Controls.StackPanel();
+            element.Spacing = 8.0;
+            element.Width = 360.0;
+            mjVar.popup = new Microsoft.UI.Xaml.Controls.Flyout()
+            {
+                Content = ((Microsoft.UI.Xaml.UIElement) new Microsoft.UI.Xaml.Controls.ScrollViewer()
+                {
+                    Content = ((Microsoft.UI.Xaml.UIElement) element),
+                    MaxHeight = 520.0
+                })
+            };
+            // The search text is limited to 120 characters.
+            mjVar.search = DalmeTix.Controls.MunicipalUtilitiesPanel.Field(element, this.djf.T("Име, адреса или водомер", "Name, address or meter"), 120);
+            mjVar.picker = new Microsoft.UI.Xaml.Controls.ComboBox()
+            {
+                Header = ((object) this.djf.T("Корисник", "Customer")),
+                HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch
+            };
+            mjVar.fields = new Microsoft.UI.Xaml.Controls.StackPanel()
+            {
+                Spacing = 8.0
+            };
+            mjVar.feedback = DalmeTix.Controls.MunicipalUtilitiesPanel.Text("", 14);
+            // Paging starts at offset 0 with no query, so the first load lists customers
+            // unfiltered.
+            mjVar.offset = 0;
+            mjVar.hasMore = false;
+            mjVar.query = ((string) null);
+            Microsoft.UI.Xaml.Controls.StackPanel panel = new Microsoft.UI.Xaml.Controls.StackPanel();
+            panel.Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal;
+            panel.Spacing = 4.0;
+            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.djf.T("Пребарај", "Search"), new System.Action(mjVar.djo));
+            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.djf.T("Претходни", "Previous"), new System.Action(mjVar.djq));
+            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.djf.T("Следни", "Next"), new System.Action(mjVar.djs));
+            element.Children.Add((Microsoft.UI.Xaml.UIElement) panel);
+            element.Children.Add((Microsoft.UI.Xaml.UIElement) mjVar.picker);
+            element.Children.Add((Microsoft.UI.Xaml.UIElement) mjVar.fields);
+            element.Children.Add((Microsoft.UI.Xaml.UIElement) mjVar.feedback);
+            // The handler is attached before the first load, so the fields can be built from the
+            // loaded selection.
+            mjVar.picker.SelectionChanged += new Microsoft.UI.Xaml.Controls.SelectionChangedEventHandler(mjVar.CustomerChanged);
+            // The first page loads before the popup shows. It is not shown if the panel's lifetime
+            // ended meanwhile.
+            await mjVar.djn();
+            if (!this.djf.lifetime.IsCancellationRequested)
+                mjVar.popup.ShowAt((Microsoft.UI.Xaml.FrameworkElement) this.button);
+        }
+    }
+
+    private sealed partial class mj
+    {
+        public int offset;
+        public string query;
+        public bool hasMore;
+        public Microsoft.UI.Xaml.Controls.ComboBox picker;
+        public Microsoft.UI.Xaml.Controls.StackPanel fields;
+        public Microsoft.UI.Xaml.Controls.TextBox search;
+        public Microsoft.UI.Xaml.Controls.TextBlock feedback;
+        public Microsoft.UI.Xaml.Controls.Flyout popup;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.mi djj;
+        public System.Func<System.Threading.Tasks.Task> djk;
+        public System.Func<System.Threading.Tasks.Task> djl;
+        public System.Func<System.Threading.Tasks.Task> djm;
+
+        internal async System.Threading.Tasks.Task djp()
+        {
+            this.offset = 0;
+            // A blank search is sent as a null query. A new search always restarts at the first
+            // page.
+            this.query = string.IsNullOrWhiteSpace(this.search.Text) ? (string) null : this.search.Text.Trim();
+            await this.djn();
+        }
+
+        internal async System.Threading.Tasks.Task djr()
+        {
+            // Previous and Next move by one CustomerPageSize and reload with the current query.
+            this.offset -= DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize;
+            await this.djn();
+        }
+
+        internal async System.Threading.Tasks.Task djt()
+        {
+            this.offset += DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize;
+            await this.djn();
+        }
+
+        internal void CustomerChanged(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b)
+        {
+            ((Microsoft.UI.Xaml.Controls.Panel) this.fields).Children.Clear();
+            object tag = ((Microsoft.UI.Xaml.FrameworkElement) (((Microsoft.UI.Xaml.Controls.Primitives.Selector) this.picker).SelectedItem as Microsoft.UI.Xaml.Controls.ComboBoxItem))?.Tag;
+            DalmeTix.Controls.MunicipalUtilitiesPanel.Customer customer = tag as DalmeTix.Controls.MunicipalUtilitiesPanel.Customer;
+            if (customer == null)
+                return;
+            DalmeTix.Controls.MunicipalUtilitiesPanel.ml mlVar = new DalmeTix.Controls.MunicipalUtilitiesPanel.ml();
+            mlVar.djv = this;
+            // The create callback builds the customer-specific fields into the form and returns
+            // the save action that the Save button runs.
+            mlVar.save = this.djj.create(this.fields, customer);
+            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(this.fields, this.djj.djf.T("Зачувај", "Save"), new System.Action(mlVar.djx));
+        }
+    }
+}

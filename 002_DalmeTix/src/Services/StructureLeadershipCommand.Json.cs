@@ -1,0 +1,42 @@
+using System;
+
+namespace DalmeTix.Services;
+
+/// <summary>
+/// Immutable input for a structure assignment as of AsOf; Current* arrays hold the existing
+/// structure, while Units, Positions and Placements hold the proposal.
+/// </summary>
+internal sealed record StructureAssignmentOptions(
+    DateOnly AsOf,
+    Guid? BaseVersionId,
+    StructureDraft? Draft,
+    StructurePerson[] People,
+    StructureUnit[] Units,
+    StructurePosition[] Positions,
+    StructurePlacement[] Placements,
+    StructurePosition[] CurrentPositions,
+    StructureUnit[] CurrentUnits,
+    StructurePlacementAct[] Acts,
+    StructureGrantApproval[] Approvals);
+
+/// <summary>
+/// Revision and Status identify the draft version being edited.
+/// </summary>
+internal sealed record StructureDraft(Guid VersionId, long Revision, string Status);
+internal sealed record StructurePerson(Guid PersonId, int? UserId, string Name, Guid? LinkedPersonId = null);
+/// <summary>
+/// ValidTo is null when the placement has no end date.
+/// </summary>
+internal sealed record StructurePlacement(
+    Guid PersonId,
+    Guid PositionId,
+    Guid PlacementId,
+    long Version,
+    string Kind,
+    Guid? ReplacesPlacementId,
+    Guid[] ActIds,
+    DateOnly ValidFrom,
+    DateOnly? ValidTo,
+    LeadershipScope Scope,
+    string ApprovedBy,
+    string Function);
