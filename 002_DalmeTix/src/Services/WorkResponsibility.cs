@@ -1,5 +1,3 @@
-using DalmeTix.Data;
-
 namespace DalmeTix.Services;
 
 /// <summary>

@@ -44,7 +44,8 @@ internal sealed class XNetApiClient : IDisposable
 
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly HttpClient http;
-    private const string requestEndpoint = "https://server.example:50443/api/commands";
+    // DALMETIX_ENDPOINT points a run or a test at another server; without it the constant is used.
+    private readonly string requestEndpoint = Environment.GetEnvironmentVariable("DALMETIX_ENDPOINT") is { Length: > 0 } endpoint ? endpoint : Endpoint;
     private readonly Guid clientSessionId;
     private string? authenticatedUsername;
     private string? authenticatedPassword;
