@@ -53,7 +53,7 @@ public sealed class MacedoniaMapView : UserControl
     public MacedoniaMapView(MapData data, Language language, string? selected = null)
     {
         this.data = data; this.language = language;
-        renderer = new MapRenderer(data, includeLabels: false, labeledMunicipality: "Кичево");
+        renderer = new MapRenderer(data, preview: false, municipalityName: "Кичево");
         animationTimer = DispatcherQueue.CreateTimer();
         animationTimer.Interval = TimeSpan.FromMilliseconds(16);
         animationTimer.Tick += (_, _) => AdvanceDrawingAnimation();

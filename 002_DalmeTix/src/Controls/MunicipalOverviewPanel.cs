@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace DalmeTix.Controls;
 
@@ -109,6 +110,41 @@ internal sealed partial class MunicipalOverviewPanel
     private async Task<TData> ReadAsync<TData>(string operation, object? filters = null) =>
         JsonSerializer.Deserialize<TData>(await workspace.ReadAsync(operation, lifetime.Token, filters),
             StructureWorkspace.Json) ?? throw new XNetApiException("invalid-response");
+
+    /// <summary>
+    /// Runs one read at a time: a call while busy or after unload returns without doing anything.
+    /// The status line shows progress and, on failure, the mapped server code.
+    /// </summary>
+    private async Task RunAsync(Func<Task> action)
+    {
+        if (lifetime.IsCancellationRequested || busy) return;
+        busy = true;
+        status.Text = T("Се вчитува…", "Loading…");
+        status.Visibility = Visibility.Visible;
+        try
+        {
+            await action();
+            status.Visibility = Visibility.Collapsed;
+        }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+        catch (XNetApiException exception)
+        {
+            status.Text = exception.Code switch
+            {
+                "dalmetix-structure-forbidden" or "dalmetix-access-required" => T("Немаш овластување за овој преглед.", "You do not have permission for this overview."),
+                "operation-not-allowed-for-client" or "unknown-operation" or "unsupported-operation" => T("Прегледот сè уште не е достапен на овој сервер.", "The overview is not yet available on this server."),
+                _ => T("Серверот не ги врати податоците. Освежи го приказот.", "The server did not return the data. Refresh the view.")
+            };
+        }
+        catch (Exception)
+        {
+            status.Text = T("Вчитувањето не успеа. Освежи го приказот.", "Loading failed. Refresh the view.");
+        }
+        finally
+        {
+            busy = false;
+        }
+    }
 
     private async Task LoadAsync() => await RunAsync(async () =>
     {
