@@ -20,8 +20,8 @@ internal sealed partial class StructurePanel
         var asOf = date.Date is { } picked ? DateOnly.FromDateTime(picked.Date) : (DateOnly?)null;
         // The structure panel first shows leadership with an empty unit set, before the snapshot
         // is read.
-        if (awu == Structure) ShowLeadershipUnits([], null);
-        if (awu == Grants)
+        if (section == Structure) ShowLeadershipUnits([], null);
+        if (section == Grants)
         {
             await AddListAsync("grants.list", new { asOf }, item =>
             {
@@ -51,23 +51,23 @@ internal sealed partial class StructurePanel
             refreshBeforeWrite = false;
             return;
         }
-        var snapshot = await aws.ReadStructureAsync(aww, asOf);
+        var snapshot = await workspace.ReadStructureAsync(token, asOf);
         Guid? unitId;
         StructureUnit? selected;
         // The Competencies view carries no unit prefix, so unitId stays null. No unit then
         // matches, no header card is shown, and responsibilities are listed without a unit filter.
-        if (awu == Competencies || awu.StartsWith(UnitPrefix, StringComparison.Ordinal))
+        if (section == Competencies || section.StartsWith(UnitPrefix, StringComparison.Ordinal))
         {
             // A prefix followed by an unparsable id also yields null, which falls back to the
             // unfiltered list.
-            unitId = awu.StartsWith(UnitPrefix, StringComparison.Ordinal) &&
-                    Guid.TryParse(awu[UnitPrefix.Length..], out var parsed)
+            unitId = section.StartsWith(UnitPrefix, StringComparison.Ordinal) &&
+                    Guid.TryParse(section[UnitPrefix.Length..], out var parsed)
                 ? (Guid?)parsed
                 : null;
             selected = snapshot.Units.FirstOrDefault(unit => unit.UnitId == unitId);
             if (selected is not null)
             {
-                results.Children.Add(Label(selected.Label(awt.Code), 22));
+                results.Children.Add(Label(selected.Label(language.Code), 22));
                 results.Children.Add(LeadershipCard(selected, null));
             }
 
@@ -88,9 +88,9 @@ internal sealed partial class StructurePanel
             results.Children.Add(Label(T("За избраниот датум нема објавена структура.", "There is no published structure for this date."), 14));
             // Only mayors and directors viewing the current date get assignment options when
             // nothing is published.
-            if (awv is "mayor" or "director" && !asOf.HasValue)
+            if (role is "mayor" or "director" && !asOf.HasValue)
             {
-                var assignment = await aws.ReadAsync("assignment.options", aww);
+                var assignment = await workspace.ReadAsync("assignment.options", token);
                 // A null deserialization result is treated as a malformed response.
                 var options = JsonSerializer.Deserialize<StructureAssignmentOptions>(assignment, StructureWorkspace.Json) ??
                               throw new FormatException();
@@ -103,7 +103,7 @@ internal sealed partial class StructurePanel
             var tree = new TreeView { SelectionMode = TreeViewSelectionMode.None, CanDragItems = false, CanReorderItems = false };
             // All nodes are built before linking, so a unit may appear before its parent in the
             // list. ToDictionary throws if two units share an id.
-            var nodes = snapshot.Units.ToDictionary(unit => unit.UnitId, unit => new TreeViewNode { Content = UnitLabel(unit) });
+            var nodes = snapshot.Units.ToDictionary(unit => unit.UnitId, unit => new TreeViewNode { Content = unit.Label(language.Code) });
             foreach (var item in snapshot.Units)
             {
                 var node = nodes[item.UnitId];
@@ -117,7 +117,7 @@ internal sealed partial class StructurePanel
                         : leadership.Occupied
                             ? T(" · пополнето", " · filled")
                             : T(" · слободно", " · vacant");
-                    node.Children.Add(new TreeViewNode { Content = $"{position.Label(awt.Code)} ({position.Capacity}){status}" });
+                    node.Children.Add(new TreeViewNode { Content = $"{position.Label(language.Code)} ({position.Capacity}){status}" });
                 }
 
                 // A unit whose parent is absent from the snapshot becomes a root, so it is still
@@ -150,11 +150,11 @@ internal sealed partial class StructurePanel
             foreach (var item in fields.Where(field => field.Value.ValueKind == JsonValueKind.Null).ToArray())
                 fields.Remove(item.Key);
             if (more is not null) fields["after"] = JsonSerializer.SerializeToElement(more);
-            var page = await aws.ReadAsync(operation, aww, fields);
+            var page = await workspace.ReadAsync(operation, token, fields);
             foreach (var item in page.GetProperty("items").EnumerateArray()) results.Children.Add(Label(format(item), 14));
             // A page without "next" makes GetProperty throw. A null "next" ends the loop.
-            var token = page.GetProperty("next");
-            more = token.ValueKind == JsonValueKind.String ? token.GetString() : null;
+            var next = page.GetProperty("next");
+            more = next.ValueKind == JsonValueKind.String ? next.GetString() : null;
         } while (more is not null);
         // The check counts every child in the result area, so an earlier unit header suppresses
         // the empty message.
@@ -189,7 +189,7 @@ internal sealed partial class StructurePanel
         // A unit provider is named from the snapshot and falls back to the raw id if that unit is
         // not in it. Otherwise the separate provider id is shown as given.
         var provider = Guid.TryParse(Field(target, "unitId"), out var providerId)
-            ? snapshot.Units.FirstOrDefault(unit => unit.UnitId == providerId)?.Label(awt.Code) ?? $"{providerId}"
+            ? snapshot.Units.FirstOrDefault(unit => unit.UnitId == providerId)?.Label(language.Code) ?? $"{providerId}"
             : $"{T("Засебен вршител", "Separate provider")} · {Field(target, "providerId")}";
         var kind = Field(value, "responsibilityType") switch
         {
@@ -256,7 +256,7 @@ internal sealed partial class StructurePanel
         // If the awaited write throws, the next line is skipped and the flag stays true. The panel
         // then shows stale data that must be reloaded before another write.
         refreshBeforeWrite = true;
-        var result = await aws.WriteAsync(operation, payload, aww, lastRequestId);
+        var result = await workspace.WriteAsync(operation, payload, token, lastRequestId);
         refreshBeforeWrite = false;
         return result;
     }
@@ -271,7 +271,7 @@ internal sealed partial class StructurePanel
 
         // The id is shown first so it stays visible if the receipt read below throws.
         output.Text = id.ToString();
-        output.Text = JsonSerializer.Serialize(await aws.ReadAsync(lastReceiptOperation, aww, new { requestId = id }),
+        output.Text = JsonSerializer.Serialize(await workspace.ReadAsync(lastReceiptOperation, token, new { requestId = id }),
             new JsonSerializerOptions { WriteIndented = true });
     }
 
@@ -282,8 +282,8 @@ internal sealed partial class StructurePanel
     private void AddCommands()
     {
         var card = new StackPanel { Spacing = 8 };
-        var select = new ComboBox { Header = T("Дејство", "Action"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        if (awu == Grants)
+        select = new ComboBox { Header = T("Дејство", "Action"), HorizontalAlignment = HorizontalAlignment.Stretch };
+        if (section == Grants)
         {
             Action("access.status", "Состојба на пристап", "Access status", false);
             Action("access.publish", "Објави потврдени записи", "Publish verified records", true);
@@ -306,7 +306,7 @@ internal sealed partial class StructurePanel
         Action("write.status", "Провери потврда за запишување", "Check write receipt", false);
         // The first registered action is preselected, so the run button always has a Tag to read.
         select.SelectedIndex = 0;
-        var input = new TextBox
+        input = new TextBox
         {
             Header = T("Податоци за дејството (JSON)", "Action data (JSON)"),
             Text = "{}",
@@ -314,24 +314,16 @@ internal sealed partial class StructurePanel
             TextWrapping = TextWrapping.Wrap,
             MinHeight = 100
         };
-        var output = Label("", 14);
+        output = Label("", 14);
         card.Children.Add(select);
         card.Children.Add(input);
-        card.Children.Add(Action(T("Изврши дејство", "Run action"), async () =>
-        {
-            // The selected item's Tag is the operation name. Invalid JSON in the input throws
-            // before anything is sent, and read actions also pass through the write guard.
-            output.Text = JsonSerializer.Serialize(
-                await WriteAsync(((ContentControl)select.SelectedItem).Tag!.ToString()!,
-                    JsonSerializer.Deserialize<JsonElement>(input.Text, StructureWorkspace.Json)),
-                new JsonSerializerOptions { WriteIndented = true });
-        }));
+        card.Children.Add(Action(T("Изврши дејство", "Run action"), RunCommandAsync));
         card.Children.Add(Action(T("Провери го последното запишување", "Check last write"), () => ShowReceiptAsync(output)));
         card.Children.Add(output);
         var commands = new Expander { Header = T("Напредно управување", "Advanced administration"), Content = card };
         page.Children.Add(commands);
 
-        if (awu == Structure)
+        if (section == Structure)
             openDraftEditor = draft =>
             {
                 var editor = new StackPanel { Spacing = 8 };
@@ -359,7 +351,7 @@ internal sealed partial class StructurePanel
                 editor.Children.Add(units);
                 editor.Children.Add(positions);
                 editor.Children.Add(Action(T("Зачувај промени во нацрт", "Save draft changes"), () =>
-                    WriteAsync("draft.save", new
+                    SaveDraftAsync(new
                     {
                         draftId = draft.DraftId,
                         version = draft.Version,
@@ -370,9 +362,9 @@ internal sealed partial class StructurePanel
                     })));
                 // Units with an empty code get no edit button.
                 foreach (var unit in draft.Units.Where(unit => unit.Code.Length > 0))
-                    editor.Children.Add(Action($"{unit.Label(awt.Code)} · {unit.Code}", () => EditUnitAsync(draft, unit)));
+                    editor.Children.Add(Action($"{unit.Label(language.Code)} · {unit.Code}", () => EditUnitAsync(draft, unit)));
                 foreach (var position in draft.Positions)
-                    editor.Children.Add(Action(position.Label(awt.Code), () => EditPositionAsync(draft, position)));
+                    editor.Children.Add(Action(position.Label(language.Code), () => EditPositionAsync(draft, position)));
                 var add = new StackPanel { Spacing = 8 };
                 var addCode = new TextBox { Header = T("Шифра", "Code") };
                 var addMayorName = new TextBox { Header = T("Име за градоначалник", "Mayor display name") };
@@ -399,20 +391,20 @@ internal sealed partial class StructurePanel
                 ComboItem(anchor, T("Единицата на идниот директор", "Future director's unit"), (object?)null);
                 foreach (var unit in draft.Units)
                 {
-                    ComboItem(parent, unit.Label(awt.Code), unit.TemporaryId as object);
-                    ComboItem(anchor, unit.Label(awt.Code), unit.TemporaryId as object);
+                    ComboItem(parent, unit.Label(language.Code), unit.TemporaryId as object);
+                    ComboItem(anchor, unit.Label(language.Code), unit.TemporaryId as object);
                 }
 
                 ComboItem(relation, T("Наредена издолу", "Placed below"), PlacementRelation.ChildOf);
                 ComboItem(relation, T("Наредена настрана", "Placed beside"), PlacementRelation.SiblingOf);
                 // Mayors default to that null entry. Others default to the first draft unit, and
                 // the null entry is then disabled for them.
-                parent.SelectedIndex = awv == "mayor" ? 0 : 1;
+                parent.SelectedIndex = role == "mayor" || draft.Units.Length == 0 ? 0 : 1;
                 anchor.SelectedIndex = 0;
                 relation.SelectedIndex = 0;
-                ((ComboBoxItem)parent.SelectedItem).IsEnabled = awv == "mayor";
-                ((ComboBoxItem)anchor.SelectedItem).IsEnabled = awv == "mayor";
-                add.Children.Add(Label(awv == "mayor"
+                ((ComboBoxItem)parent.Items[0]).IsEnabled = role == "mayor";
+                ((ComboBoxItem)anchor.SelectedItem).IsEnabled = role == "mayor";
+                add.Children.Add(Label(role == "mayor"
                     ? T("Додај управна установа или самостојна служба (не истовремено)", "Create an administrative body or an independent service (not both)")
                     : T("Додај единица во вашиот одд (не истовремено управна установа и самостојна служба)", "Create a unit in your department (not both kinds together)"), 14));
                 add.Children.Add(addCode);
@@ -423,15 +415,16 @@ internal sealed partial class StructurePanel
                 add.Children.Add(anchor);
                 add.Children.Add(relation);
                 // The preview reflects only the initial anchor and relation, not later selections.
-                PlacementPreview(
+                add.Children.Add(Label(PlacementPreview(
                     Value(anchor.SelectedItem) as Guid?,
-                    Value(relation.SelectedItem) as PlacementRelation?);
+                    Value(relation.SelectedItem) as PlacementRelation?), 13));
                 add.Children.Add(Action(T("Запиши единица во нацртот", "Add unit to draft"), () =>
                 {
+                    var unitId = Guid.NewGuid();
                     // A director's unit always has kind "unit" and no parent temporary id. The
                     // parent list is ignored, and anchor and relation are sent as selected.
-                    if (awv == "director")
-                        return WriteAsync("draft.save", new
+                    if (role == "director")
+                        return SaveDraftAsync(new
                         {
                             draftId = draft.DraftId,
                             version = draft.Version,
@@ -443,7 +436,7 @@ internal sealed partial class StructurePanel
                                 {
                                     unit = new
                                     {
-                                        temporaryId = "da443a30-42ce-4c66-8baa-f5c665c98aa5",
+                                        temporaryId = unitId,
                                         kind = "unit",
                                         code = addCode.Text.Trim(),
                                         parentTemporaryId = (Guid?)null
@@ -460,7 +453,7 @@ internal sealed partial class StructurePanel
                     // Typing the word "служба" as the code, in any case, makes the unit a service.
                     // Any other code makes an ordinary unit.
                     var kind = string.Equals(addCode.Text.Trim(), "служба", StringComparison.OrdinalIgnoreCase) ? "service" : "unit";
-                    return WriteAsync("draft.save", new
+                    return SaveDraftAsync(new
                     {
                         draftId = draft.DraftId,
                         version = draft.Version,
@@ -472,7 +465,7 @@ internal sealed partial class StructurePanel
                             {
                                 unit = new
                                 {
-                                    temporaryId = "da443a30-42ce-4c66-8baa-f5c665c98aa5",
+                                    temporaryId = unitId,
                                     kind,
                                     code = addCode.Text.Trim(),
                                     parentTemporaryId = parentValue
@@ -484,7 +477,7 @@ internal sealed partial class StructurePanel
                         positions = Array.Empty<object>()
                     });
                 }));
-                if (awv == "mayor")
+                if (role == "mayor")
                 {
                     var addSector = new TextBox { Header = T("Предлог сектор (опционално)", "Proposed sector (optional)") };
                     var addSectorName = new TextBox { Header = T("Име за сектор", "Sector display name") };
@@ -496,12 +489,13 @@ internal sealed partial class StructurePanel
                     add.Children.Add(addSectorCapacity);
                     add.Children.Add(Action(T("Запиши управна единица и сектор", "Add department and sector to draft"), () =>
                     {
+                        Guid unitId = Guid.NewGuid(), sectorId = Guid.NewGuid(), mayorPositionId = Guid.NewGuid(), commanderPositionId = Guid.NewGuid();
                         object? parentValue = Value(parent.SelectedItem) as Guid?;
                         // A sector is added only when a parent is chosen and a sector code is
                         // typed. Otherwise only the mayoralty unit and mayor position are saved.
                         var sectorValue = parentValue is null || addSector.Text.Trim().Length == 0 ? null : new
                         {
-                            temporaryId = "8660db8a-0f2c-4bc4-b158-a6b780578196",
+                            temporaryId = sectorId,
                             code = addSector.Text.Trim(),
                             displayNameMk = addSectorName.Text.Trim(),
                             displayNameEn = ""
@@ -511,7 +505,7 @@ internal sealed partial class StructurePanel
                             {
                                 unit = new
                                 {
-                                    temporaryId = "da443a30-42ce-4c66-8baa-f5c665c98aa5",
+                                    temporaryId = unitId,
                                     kind = "mayoralty",
                                     code = "UO-001",
                                     parentTemporaryId = parentValue
@@ -525,7 +519,7 @@ internal sealed partial class StructurePanel
                             {
                                 unit = new
                                 {
-                                    temporaryId = "da443a30-42ce-4c66-8baa-f5c665c98aa5",
+                                    temporaryId = unitId,
                                     kind = "mayoralty",
                                     code = "UO-001",
                                     parentTemporaryId = parentValue
@@ -537,10 +531,10 @@ internal sealed partial class StructurePanel
                             {
                                 unit = new
                                 {
-                                    temporaryId = "8660db8a-0f2c-4bc4-b158-a6b780578196",
+                                    temporaryId = sectorId,
                                     kind = "sector",
                                     code = addSector.Text.Trim(),
-                                    parentTemporaryId = "da443a30-42ce-4c66-8baa-f5c665c98aa5"
+                                    parentTemporaryId = unitId
                                 },
                                 displayNameMk = addSectorName.Text.Trim(),
                                 displayNameEn = ""
@@ -551,11 +545,11 @@ internal sealed partial class StructurePanel
                             {
                                 position = new
                                 {
-                                    temporaryId = "4cac6b40-fb35-401c-8f5c-e2cc5c9cbc51",
-                                    unitTemporaryId = "da443a30-42ce-4c66-8baa-f5c665c98aa5",
+                                    temporaryId = mayorPositionId,
+                                    unitTemporaryId = unitId,
                                     code = "UO-001-M",
                                     titleKind = "mayor",
-                                    capacity = addCapacity.Value as int? ?? 1
+                                    capacity = Capacity(addCapacity)
                                 },
                                 displayNameMk = addMayorName.Text.Trim(),
                                 displayNameEn = ""
@@ -566,11 +560,11 @@ internal sealed partial class StructurePanel
                             {
                                 position = new
                                 {
-                                    temporaryId = "4cac6b40-fb35-401c-8f5c-e2cc5c9cbc51",
-                                    unitTemporaryId = "da443a30-42ce-4c66-8baa-f5c665c98aa5",
+                                    temporaryId = mayorPositionId,
+                                    unitTemporaryId = unitId,
                                     code = "UO-001-M",
                                     titleKind = "mayor",
-                                    capacity = addCapacity.Value as int? ?? 1
+                                    capacity = Capacity(addCapacity)
                                 },
                                 displayNameMk = addMayorName.Text.Trim(),
                                 displayNameEn = ""
@@ -579,17 +573,17 @@ internal sealed partial class StructurePanel
                             {
                                 position = new
                                 {
-                                    temporaryId = "cca675ce-bfd5-43ff-bf1f-4f306c7b9ebd",
-                                    unitTemporaryId = "8660db8a-0f2c-4bc4-b158-a6b780578196",
+                                    temporaryId = commanderPositionId,
+                                    unitTemporaryId = sectorId,
                                     code = addSector.Text.Trim() + "-010",
                                     titleKind = "director",
-                                    capacity = addSectorCapacity.Value as int? ?? 1
+                                    capacity = Capacity(addSectorCapacity)
                                 },
                                 displayNameMk = addSectorCommander.Text.Trim(),
                                 displayNameEn = ""
                             }
                         ];
-                        return WriteAsync("draft.save", new
+                        return SaveDraftAsync(new
                         {
                             draftId = draft.DraftId,
                             version = draft.Version,
@@ -611,7 +605,7 @@ internal sealed partial class StructurePanel
     /// </summary>
     private async Task RefreshEntitiesAsync()
     {
-        var list = await aws.ReadAsync("entity.list", aww);
+        var list = await workspace.ReadAsync("entity.list", token);
         // The server's date must be exactly yyyy-MM-dd or parsing throws. It seeds the default
         // periods, which run one year, for example 2024-03-01 to 2025-03-01.
         var asOf = DateOnly.ParseExact(Field(list, "asOf"), "yyyy-MM-dd");
@@ -790,13 +784,13 @@ internal sealed partial class StructurePanel
         results.Children.Clear();
         results.Children.Add(Action(T("Назад кон субјектите", "Back to entities"), RefreshEntitiesAsync));
         results.Children.Add(Label(title, 22));
-        var workspace = new StructurePanel(aws.ForEntity(entityId), awt, panel, "director", aww);
+        var nested = new StructurePanel(workspace.ForEntity(entityId), language, panel, "director", token);
         // Работниот простор се содржи само во еден родител во секое време.
-        var content = (UIElement)workspace.View.Content!;
-        workspace.View.Content = null;
+        var content = (UIElement)nested.View.Content!;
+        nested.View.Content = null;
         results.Children.Add(content);
         // The nested panel loads only after its content is placed in this view.
-        await workspace.OpenAsync();
+        await nested.OpenAsync();
     }
 
     /// <summary>

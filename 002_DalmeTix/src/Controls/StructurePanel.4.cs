@@ -56,10 +56,10 @@ internal sealed partial class StructurePanel
                     kind = "placement",
                     issuer = actIssuer,
                     number = actNumber,
-                    archiveReference = actReference,
+                    evidenceRef = actReference,
                     issuedOn,
-                    validFrom = startsOn,
-                    validTo = Picked(ends)
+                    effectiveFrom = startsOn,
+                    effectiveTo = Picked(ends)
                 }
             });
             // The picker is rebuilt from reloaded state instead of appending, so it reflects

@@ -11,7 +11,7 @@ namespace DalmeTix.Controls;
 
 internal sealed partial class StructurePanel
 {
-    private async Task BuildLeadership(LeadershipView data, StackPanel fields, StackPanel confirmation, StructureUnit unit, string mode, ComboBox person, StateService state, Func<Task> reload, StackPanel editor)
+    private async Task BuildLeadership(LeadershipView data, StackPanel fields, StackPanel confirmation, StructureUnit unit, string mode, ComboBox person, Func<LeadershipView> state, Func<Task> reload, StackPanel editor)
     {
         // The draft is created and the view reloaded before the fields are rebuilt, so later saves
         // can use the draft's version and revision.
@@ -36,7 +36,7 @@ internal sealed partial class StructurePanel
             Clean(area), Clean(territory), Clean(duties), null);
         // Each subunit checkbox carries its unit id as a Guid in Tag. Only ticked boxes count.
         if (scope.Kind == "subunits") scope = scope with { UnitIds = choices.Where(box => box.IsChecked == true)
-            .Select(box => (Guid)box.Tag).ToArray() };
+            .Select(box => ((StructureUnit)box.Tag).UnitId).ToArray() };
         // A subunit scope needs at least one ticked subunit. A work record or an area scope needs
         // a non-empty area.
         if (scope.Kind == "subunits" && scope.UnitIds.Length == 0 || ((working || scope.Kind == "area") && scope.Area is null)) throw new FormatException();
@@ -86,11 +86,12 @@ internal sealed partial class StructurePanel
             editor.Children.Clear();
             if (!working) editor.Children.Add(Label(T("Распоредувањето стапува во сила со објава на нацртот.", "The assignment takes effect when the draft is published."), 14));
             await reload();
+            status.Text = T("Промените се зачувани.", "The changes were saved.");
             // Access can only be granted to a person with a user account. The button is added
             // after the reload.
             if (selectedPerson.UserId is not null) editor.Children.Add(Action(T("Додели пристап", "Grant access"), async () =>
             {
-                var options = JsonSerializer.Deserialize<StructureAssignmentOptions>(await client.ReadAsync("assignment.options", session, null), StructureWorkspace.Json) ?? throw new FormatException();
+                var options = JsonSerializer.Deserialize<StructureAssignmentOptions>(await workspace.ReadAsync("assignment.options", token), StructureWorkspace.Json) ?? throw new FormatException();
                 var form = new StackPanel { Spacing = 8 };
                 editor.Children.Clear();
                 editor.Children.Add(form);
@@ -105,12 +106,12 @@ internal sealed partial class StructurePanel
     }
 
     private async Task ConfirmMigration(ComboBox legalAct, TextBox reason, long version, Guid structureVersionId, string stamp,
-        List<(long message, long warning, ComboBox choice, TextBox note)> choices, string action)
+        List<(int userId, long membershipVersion, ComboBox choice, TextBox note)> choices, string action)
     {
         // Nothing is sent without a chosen legal act and a non-blank reason.
         if (Selected<StructurePlacementAct>(legalAct) is not { } selectedAct || string.IsNullOrWhiteSpace(reason.Text)) throw new FormatException();
         await WriteAsync($"migration.{action}", new { version, targetActId = selectedAct.ActId, reason = reason.Text.Trim(), structureVersionId, synchronizationStamp = stamp,
-            choices = choices.Select(choice => new { messageVersion = choice.message, warningVersion = choice.warning, selectedUnitId = Selected<StructureUnit>(choice.choice)?.UnitId,
+            choices = choices.Select(choice => new { choice.userId, choice.membershipVersion, selectedUnitId = Selected<StructureUnit>(choice.choice)?.UnitId,
                 justification = string.IsNullOrWhiteSpace(choice.note.Text) ? null : choice.note.Text.Trim() }).ToArray() });
         // Activation and rollback change the live structure, so listeners are told before the
         // migration view refreshes.

@@ -17,7 +17,7 @@ internal sealed partial class StructurePanel
     /// </summary>
     private async Task RefreshMigrationAsync()
     {
-        var json = await api.ReadAsync("migration.preview", municipalityId, null);
+        var json = await workspace.ReadAsync("migration.preview", token);
         var units = JsonSerializer.Deserialize<StructureUnit[]>(json.GetProperty("units"), StructureWorkspace.Json) ?? [];
         var acts = JsonSerializer.Deserialize<StructurePlacementAct[]>(json.GetProperty("acts"), StructureWorkspace.Json) ?? [];
         var version = json.GetProperty("version").GetInt64();
@@ -25,30 +25,30 @@ internal sealed partial class StructurePanel
         var canActivate = json.GetProperty("canActivate").GetBoolean();
         // The stamp and structure version are kept for later writes, so each write refers to the
         // preview the user actually saw.
-        stamp = Field(json, "stamp");
-        structureVersionId = json.GetProperty("structureVersionId").GetGuid();
+        var stamp = Field(json, "stamp");
+        var structureVersionId = json.GetProperty("structureVersionId").GetGuid();
         // Reset before the loop so choices holds exactly one entry per employee row in this
         // preview.
-        choices = [];
+        List<(int userId, long membershipVersion, ComboBox choice, TextBox note)> choices = [];
         results.Children.Clear();
         results.Children.Add(Label(T("Се менува приказот на менито. Постојните сметки и серверски дозволи остануваат со својата историја.", "The cutover changes the menu view. Existing accounts and server permissions retain their history."), 14));
         results.Children.Add(Label(mode == "legacy" ? T("Тековно мени · фиксни сектори", "Current menu · legacy sectors")
             : mode == "official" ? T("Тековно мени · службени единици", "Current menu · official units")
             : T("Тековно мени · според објавениот органограм", "Current menu · follows the published organogram"), 14));
-        legalAct = Choice(T("Акт за потврда или промена", "Approval or change act"), acts, item => $"{item.Number} · {item.Issuer} · {item.IssuedOn:yyyy-MM-dd}");
-        reason = new TextBox { Header = T("Причина за дејството", "Reason for action"), MaxLength = 500 };
+        var legalAct = Choice(T("Акт за потврда или промена", "Approval or change act"), acts, item => $"{item.Number} · {item.Issuer} · {item.IssuedOn:yyyy-MM-dd}");
+        var reason = new TextBox { Header = T("Причина за дејството", "Reason for action"), MaxLength = 500 };
         results.Children.Add(legalAct); results.Children.Add(reason);
-        results.Children.Add(Action(T("Потврди мапирање", "Confirm mappings"), SaveAsync));
-        var activate = Action(T("Активирај службено мени", "Activate official menu"), ActivateAsync);
+        results.Children.Add(Action(T("Потврди мапирање", "Confirm mappings"), () => ConfirmMigration(legalAct, reason, version, structureVersionId, stamp, choices, "save")));
+        var activate = Action(T("Активирај службено мени", "Activate official menu"), () => ConfirmMigration(legalAct, reason, version, structureVersionId, stamp, choices, "activate"));
         activate.IsEnabled = canActivate;
         results.Children.Add(activate);
-        results.Children.Add(Action(T("Врати фиксно мени", "Restore legacy menu"), RollbackAsync));
+        results.Children.Add(Action(T("Врати фиксно мени", "Restore legacy menu"), () => ConfirmMigration(legalAct, reason, version, structureVersionId, stamp, choices, "rollback")));
         foreach (var item in json.GetProperty("items").EnumerateArray())
         {
             var userId = item.GetProperty("userId").GetInt32();
             var mapped = item.GetProperty("mapped");
             var candidates = item.GetProperty("candidates").EnumerateArray().Select(item => item.GetGuid()).ToArray();
-            var combo = Choice(T("Службена единица", "Official unit"), units, unit => $"{unit.Code} · {unit.Name} · {unit.Level}");
+            var combo = Choice(T("Службена единица", "Official unit"), units, unit => $"{unit.Label(language.Code)} · {unit.Kind}");
             // The manual-resolution entry is inserted at index 0, so each unit item sits one index
             // higher than its position in units.
             combo.Items.Insert(0, new ComboBoxItem { Content = T("За рачно разрешување", "Needs manual resolution") });
@@ -57,7 +57,7 @@ internal sealed partial class StructurePanel
             {
                 // A mapped unit id that is not in the units list falls back to manual resolution
                 // rather than leaving the combo empty.
-                combo.SelectedItem = combo.Items.OfType<ComboBoxItem>().FirstOrDefault(item => item.Tag is StructureUnit unit && unit.UnitId == unitId) ?? combo.Items[0];
+                combo.SelectedItem = combo.Items.OfType<ComboBoxItem>().FirstOrDefault(item => IsPreviousUnit(item, unitId)) ?? combo.Items[0];
             }
             var reasonBox = new TextBox { Header = T("Причина ако останува нерешено", "Reason if unresolved"), MaxLength = 500, Text = mapped.ValueKind == JsonValueKind.Object ? Field(mapped, "reason") : "" };
             var panel = new StackPanel { Spacing = 6, Margin = new Thickness(0, 6, 0, 12) };

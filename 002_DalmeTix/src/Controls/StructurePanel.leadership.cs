@@ -16,7 +16,7 @@ internal sealed partial class StructurePanel
     /// an Expander at the end.
     /// </summary>
     void Build(StackPanel panel, StructureUnit unit, LeadershipView data, Func<Task> reload,
-        Func<LeadershipView?> state)
+        Func<LeadershipView> state, StackPanel editor)
     {
         // Only placements in force on data.AsOf count toward occupancy and "current" status;
         // data.Official still supplies the full history per position.
@@ -41,7 +41,7 @@ internal sealed partial class StructurePanel
             var vacancies = position.Capacity -
                             placements.Count(p => !placements.Any(replacement =>
                                 replacement.ReplacesPlacementId == p.PlacementId));
-            panel.Children.Add(Label(position.Label(awt.Code), 17));
+            panel.Children.Add(Label(position.Label(language.Code), 17));
             if (slot && vacancies > 0)
             {
                 panel.Children.Add(Label($"{T("Слободни места", "Vacancies")} · {vacancies}", 14));
@@ -87,7 +87,7 @@ internal sealed partial class StructurePanel
                     text += $"\n{T("Заменува", "Replaces")} · {LeadershipPerson(data, replacedPlacement.PersonId)}";
                 }
                 (prior || data.IsDraftView ? panel : list)
-                    .Children.Add(Label($"{position.Label(awt.Code)} · {text}", 14));
+                    .Children.Add(Label($"{position.Label(language.Code)} · {text}", 14));
             }
         }
         if (!data.IsDraftView && data.Draft != null)
@@ -98,7 +98,7 @@ internal sealed partial class StructurePanel
                          old.PlacementId == p.PlacementId && old.Version == p.Version)))
             {
                 panel.Children.Add(Label($"{T("Нацрт", "Draft")} · {LeadershipPerson(data, item.PersonId)} · " +
-                                         $"{data.EditPositions.First(p => p.PositionId == item.PositionId).Label(awt.Code)} · " +
+                                         $"{data.EditPositions.First(p => p.PositionId == item.PositionId).Label(language.Code)} · " +
                                          $"{LeadershipPeriod(item.ValidFrom, item.ValidTo)}", 14));
             }
         }

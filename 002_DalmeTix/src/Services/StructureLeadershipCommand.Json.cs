@@ -22,7 +22,28 @@ internal sealed record StructureAssignmentOptions(
 /// <summary>
 /// Revision and Status identify the draft version being edited.
 /// </summary>
-internal sealed record StructureDraft(Guid VersionId, long Revision, string Status);
+internal sealed record StructureDraft(Guid VersionId, long Revision, string Status)
+{
+    internal Guid DraftId => VersionId;
+    internal long Version => Revision;
+    public string Name { get; init; } = "";
+    public string Reason { get; init; } = "";
+    public StructureDraftUnit[] Units { get; init; } = [];
+    public StructureDraftPosition[] Positions { get; init; } = [];
+}
+
+/// <summary>
+/// A unit or position proposed in a draft, known by a temporary id until the draft is published;
+/// labels fall back as a unit's do.
+/// </summary>
+internal sealed record StructureDraftUnit(Guid TemporaryId, string Kind, string Code, Guid? ParentTemporaryId, StructureName[] OfficialNames)
+{
+    internal string Label(string language) => StructureName.Pick(OfficialNames, language, TemporaryId);
+}
+internal sealed record StructureDraftPosition(Guid TemporaryId, Guid UnitTemporaryId, string Code, string TitleKind, int Capacity, StructureName[] OfficialNames)
+{
+    internal string Label(string language) => StructureName.Pick(OfficialNames, language, TemporaryId);
+}
 internal sealed record StructurePerson(Guid PersonId, int? UserId, string Name, Guid? LinkedPersonId = null);
 /// <summary>
 /// ValidTo is null when the placement has no end date.
