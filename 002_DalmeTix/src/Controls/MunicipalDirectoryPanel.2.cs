@@ -104,21 +104,19 @@ internal sealed partial class MunicipalDirectoryPanel
 
         void RenderOptions(IReadOnlyList<ResidentOption> candidates, ResidentOption? selectedHolder, string? selectedMember = null)
         {
-            // The holder list shows only the candidates, and the member list prepends "No member".
-            // The two lists use indexes that differ by one.
-            holder.ItemsSource = candidates.Select(option => option.Label).ToArray();
+            // The member list prepends "No member", so its indexes are one above the candidates'.
             member.ItemsSource = new[] { T("Без член", "No member") }.Concat(
                 candidates.Select(option => option.Label)).ToArray();
             holder.Tag = candidates.ToArray();
-            // When an existing holder is set, it goes first in options, and DistinctBy on Id drops
-            // the duplicate if the search returns the same resident again.
-            options = currentHolder == null
-                ? candidates
-                : candidates.Prepend(currentHolder).DistinctBy(option => option.Id).ToArray();
+            // The existing holder and the holder picked before a new search go first in options, and
+            // DistinctBy on EntryId drops the duplicate if the search returns the same resident again.
+            options = new[] { currentHolder, selectedHolder }.OfType<ResidentOption>().Concat(candidates)
+                .DistinctBy(option => option.EntryId).ToArray();
+            holder.ItemsSource = options.Select(option => option.Label).ToArray();
             holder.IsEnabled = options.Count > 0;
             // FindIndex returns -1 when the preselected holder is not among the options, and -1
             // leaves the holder box with no selection.
-            holder.SelectedIndex = selectedHolder == null ? -1 : options.ToList().FindIndex(option => option.Id == selectedHolder.Id);
+            holder.SelectedIndex = selectedHolder == null ? -1 : options.ToList().FindIndex(option => option.EntryId == selectedHolder.EntryId);
             // The member list has "No member" at index 0, so candidate i sits at index i + 1. A
             // label that is not found gives -1 + 1 = 0, which selects "No member". For example,
             // the third candidate (i = 2) is selected at index 3.
@@ -127,40 +125,55 @@ internal sealed partial class MunicipalDirectoryPanel
                 candidates.Count == 0 ? -1 : candidates.ToList().FindIndex(option => option.Label == selectedMember) + 1);
         }
 
+        ResidentOption? SelectedHolder() =>
+            holder.SelectedIndex >= 0 && holder.SelectedIndex < options.Count ? options[holder.SelectedIndex] : null;
+        ResidentOption? SelectedMember() =>
+            holder.Tag is ResidentOption[] candidates && member.SelectedIndex > 0 && member.SelectedIndex - 1 < candidates.Length
+                ? candidates[member.SelectedIndex - 1] : null;
+
         Task SearchResidentsAsync() => RunAsync(async () =>
         {
-            var found = (await ReadResidentsAsync(false, search.Text.Trim())).Select(row =>
+            var query = search.Text.Trim();
+            // One character is refused, but an empty query is allowed and lists residents without
+            // a filter.
+            if (query.Length == 1)
             {
-                List<string> details =
-                [
-                    row.Settlement,
-                    row.Address + (string.IsNullOrWhiteSpace(row.AddressDetail) ? "" : $", {row.AddressDetail}"),
-                    T("домаќинство", "household") + ": " + row.HouseholdSummary,
-                    T("член", "member") + ": " + row.MemberSummary,
-                    T("носител", "holder") + ": " + row.HolderSummary,
-                    T("ЕМБГ", "EMBG") + ": " + row.IdentityNumber
-                ];
-                return new ResidentOption(row.Id, row.FullName, row.Settlement, row.Address)
-                {
-                    Details = details.Where(item => !string.IsNullOrWhiteSpace(item)).ToArray()
-                };
-            }).ToArray();
-
+                searchStatus.Text = T("Внеси најмалку два знака за пребарување.", "Enter at least two characters to search.");
+                return;
+            }
+            var lookup = await ReadResidentsAsync(query);
             // Each search starts a new request key, so a save after new results is not treated as
             // a repeat of an earlier save.
             requestId = Guid.NewGuid();
-            RenderOptions(found, null);
-            searchStatus.Text = found.Length > 0
-                ? T("Можете да изберете жител што ќе се додаде како член.",
-                    "You can choose a resident to add as a member.")
-                : T("Нема обработени резултати.", "No processed results were found.");
-        });
+            // Keeps the holder picked in the list if there is one, otherwise the holder already on
+            // the record.
+            RenderOptions(lookup.Rows, SelectedHolder() ?? currentHolder);
+            // No rows with an empty query means no residents exist yet, while no rows with a query
+            // means nothing matched.
+            searchStatus.Text = lookup.Rows.Length == 0
+                ? query.Length == 0
+                    ? T("Прво додај жител во „Жители“.", "First add a resident under Residents.")
+                    : T("Нема жители за ова пребарување.", "No residents match this search.")
+                : lookup.HasMore
+                    ? T("Прикажани се првите 30 жители. За потесен избор, пребарај по име или адреса.", "Showing the first 30 residents. Search by name or address to narrow the results.")
+                    : T("Можете да изберете жител што ќе се додаде како член.", "You can choose a resident to add as a member.");
+        }, feedback);
 
+        holder.SelectionChanged += (_, _) =>
+        {
+            // A new household takes its settlement and address from the chosen holder while those
+            // fields are still blank, so typed text is never overwritten.
+            if (entry == null && SelectedHolder() is { } chosen)
+            {
+                if (string.IsNullOrWhiteSpace(settlement.Text)) settlement.Text = chosen.Settlement;
+                if (string.IsNullOrWhiteSpace(address.Text)) address.Text = chosen.Address;
+            }
+        };
         holder.SelectionChanged += (_, _) =>
         {
             // requestId is a fresh Guid while options hold resident ids, so this check normally
             // fails. A change of holder therefore normally gives the next save a new request key.
-            if (!options.ToList().Any(option => option.Id == requestId))
+            if (!options.ToList().Any(option => option.EntryId == requestId))
             {
                 requestId = Guid.NewGuid();
             }
@@ -191,37 +204,13 @@ internal sealed partial class MunicipalDirectoryPanel
             {
                 await RunAsync(async () =>
                 {
-                    try
-                    {
-                        var rows = await ReadResidentsAsync();
-                        RenderOptions(
-                            rows.Select(row =>
-                            {
-                                List<string> details =
-                                [
-                                    row.Settlement,
-                                    row.Address + (string.IsNullOrWhiteSpace(row.AddressDetail) ? "" : $", {row.AddressDetail}"),
-                                    T("домаќинство", "household") + ": " + row.HouseholdSummary,
-                                    T("член", "member") + ": " + row.MemberSummary,
-                                    T("носител", "holder") + ": " + row.HolderSummary,
-                                    T("ЕМБГ", "EMBG") + ": " + row.IdentityNumber
-                                ];
-                                return new ResidentOption(row.Id, row.FullName, row.Settlement, row.Address)
-                                {
-                                    Details = details.Where(item => !string.IsNullOrWhiteSpace(item)).ToArray()
-                                };
-                            })
-                                .ToArray(),
-                            currentHolder);
-                        searchStatus.Text = T("Отворете го списокот за избор на жител или остави го полето слободно.",
+                    var rows = (await ReadResidentsAsync(null)).Rows;
+                    RenderOptions(rows, currentHolder);
+                    searchStatus.Text = rows.Length == 0
+                        ? T("Сè уште нема внесени жители. Внесете прво жител во жителите.",
+                            "No residents have been added yet. Add a resident first in Residents.")
+                        : T("Отворете го списокот за избор на жител или остави го полето слободно.",
                             "Open the list to choose a resident, or leave it empty.");
-                    }
-                    catch (XNetApiException ex) when (ex.Code == "dalmetix-no-data")
-                    {
-                        RenderOptions([], currentHolder);
-                        searchStatus.Text = T("Сè уште нема внесени жители. Внесете прво жител во жителите.",
-                            "No residents have been added yet. Add a resident first in Residents.");
-                    }
                 }, feedback);
             }
             catch (XNetApiException)
@@ -238,73 +227,54 @@ internal sealed partial class MunicipalDirectoryPanel
         requestId = Guid.NewGuid();
         save.Click += async (_, _) =>
         {
-            // The holder box's Tag holds the candidates from the last render. options is the
-            // fallback when Tag holds no list.
-            IReadOnlyList<ResidentOption> candidates = holder.Tag is IReadOnlyList<ResidentOption> tagged
-                ? tagged
-                : options;
-            // Saving without a selection is allowed only when the entry already has a linked
-            // holder. That holder's name is used below.
-            if ((holder.SelectedIndex < 0 && member.SelectedIndex <= 0) && currentHolder == null)
+            // Saving needs a holder: the one picked, or the one already linked to the entry.
+            if (SelectedHolder() is not { } chosenHolder)
             {
                 feedback.Text = T("Изберете носител.", "Choose a holder.");
                 return;
             }
-
-            if (member.SelectedIndex > 0 && candidates.Count == 0)
+            var saved = false;
+            await RunAsync(async () =>
             {
-                feedback.Text = T("Нема жител за додавање како член.", "No resident is available to add as a member.");
-                return;
-            }
-
-            // member.SelectedIndex - 1 is the candidate index, so equal positions mean the same
-            // resident was picked in both boxes.
-            if (member.SelectedIndex > 0 && holder.SelectedIndex >= 0 && holder.SelectedIndex == member.SelectedIndex - 1)
-            {
-                feedback.Text = T("Членот не може да биде исто лице како носителот.",
-                    "Member cannot be the same resident as the holder.");
-                return;
-            }
-
-            (ResidentOption holder, string tag)? selected = holder.SelectedIndex >= 0 && holder.SelectedIndex < options.Count
-                ? (options[holder.SelectedIndex], options[holder.SelectedIndex].Label)
-                : null;
-            (ResidentOption member, string tag)? selectedMember = member.SelectedIndex > 0 && member.SelectedIndex - 1 < candidates.Count
-                ? (candidates[member.SelectedIndex - 1], candidates[member.SelectedIndex - 1].Label)
-                : null;
-
-            var batchId = Guid.NewGuid();
-            // A new household reuses requestId, so clicking Save again with the same selections
-            // sends the same key. An edit gets a new key on every click.
-            var key = entry == null ? requestId : Guid.NewGuid();
-            var worked = await RunAsync(() => workspace.WriteAsync(
-                "directory.household.save",
-                new HouseholdRequest(
-                    entry?.HouseholdId,
-                    entry?.Version ?? 0,
-                    selected?.holder.Name ?? currentHolder!.Name,
-                    selected?.holder.Id ?? (Guid?)null,
-                    settlement.Text,
-                    address.Text,
-                    addressDetail.Text,
-                    members.Value,
-                    [
-                        ..(selectedMember == null ? [] :
-                            new[]
-                            {
-                                new HouseholdMemberChange(
-                                    selectedMember.Value.member.Id,
-                                    selectedMember.Value.member.Name,
-                                    "member")
-                            })
-                    ],
-                    batchId),
-                lifetime.Token,
-                requestId: key), feedback);
-            if (worked)
+                var count = members.Value;
+                // NaN means the count field is empty and is saved as null; any other value must be a
+                // whole number from 1 to 999.
+                if (!double.IsNaN(count) && (count < 1d || count > 999d || Math.Truncate(count) != count))
+                {
+                    throw new XNetApiException("dalmetix-invalid-data");
+                }
+                var detail = addressDetail.Text.Trim();
+                var values = new Dictionary<string, object?>
+                {
+                    ["kind"] = Kind,
+                    ["entryId"] = entry?.EntryId,
+                    ["expectedVersion"] = entry?.Version ?? 0L,
+                    ["residentId"] = chosenHolder.EntryId,
+                    ["settlement"] = Required(settlement),
+                    ["address"] = Required(address),
+                    ["memberCount"] = double.IsNaN(count) ? null : (int?)(int)count,
+                    ["addressDetail"] = detail.Length == 0 ? null : detail
+                };
+                if (SelectedMember() is { } chosenMember)
+                {
+                    // The holder cannot also be chosen as the household's member.
+                    if (chosenMember.EntryId == chosenHolder.EntryId)
+                    {
+                        throw new XNetApiException("dalmetix-household-holder-in-use");
+                    }
+                    values["memberId"] = chosenMember.EntryId;
+                }
+                // A new household reuses requestId, so clicking Save again with the same selections
+                // sends the same key. An edit gets a new key on every click.
+                await workspace.WriteAsync("directory.save", values, lifetime.Token, entry == null ? requestId : Guid.NewGuid());
+                // Set only after the write returns; a failed write throws first and leaves saved
+                // false.
+                saved = true;
+            }, feedback);
+            if (saved)
             {
                 flyout.Hide();
-                await LoadAsync();
+                await RunAsync(LoadAsync);
             }
         };
         flyout.ShowAt(anchor);
@@ -492,14 +462,23 @@ internal sealed partial class MunicipalDirectoryPanel
 
         ShowMemberFields();
         // Households load up front only when the resident is already a member. Otherwise they load
-        // on the first search.
+        // when "Member" is chosen or on the first search.
         bool loaded = role.SelectedIndex == 2;
         if (loaded)
         {
             await LoadHouseholdChoicesAsync(entry?.HouseholdId);
         }
 
-        role.SelectionChanged += (_, _) => ShowMemberFields();
+        // The household list is fetched the first time "Member" is picked; "loaded" is set only
+        // after a read succeeds, so a failed read is tried again on the next switch to "Member".
+        role.SelectionChanged += async (_, _) =>
+        {
+            ShowMemberFields();
+            if (role.SelectedIndex == 2 && !loaded)
+            {
+                await RunAsync(() => LoadHouseholdChoicesAsync(null), feedback);
+            }
+        };
         searchButton.Click += async (_, _) =>
             await RunAsync(() => LoadHouseholdChoicesAsync(SelectedHousehold()), feedback);
         lookupSearch.KeyDown += async (_, args) =>
@@ -523,52 +502,46 @@ internal sealed partial class MunicipalDirectoryPanel
 
         // Index 0 is "No selection", so the options index is SelectedIndex - 1. Anything out of
         // range returns null.
+        // Only a member belongs to a household, so no other role sends one.
+        Guid? HouseholdForRole() => role.SelectedIndex == 2 ? SelectedHousehold() : null;
+
         Guid? SelectedHousehold() =>
             choices.SelectedIndex > 0 && choices.SelectedIndex - 1 < options.Length
-                ? options[choices.SelectedIndex - 1].Id
+                ? options[choices.SelectedIndex - 1].EntryId
                 : null;
 
         async Task LoadHouseholdChoicesAsync(Guid? selected)
         {
+            // Passing the current selection lets the lookup return that household along with the
+            // search results, so it stays selected after the list is reloaded.
+            var lookup = JsonSerializer.Deserialize<ResidentLookup>(
+                await workspace.ReadAsync("directory.households.lookup", lifetime.Token, new { q = Optional(lookupSearch), selected }),
+                StructureWorkspace.Json) ?? throw new XNetApiException("invalid-response");
+            options = lookup.Rows;
             loaded = true;
-            var rows = await ReadDataAsync<JsonElement>(Households, lifetime.Token,
-                new { kind = "household", search = lookupSearch.Text.Trim() });
-            options = rows.Select(row =>
-            {
-                var id = row.GetProperty("entry_id").GetGuid();
-                var householdSettlement = row.GetProperty("settlement").GetString() ?? "";
-                var address = row.GetProperty("address").GetString() ?? "";
-                var detail = row.GetProperty("address_detail").GetString() ?? "";
-                var holders = row.GetProperty("household_summary").GetString() ?? "";
-                var members = row.GetProperty("member_summary").GetString() ?? "";
-                // The label is the address, then the detail after a comma, then the holders after
-                // a middle dot. Members are appended only when present.
-                var label = $"{address}{(string.IsNullOrWhiteSpace(detail) ? "" : ", " + detail)} · {holders}";
-                if (!string.IsNullOrWhiteSpace(members))
-                {
-                    label += " · " + T("членови", "members") + ": " + members;
-                }
-
-                return new ResidentOption(id, label, householdSettlement, address);
-            })
-                .ToArray();
             choices.ItemsSource = new[] { T("Без избор", "No selection") }.Concat(options.Select(option => option.Label)).ToArray();
             // A selected id that is missing from the new rows gives -1 + 1 = 0, which is "No
             // selection".
             choices.SelectedIndex = selected.HasValue
-                ? Array.FindIndex(options, option => option.Id == selected.Value) + 1
+                ? Array.FindIndex(options, option => option.EntryId == selected.Value) + 1
                 : 0;
             lookupHint.Text = options.Length == 0
                 ? T("Нема соодветно домаќинство.", "No matching household was found.")
                 : T("Изберете домаќинство или оставете „Без избор“.", "Choose a household, or keep \"No selection\".")
                   + (string.IsNullOrWhiteSpace(lookupSearch.Text)
                       ? ""
-                      : " " + T("Резултатите се филтрираат по текстот.", "Results are filtered by the text you entered."));
+                      : " " + T("Резултатите се филтрираат по текстот.", "Results are filtered by the text you entered."))
+                  + (lookup.HasMore ? " " + T("Пребарај по носител или адреса за потесен избор.", "Search by head or address to narrow the results.") : "");
             feedback.Text = "";
         }
 
-        return (role, RoleValue, SelectedHousehold);
+        return (role, RoleValue, HouseholdForRole);
     }
+
+    private async Task<ResidentLookup> ReadResidentsAsync(string? query) =>
+        JsonSerializer.Deserialize<ResidentLookup>(
+            await workspace.ReadAsync("directory.residents.lookup", lifetime.Token, new { q = string.IsNullOrEmpty(query) ? null : query }),
+            StructureWorkspace.Json) ?? throw new XNetApiException("invalid-response");
 
     private async Task<Settlement[]> ReadSettlementsAsync(bool includeSummary = false, string kind = "resident")
     {

@@ -41,7 +41,7 @@ internal sealed partial class MunicipalDirectoryPanel
             statusButton.Background = new SolidColorBrush(Colors.Transparent);
             statusButton.BorderThickness = new Thickness(0);
             if (entry.HouseholdRole == "head") statusButton.Foreground = new SolidColorBrush(Color.FromArgb(255, 93, 172, 255));
-            statusButton.Click += HouseholdAction;
+            statusButton.Click += (_, _) => _ = RunAsync(() => ShowResidentHouseholdStatusAsync(statusButton, entry));
             // Marking the double tap handled keeps a double click on the status button from also
             // opening the resident editor through the card's double-tap handler.
             statusButton.DoubleTapped += (_, args) => args.Handled = true;
@@ -60,7 +60,8 @@ internal sealed partial class MunicipalDirectoryPanel
             var deleteLabel = T("Избриши жител", "Delete resident");
             // Resident cards open the editor on double tap only, not single tap. The delete action
             // exists only when the user can manage, so otherwise the card shows no delete button.
-            var card = DirectoryCard(row, T("Уреди жител", "Edit resident"), deleteLabel, Edit, canManage ? () => ConfirmDeleteAsync("dalmetix-residents", "directory.delete", entry) : null, false, true);
+            var card = DirectoryCard(row, T("Уреди жител", "Edit resident"), deleteLabel, anchor => _ = RunAsync(() => ShowResidentAsync(anchor, entry)), canManage ? () => ConfirmDirectoryDeleteAsync(deleteLabel, entry.Name, "directory.residents.delete", new { targetKind = "resident", targetId = entry.EntryId, expectedVersion = entry.Version }) : null, false, true);
+            TrackResidentCardLayout(card);
             body.Children.Add(card);
         }
     }
@@ -183,7 +184,7 @@ internal sealed partial class MunicipalDirectoryPanel
         if (rows.Length == 0) form.Children.Add(new TextBlock { Text = T("Градоначалникот прво треба да додаде место во „Населени места“.", "The mayor needs to add a settlement under Settlements first."), TextWrapping = TextWrapping.Wrap });
         // The address is read when the save runs, not when the form is built, so it picks up the
         // latest selections. New residents are sent with id null and version 0.
-        ShowDirectoryFlyout(anchor, form, first, async requestId => { var selection = readAddress(); await workspace.WriteAsync("directory.save", new { entity = "resident", id = entry?.EntryId, version = entry?.Version ?? 0, firstName = Required(first), lastName = Required(last), embg = Required(embg), phone = Optional(phone), email = Optional(email), idCardNumber = (string?)null, birthDate = BirthDate(birth), settlementId = selection.SettlementId, streetId = selection.StreetId, houseNumber = selection.HouseNumber }.With("householdRole", household.Role()).With("householdId", household.HeadId()), lifetime.Token, requestId); }, rows.Length > 0, [first, last, embg, birth, settlement, street, houseNumber, phone, email, household.Head], 688);
+        ShowDirectoryFlyout(anchor, form, first, CreateResidentWrite(entry, readAddress, first, last, embg, phone, email, household, birth), rows.Length > 0, [first, last, embg, birth, settlement, street, houseNumber, phone, email, household.role], 688);
     }
 
     private (ComboBox Settlement, ComboBox Street, TextBox HouseNumber, Func<AddressSelection> ReadAddress) AddAddressFields(StackPanel form, Settlement[] rows, Street[] streets, Guid? settlementId, Guid? streetId, string? number)
@@ -194,30 +195,10 @@ internal sealed partial class MunicipalDirectoryPanel
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         form.Children.Add(row);
         var settlement = new ComboBox { Header = T("Населено место *", "Settlement *"), PlaceholderText = T("Избери населено место", "Select a settlement"), ItemsSource = rows.Select(row => row.Name).ToArray(), HorizontalAlignment = HorizontalAlignment.Stretch };
-        // FindIndex returns -1 when the id is null or not in the list, so the combo box starts
-        // with nothing selected. Items follow the order of rows, so an index maps straight back
-        // into rows.
-        settlement.SelectedIndex = Array.FindIndex(rows, row => row.SettlementId == settlementId); row.Children.Add(settlement);
+        row.Children.Add(settlement);
         var street = new ComboBox { Header = T("Улица *", "Street *"), HorizontalAlignment = HorizontalAlignment.Stretch }; Grid.SetColumn(street, 1); row.Children.Add(street);
         var houseNumber = new TextBox { Header = T("Број *", "House number *"), MaxLength = 32, Text = number ?? string.Empty }; Grid.SetColumn(houseNumber, 2); row.Children.Add(houseNumber);
-        Street[] availableStreets = [];
-        void LoadStreets(Guid? preferred)
-        {
-            var selected = settlement.SelectedIndex;
-            // Only streets of the chosen settlement are offered. With no settlement selected the
-            // list is empty.
-            availableStreets = selected >= 0 ? streets.Where(item => item.SettlementId == rows[selected].SettlementId).ToArray() : [];
-            street.ItemsSource = availableStreets.Select(item => item.Name).ToArray();
-            street.SelectedIndex = Array.FindIndex(availableStreets, item => item.StreetId == preferred);
-        }
-        // The first load runs before the handler is attached, so the saved street stays selected.
-        // Later settlement changes pass null, which clears the street because it belongs to the
-        // old settlement.
-        LoadStreets(streetId);
-        settlement.SelectionChanged += (_, _) => LoadStreets(null);
-        // The closure reads availableStreets at save time, so the street index always matches the
-        // list from the latest LoadStreets call. An unselected settlement or street is sent as
-        // null, and the house number is trimmed.
-        return (settlement, street, houseNumber, () => new AddressSelection(settlement.SelectedIndex >= 0 ? rows[settlement.SelectedIndex].SettlementId : null, street.SelectedIndex >= 0 ? availableStreets[street.SelectedIndex].StreetId : null, houseNumber.Text.Trim()));
+        // The reader validates the choice and reads the street against the list currently shown.
+        return (settlement, street, houseNumber, BindAddressFields(settlement, street, houseNumber, rows, streets, settlementId, streetId));
     }
 }

@@ -22,8 +22,7 @@ internal sealed partial class MunicipalDirectoryPanel
         Control[]? enterOrder = null,
         double? presenterMaxWidth = null)
     {
-        // canSave only sets the initial state; the finally block re-enables Save after any
-        // attempt.
+        // canSave only sets the initial state: with it false, Save does nothing.
         var flyout = new Flyout { Content = form, Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft };
         if (presenterMaxWidth is { } maxWidth)
         {
@@ -41,121 +40,8 @@ internal sealed partial class MunicipalDirectoryPanel
         var cancel = new Button { Content = T("Откажи","Cancel") };
         buttons.Children.Add(save);
         buttons.Children.Add(cancel);
-        var request = Guid.NewGuid();
-        var active = false;
-        flyout.Opened += (_,_) =>
-        {
-            active = true;
-            // A fresh request id per opening: retries of a failed save within one opening reuse
-            // the same id, while reopening the form starts a new request.
-            request = Guid.NewGuid();
-            feedback.Text = "";
-            first.Focus(FocusState.Programmatic);
-        };
-        flyout.Closing += (_, args) =>
-        {
-            // Veto closing while a save is running (Save is disabled for its whole duration), so
-            // an in-flight write cannot lose its form; once the lifetime is cancelled the flyout
-            // may always close.
-            if (!save.IsEnabled && !lifetime.IsCancellationRequested)
-            {
-                args.Cancel = true;
-            }
-        };
-
-        cancel.Click += (_,_) => { active = false; flyout.Hide(); };
-        save.Click += async (_,_) =>
-        {
-            if (!active || lifetime.IsCancellationRequested)
-            {
-                return;
-            }
-            save.IsEnabled = false;
-            inProgress = true;
-            feedback.Text = "";
-            try
-            {
-                // Capture the id before awaiting so the write is tied to the opening that started
-                // it, even if the flyout is reopened meanwhile.
-                var requestId = request;
-                await write(requestId);
-                // Cancel or a cancelled lifetime during the await clears active; the result is
-                // then dropped instead of hiding a flyout the user already left or reopened.
-                if (!active || lifetime.IsCancellationRequested)
-                {
-                    return;
-                }
-                active = false;
-                save.IsEnabled = true;
-                flyout.Hide();
-            }
-            catch (XNetApiException exception) when (!lifetime.IsCancellationRequested)
-            {
-                // Known service codes map to specific bilingual messages; any other code,
-                // including the local "dalmetix-invalid-data", falls through to the generic
-                // validation hint.
-                feedback.Text = exception.Message is "forbidden" or "municipality-scope-denied"
-                    ? T("Корисникот нема дозвола за оваа акција.","You do not have permission for this action.")
-                    : exception.Message == "conflict"
-                        ? T("Записот е сменет. Одложи ја измената и вчитај ги последните податоци.","The record changed. Cancel your edit and load the latest data.")
-                        : exception.Message == "not-found"
-                            ? T("Записот веќе не постои. Одложи ја измената и освежи ја табелата.","The record no longer exists. Cancel your edit and refresh the table.")
-                            : exception.Message == "artifact-unavailable"
-                                ? T("Барањето содржи архивски бинарен артефакт што не е достапен. Контактирај го администраторот.","The request includes an archive binary artifact that is unavailable. Contact an administrator.")
-                                : exception.Message == "duplicate"
-                                    ? T("Со доставениот идентификатор е поврзан постоечки запис или документ.","An existing record or document is already linked to the supplied identifier.")
-                                    : exception.Message == "stale-document-request"
-                                        ? T("Saved-cert бара многу застарен или објавен однапред извадок. Повтори со нов извадок.","Saved-cert requires a very stale or previously published extract. Use a new extract and try again.")
-                                        : exception.Message == "locked"
-                                            ? T("Овој запис веќе е во тек операција од друг процес. Подоцна повтори ја акцијата.","Another process is already operating on this record. Try again later.")
-                                    : T("Проверете ги задолжителните полиња и форматите на податоците. Ви треба ID 1 за промени, ID 2/3 за ознаки или авторитетна lineage для lifecycle записи, а ID 3 за записник.","Check required fields and data formats. Use ID 1 for changes, ID 2/3 for markings or an authoritative lineage for lifecycle records, and ID 3 for minutes.");
-            }
-            finally
-            {
-                // Re-enabled on every path, including the early return and errors, so Closing
-                // stops vetoing and the user can retry or dismiss.
-                save.IsEnabled = true;
-                // After lifetime cancellation inProgress is left set, so teardown does not see the
-                // panel as idle.
-                if (!lifetime.IsCancellationRequested)
-                {
-                    inProgress = false;
-                }
-            }
-        };
-
-        if (enterOrder is not null)
-        {
-            for (var i = 0; i < enterOrder.Length; i++)
-            {
-                var field = enterOrder[i];
-                var next = i + 1 < enterOrder.Length ? enterOrder[i + 1] : null;
-                field.PreviewKeyDown += (_, args) =>
-                {
-                    if (args.Key != Windows.System.VirtualKey.Enter
-                        || !ReferenceEquals(FocusManager.GetFocusedElement(field.XamlRoot), field))
-                    {
-                        return;
-                    }
-                    args.Handled = true;
-                    // Enter moves to the next enabled field; on the last field, or when the next
-                    // is disabled, it submits via the automation peer, which raises Click like a
-                    // real press.
-                    if (next is not null && next.IsEnabled)
-                    {
-                        next.Focus(FocusState.Programmatic);
-                        return;
-                    }
-                    // When saving is not allowed or already running, Enter is swallowed and does
-                    // nothing.
-                    if (save.IsEnabled)
-                    {
-                        save.Focus(FocusState.Programmatic);
-                        new ButtonAutomationPeer(save).Invoke();
-                    }
-                };
-            }
-        }
+        // One request id per opening: retries of a failed save reuse it, reopening starts anew.
+        BindEditorForm(flyout, first, enterOrder ?? [first], save, cancel, feedback, write, Guid.NewGuid());
         flyout.ShowAt(anchor);
     }
 
@@ -167,17 +53,6 @@ internal sealed partial class MunicipalDirectoryPanel
         (JsonSerializer.Deserialize<StreetList>(
             await workspace.ReadAsync("directory.streets.list", lifetime.Token, new { kind }),
             StructureWorkspace.Json) ?? throw new XNetApiException("invalid-response")).Rows;
-    private async Task LoadStreetsAsync()
-    {
-        var streets = await ReadStreetsAsync();
-        // Checked after each await so a closed panel never touches the table.
-        if (lifetime.IsCancellationRequested) return;
-        var residences = await workspace.ReadAsync("directory.residences.list", lifetime.Token);
-        if (lifetime.IsCancellationRequested) return;
-        TablePanel.Replace(DirectoryTable.CreateSegments(streets, residences));
-        UpdateCompositeRows(action => action.Kind is "edit" or "delete");
-    }
-
     private async Task EditStreetAsync(Button anchor, Street? street = null)
     {
         var availableSettlements = await ReadSettlementsAsync(false);

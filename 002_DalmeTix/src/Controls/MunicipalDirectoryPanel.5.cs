@@ -54,4 +54,10 @@ internal sealed partial class MunicipalDirectoryPanel
 		DateOnly? BirthDate,
 		Guid? StreetId = null,
 		string? HouseNumber = null);
+
+	private sealed record ResidentDetailsResult(ResidentDetails Details);
+
+	private sealed record Street(Guid StreetId, Guid SettlementId, string Name, string Settlement, long Version);
+
+	private sealed record StreetList(Street[] Rows);
 }

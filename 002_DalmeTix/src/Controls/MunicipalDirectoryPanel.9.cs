@@ -14,13 +14,16 @@ internal sealed partial class MunicipalDirectoryPanel
     private async Task LoadStreetsAsync()
     {
         var items = await ReadStreetsAsync("resident");
+        // A panel closed during the read never touches the list.
+        if (lifetime.IsCancellationRequested) return;
         // The list is cleared only after the read completes, so a failed read leaves the previous
         // cards in place.
         body.Children.Clear();
         var actions = Row(body);
         var add = new Button { Content = T("Додај улица", "Add street") };
-        // Errors from saving are shown in a message rather than escaping the async event handler.
-        add.Click += async (_,_) => { try { await SaveStreetAsync("1"); } catch (Exception ex) { await Info(ex.Message); } };
+        // The editor opens through RunAsync, so a failed read shows in the status line rather than
+        // escaping the event handler.
+        add.Click += (_,_) => _ = RunAsync(() => EditStreetAsync(add));
         actions.Children.Add(add);
         Button(actions,T("Освежи","Refresh"),LoadAsync);
         // The header row uses the same column helper as the cards so the columns line up; the true
@@ -34,7 +37,7 @@ internal sealed partial class MunicipalDirectoryPanel
             var content = DirectoryCardColumns(new[]{title,"—","—","—","—","—"}, false);
             // The tooltip shows the full name and settlement when the first column is too narrow.
             ToolTipService.SetToolTip(content.Children[0], title);
-            body.Children.Add(DirectoryCard(content, T("Уреди улица","Edit street"),T("Избриши улица","Delete street"),b=>_=EditStreetAsync(street),()=>Remove("streets/"+street.Id), false, false));
+            body.Children.Add(DirectoryCard(content, T("Уреди улица","Edit street"),T("Избриши улица","Delete street"),b=>_=RunAsync(()=>EditStreetAsync(b, street)),()=>DeleteStreetAsync(street, title), false, false));
         }
     }
 }

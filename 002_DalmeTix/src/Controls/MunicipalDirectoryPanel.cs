@@ -170,7 +170,7 @@ internal sealed partial class MunicipalDirectoryPanel
         DirectoryList directory;
         while (true)
         {
-            string response = await workspace.ReadAsync("directory.list", lifetime.Token,
+            var response = await workspace.ReadAsync("directory.list", lifetime.Token,
                 new { kind = Kind, offset, showHeads, showMembers, showUnspecified, settlementFilter });
             directory = JsonSerializer.Deserialize<DirectoryList>(response, StructureWorkspace.Json)
                         ?? throw new XNetApiException("invalid-response");
@@ -193,7 +193,7 @@ internal sealed partial class MunicipalDirectoryPanel
         else
         {
             Button add = new() { Content = company ? T("Додај фирма", "Add company") : T("Додај жител", "Add resident") };
-            add.Click += (_, _) => ShowModuleAddForm();
+            add.Click += (_, _) => _ = RunAsync(() => company ? ShowCompanyAsync(add) : ShowResidentAsync(add));
             tools.Children.Add(add);
         }
         Button(tools, T("Освежи", "Refresh"), LoadAsync);
