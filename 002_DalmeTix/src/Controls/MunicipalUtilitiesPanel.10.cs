@@ -2,6 +2,10 @@ namespace DalmeTix.Controls;
 
 internal sealed partial class MunicipalUtilitiesPanel
 {
+    /// <summary>
+    /// Customer keeps both display text (Settlement, Address) and optional ids (SettlementId,
+    /// StreetId) that may be null.
+    /// </summary>
     private sealed partial record Customer(Guid EntryId, string Kind, string Name, string Settlement,
         string Address, string WaterMode, string MeterNumber, string WasteMode,
         long Version, Guid? TariffId, string? TariffName,

@@ -11,6 +11,18 @@ internal sealed partial class MunicipalUtilitiesPanel
 {
     private sealed partial class lu
     {
+        public DalmeTix.Controls.MunicipalUtilitiesPanel dhp;
+        public System.Action dhq;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.Customer customer;
+        public System.Collections.Generic.List<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff> tariffs;
+        public Microsoft.UI.Xaml.Controls.ComboBox tariffPicker;
+        public (Microsoft.UI.Xaml.Controls.ComboBox month, Microsoft.UI.Xaml.Controls.ComboBox year) effective;
+        public Microsoft.UI.Xaml.Controls.StackPanel assignment;
+        public Microsoft.UI.Xaml.Controls.StackPanel creation;
+        public System.Func<object> newTariffFields;
+        public System.Nullable<System.Guid> request;
+        public System.Func<System.Threading.Tasks.Task> saveAssignment;
+
         internal void dhr(
           System.Nullable<System.Guid> selectTariff = default (System.Nullable<System.Guid>))
         {
@@ -42,7 +54,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             // Only tariffs of the customer's kind that are valid from the chosen month or earlier
             // are listed. There is one entry per Guid key, ordered by name with current-culture
             // case-insensitive comparison.
-            foreach (DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff m in System.Linq.Enumerable.OrderBy<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, string>(System.Linq.Enumerable.Select<System.Linq.IGrouping<System.Guid, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>(System.Linq.Enumerable.GroupBy<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, System.Guid>(System.Linq.Enumerable.Where<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>) this.tariffs, new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, bool>(filter.Matches)), (System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, System.Guid>) (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dbz ?? (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dbz = new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, System.Guid>(DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dax.dek)))), (System.Func<System.Linq.IGrouping<System.Guid, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>) (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dcb ?? (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dcb = new System.Func<System.Linq.IGrouping<System.Guid, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>, DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>(DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dax.del)))), (System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, string>) (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dcc ?? (DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dcc = new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, string>(DalmeTix.Controls.MunicipalUtilitiesPanel.lf.dax.den))), (System.Collections.Generic.IComparer<string>) System.StringComparer.CurrentCultureIgnoreCase))
+            foreach (DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff m in this.tariffs.Where(filter.Matches).GroupBy(tariff => tariff.Id).Select(revisions => revisions.MaxBy(tariff => tariff.ValidFrom)!).OrderBy(tariff => tariff.Name, System.StringComparer.CurrentCultureIgnoreCase))
             {
                 Microsoft.UI.Xaml.Controls.ComboBoxItem add = new Microsoft.UI.Xaml.Controls.ComboBoxItem();
                 add.Content = (object) m.Name;
@@ -194,7 +206,7 @@ internal sealed partial class MunicipalUtilitiesPanel
 
         internal void dil(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
         {
-            this.dik.OpenBillingPreparation(this.prepare);
+            _ = this.dik.RunAsync(() => this.dik.Prepare(this.prepare));
         }
     }
 
@@ -274,7 +286,7 @@ internal sealed partial class MunicipalUtilitiesPanel
 
         internal System.Threading.Tasks.Task Save()
         {
-            return this.owner.dim.dik.SaveAsync("ledger.discard", (object) new bq<System.Guid>(this.owner.bill.Id), this.request);
+            return this.owner.dim.dik.SaveAsync("ledger.discard", (object) new { id = this.owner.bill.Id }, this.request);
         }
     }
 
@@ -362,8 +374,53 @@ internal sealed partial class MunicipalUtilitiesPanel
         }
     }
 
+    private sealed class ml
+    {
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.mj djv;
+        public System.Func<System.Threading.Tasks.Task> save;
+
+        /// <summary>
+        /// Saves through RunAsync with the picker's feedback line; the picker closes after a save.
+        /// </summary>
+        internal void djx()
+        {
+            _ = this.djv.djj.djf.RunAsync(async () =>
+            {
+                await this.save();
+                this.djv.popup.Hide();
+            }, this.djv.feedback);
+        }
+    }
+
     private sealed partial class mj
     {
+        /// <summary>
+        /// Loads the page of customers at offset for the query; a customer's Tag is the record
+        /// the form is built for.
+        /// </summary>
+        internal async System.Threading.Tasks.Task djn()
+        {
+            DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPage page = await this.djj.djf.FetchCustomerPageAsync(this.offset, this.query);
+            this.hasMore = page.HasMore;
+            this.picker.Items.Clear();
+            foreach (DalmeTix.Controls.MunicipalUtilitiesPanel.Customer customer in page.Rows)
+                this.picker.Items.Add(new Microsoft.UI.Xaml.Controls.ComboBoxItem { Content = $"{customer.Name} · {customer.Settlement} {customer.Address}", Tag = customer });
+            this.feedback.Text = page.Rows.Length == 0 ? this.djj.djf.T("Нема корисници за прикажување.", "There are no customers to display.") : "";
+        }
+
+        internal void djo() => _ = this.djj.djf.RunAsync(this.djk ??= this.djp, this.feedback);
+
+        /// <summary>Previous stops at the first page and Next at the last one.</summary>
+        internal void djq()
+        {
+            if (this.offset > 0) _ = this.djj.djf.RunAsync(this.djl ??= this.djr, this.feedback);
+        }
+
+        internal void djs()
+        {
+            if (this.hasMore) _ = this.djj.djf.RunAsync(this.djm ??= this.djt, this.feedback);
+        }
+
         public int offset;
         public string query;
         public bool hasMore;

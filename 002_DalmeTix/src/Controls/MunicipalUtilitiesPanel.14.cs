@@ -20,20 +20,19 @@ namespace DalmeTix.Controls
 {
     internal sealed partial class MunicipalUtilitiesPanel
     {
-        private async void ShowUtilityMeters()
+        private async Task ShowUtilityMeters()
         {
-            page.Children.Clear();
+            content.Children.Clear();
 
-            // If the year box does not parse as a number, the current calendar year is used.
-            var year = int.TryParse(activeUtilityYear.Text, out var parsed) ? parsed : DateTime.Today.Year;
+            var year = readingYear;
             IEnumerable<int> months = Enumerable.Range(1, 12).ToArray();
-            var offset = CurrentCustomerOffset();
+            var offset = customerOffset;
             // The key includes customer kind and meter number, so one entry id can hold separate
             // series per meter.
             var latest = new Dictionary<(Guid EntryId, string CustomerKind, string MeterNumber, int Month), decimal>();
             var tableScroll = new ScrollViewer();
             var navigation = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            page.Children.Add(new ProgressBar { IsIndeterminate = true });
+            content.Children.Add(new ProgressBar { IsIndeterminate = true });
             // All twelve months are fetched in parallel. A failed or unreadable month makes
             // Task.WhenAll throw, so nothing below runs and the progress bar stays in place.
             var readings = await Task.WhenAll(months.Select(fetchMonthlyReadings));
@@ -41,13 +40,13 @@ namespace DalmeTix.Controls
             // entry, kind, meter and month, the one that comes last in the combined sequence is
             // kept.
             foreach (var reading in readings.SelectMany(month => month).Where(reading => reading.Day.Year == year))
-                latest[(reading.EntryId, reading.CustomerKind, reading.MeterNumber, reading.Day.Month)] = reading.Value;
+                latest[(reading.EntryId, reading.Kind, reading.Meter, reading.Day.Month)] = reading.Value;
             // The awaits above may finish after the panel's lifetime has been cancelled, so the
             // page is left untouched in that case.
             if (lifetime.IsCancellationRequested) return;
-            page.Children.Clear();
-            page.Children.Add(tableScroll);
-            page.Children.Add(navigation);
+            content.Children.Clear();
+            content.Children.Add(tableScroll);
+            content.Children.Add(navigation);
             await loadPage(offset);
 
             async Task<Reading[]> fetchMonthlyReadings(int month)
@@ -136,90 +135,6 @@ namespace DalmeTix.Controls
                         : "").ToArray();
                 }
             }
-        }
-
-        private Flyout ReadingDialog(
-            Customer customer,
-            DateOnly month,
-            ReadingContext? context,
-            TextBlock previous,
-            CultureInfo culture,
-            Action<decimal> saved)
-        {
-            var rateLabel = new TextBlock { Foreground = new SolidColorBrush(Colors.Gray) };
-            var input = new TextBox { AcceptsReturn = false };
-            var warning = new Grid
-            {
-                Visibility = Visibility.Collapsed,
-                Padding = new Thickness(10),
-                Background = MagentaTint(),
-                CornerRadius = new CornerRadius(4)
-            };
-            warning.Children.Add(new TextBlock
-            {
-                Text = T(
-                    "Внимание: се внесува поголема вредност од минатата.",
-                    "Warning: the new reading is lower than the previous reading."),
-                TextWrapping = TextWrapping.Wrap,
-                Foreground = MagentaBrush()
-            });
-            var save = new Button
-            {
-                Content = T("Зачувај", "Save"),
-                Margin = new Thickness(0, 16, 0, 0),
-                IsEnabled = false
-            };
-            var difference = ReferenceValue();
-            var amount = ReferenceValue();
-            void updateAmount()
-            {
-                // Consumption stays null when there is no previous value or the text does not
-                // parse.
-                var consumption = context?.PreviousValue is { } old && TryReadingAmount(input.Text, out var current)
-                    ? current - old : default(Nullable<decimal>);
-                // A negative consumption shows the warning and blocks saving.
-                var noticed = consumption is < 0;
-                warning.Visibility = noticed ? Visibility.Visible : Visibility.Collapsed;
-                // Saving also needs a loaded context, so the button stays disabled until one
-                // exists.
-                save.IsEnabled = context is not null && !noticed;
-                // With no stored reading day, the current month uses today. Earlier or later
-                // months use their last day, for example 2024-02-01 becomes 2024-02-29.
-                var day = context?.Current?.Day
-                    ?? (month == CurrentUtilityMonth() ? DateOnly.FromDateTime(DateTime.Today) : month.AddMonths(1).AddDays(-1));
-                // A gap of more than 30 days since the previous reading hides both figures. For
-                // example, 1 March to 2 April is 32 days.
-                var suspicious = context?.PeriodProblem == true
-                    || context?.PreviousDay is { } previousDay && day.DayNumber - previousDay.DayNumber > 30;
-                difference.Text = suspicious || consumption is null ? "—" : $"{consumption.Value.ToString("0.##", culture)} m³";
-                // The charge needs a non-negative consumption and a known rate. It is rounded half
-                // away from zero, so 12.5 m³ × 1.23 = 15.375 becomes 15.38.
-                amount.Text = suspicious || consumption is not >= 0 || context?.WaterRate is not { } waterRate
-                    ? "—"
-                    : $"{decimal.Round(consumption.Value * waterRate, 2, MidpointRounding.AwayFromZero).ToString("N2", culture)} {T("ден.", "MKD")}";
-            }
-            input.TextChanged += (_, _) => updateAmount();
-            input.KeyDown += async (_, keyEvent) =>
-            {
-                if (keyEvent.Key != Windows.System.VirtualKey.Enter) return;
-                // Marking Enter as handled keeps the key from reaching other handlers while the
-                // reading is saved.
-                keyEvent.Handled = true;
-                await SaveReadingAsync();
-            };
-            var feedback = new TextBlock { Foreground = new SolidColorBrush(Colors.IndianRed), Visibility = Visibility.Collapsed, TextWrapping = TextWrapping.Wrap };
-            // The feedback line is shown only while it has text, so clearing the text hides it
-            // again.
-            feedback.RegisterPropertyChangedCallback(TextBlock.TextProperty, (_, _) => feedback.Visibility = feedback.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible);
-            var attemptedValue = default(Nullable<decimal>);
-            var requestId = Guid.Empty;
-            var flyout = new Flyout();
-            var open = false;
-            // The open flag is reset when the flyout closes in any way, not only after a save.
-            flyout.Closed += (_, _) => open = false;
-
-            save.Click += async (_, _) => await SaveReadingAsync();
-            return flyout;
         }
     }
 }

@@ -12,12 +12,31 @@ internal sealed partial class MunicipalUtilitiesPanel
 {
     private sealed partial class mu
     {
+        public MunicipalUtilitiesPanel dlb;
+        public bool open;
+        public Func<Task> dlf;
+        public Func<Task> dlm;
+        public Action dlk;
+        public Customer customer;
+        public DateOnly month;
+        public ReadingContext? context;
+        public CultureInfo culture;
+        public TextBlock previous;
+        public TextBlock rateLabel;
+        public TextBox input;
+        public TextBlock feedback;
+        public Button save;
+        public Flyout flyout;
+        public Action<decimal> saved;
+        public decimal? attemptedValue;
+        public Guid requestId;
+
         internal async void me()
         {
             // open is set before loading so that mf can tell whether the flyout is still open when
             // the reply arrives.
             open = true;
-            await dlb.RunAsync(dlf, feedback);
+            await dlb.RunAsync(dlf ??= mf, feedback);
         }
 
         internal async Task mf()
@@ -96,7 +115,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             saved(value);
         }
 
-        private async Task mh()
+        internal async Task mh()
         {
             // Ignores the request while context is still loading or save is disabled, for example
             // from a key press that bypasses the button.
@@ -104,7 +123,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             {
                 return;
             }
-            await dlb.RunAsync(dlm, feedback);
+            await dlb.RunAsync(dlm ??= mg, feedback);
         }
     }
 
@@ -148,7 +167,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             {
                 throw new FormatException();
             }
-            return this.owner.SaveAsync("ledger.billing.rule", new
+            return this.owner.SaveAsync("ledger.billing.rule.create", new
             {
                 tariffId = this.tariff.Id,
                 tariffRevision = this.tariff.Revision,

@@ -88,9 +88,13 @@ internal sealed partial class MunicipalUtilitiesPanel
         Func<Task<bool>> submit = create(form);
         TextBlock feedback = Text("", 14);
         form.Children.Add(feedback);
+        // The submit runs through RunAsync, so a second press while it runs is dropped and its
+        // errors show in the feedback line; the flyout closes only when the submit reports true.
         ActionButton(form, T("Зачувај", "Save"), async () =>
         {
-            submit();
+            var saved = false;
+            await RunAsync(async () => saved = await submit(), feedback);
+            if (saved) popup.Hide();
         });
         popup.ShowAt(anchor);
     }
@@ -143,7 +147,7 @@ internal sealed partial class MunicipalUtilitiesPanel
         title.VerticalAlignment = VerticalAlignment.Center;
         header.Children.Add(title);
         customerTools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
-        ActionButton(customerTools, T("Освежи", "Refresh"), async () => await RefreshAsync(0, false));
+        ActionButton(customerTools, T("Освежи", "Refresh"), async () => await RunAsync(() => ReadCustomersAsync(0)));
         customerLookup = new TextBox { MaxLength = 120, Width = 200, PlaceholderText = T("Име, адреса или водомер", "Name, address or meter") };
         customerTools.Children.Add(customerLookup);
         customerSettlementFilter = AddCustomerFilter(T("Сите населени места", "All settlements"), 184);
@@ -166,7 +170,7 @@ internal sealed partial class MunicipalUtilitiesPanel
         Grid.SetColumn(toolbarScroll, 1);
         header.Children.Add(toolbarScroll);
         customerLookupDelay = new() { Interval = TimeSpan.FromMilliseconds(250) };
-        customerLookupDelay.Tick += async (_, _) => await RefreshAsync(0, false);
+        customerLookupDelay.Tick += async (_, _) => await RunAsync(() => ReadCustomersAsync(0));
         customerLookup.TextChanged += (_, _) => QueueCustomerLookup();
         return header;
     }
@@ -201,14 +205,14 @@ internal sealed partial class MunicipalUtilitiesPanel
         updatingCustomerFilters = true;
         try
         {
-            SelectComboItem(customerSettlementFilter, filters.SettlementId, customerAddressCatalog?.Settlements.Rows.Select(place => (place.SettlementId, place.Name)) ?? []);
+            Select(customerSettlementFilter, filters.SettlementId, customerAddressCatalog?.Settlements.Rows.Select(place => (place.SettlementId, place.Name)) ?? []);
             DateOnly month = CurrentUtilityMonth();
             // Each tariff id may have several revisions; the one in force this month is listed,
             // the latest with ValidFrom on or before the month, or else the earliest future
             // revision. For example, revisions from January and July shown in March resolve to
             // January.
             Tariff[] tariffRows = [.. customerTariffs.GroupBy(tariff => tariff.Id).Select(revisions => revisions.Where(tariff => tariff.ValidFrom <= month).MaxBy(tariff => tariff.ValidFrom) ?? revisions.MinBy(tariff => tariff.ValidFrom)!).OrderBy(tariff => tariff.Name, StringComparer.CurrentCultureIgnoreCase)];
-            SelectComboItem(customerTariffFilter, filters.TariffId, tariffRows.Select(tariff => (tariff.Id, tariff.Name + " · " + (tariff.Kind == "household" ? T("Домаќинство", "Household") : T("Фирма", "Company")))));
+            Select(customerTariffFilter, filters.TariffId, tariffRows.Select(tariff => (tariff.Id, tariff.Name + " · " + (tariff.Kind == "household" ? T("Домаќинство", "Household") : T("Фирма", "Company")))));
         }
         finally { updatingCustomerFilters = false; }
     }

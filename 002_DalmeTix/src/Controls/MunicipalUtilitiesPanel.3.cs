@@ -112,11 +112,11 @@ internal sealed partial class MunicipalUtilitiesPanel
             row.Background = item.IsSelected
                 ? new SolidColorBrush(ColorHelper.FromArgb(46, 59, 130, 246))
                 : pointerOver
-                    ? (Application.Current.Resources["ControlAltFillColorTertiaryBrush"] as Brush ?? WorkModules.CardBrush())
-                    : WorkModules.AlternateTableRow;
+                    ? (Application.Current.Resources["ControlAltFillColorTertiaryBrush"] as Brush ?? listRowHighlight)
+                    : listTransparent;
             row.BorderBrush = item.IsSelected
                 ? new SolidColorBrush(ColorHelper.FromArgb(128, 59, 130, 246))
-                : WorkModules.SubtleBorderBrush;
+                : listSelectedBorder;
         }
         return item;
     }
@@ -171,7 +171,7 @@ internal sealed partial class MunicipalUtilitiesPanel
         cell.Click += (_, _) => select();
         // The handler is registered with handledEventsToo so a double-tap still opens the form
         // after the button has already handled the taps as clicks.
-        cell.AddHandler(UIElement.DoubleTappedEvent, new DoubleTappedEventHandler((_, args) => { args.Handled = true; select(); _ = ShowFormWithSaveResult(cell, title, create); }), true);
+        cell.AddHandler(UIElement.DoubleTappedEvent, new DoubleTappedEventHandler((_, args) => { args.Handled = true; select(); ShowFormWithSaveResult(cell, title, create); }), true);
         cell.KeyDown += (_, args) =>
         {
             // Only Enter opens the editor; other keys fall through so list keyboard navigation
@@ -179,7 +179,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             if (args.Key != Windows.System.VirtualKey.Enter) return;
             args.Handled = true;
             select();
-            _ = ShowFormWithSaveResult(cell, title, create);
+            ShowFormWithSaveResult(cell, title, create);
         };
         Grid.SetColumn(cell, column);
         row.Children.Add(cell);
@@ -304,12 +304,9 @@ internal sealed partial class MunicipalUtilitiesPanel
             // is allowed and saves with no street and no number.
             if (hasStreet != hasNumber)
                 throw new DalmeTix.Services.XNetApiException("dalmetix-street-address-required");
-            var streetFields = hasStreet
-                ? new PlaceReference(settlements[settlement.SelectedIndex].SettlementId, available[street.SelectedIndex].StreetId, number.Text.Trim())
-                : new PlaceReference(hasSettlement ? settlements[settlement.SelectedIndex].SettlementId : null);
-            fields["settlementId"] = streetFields.SettlementId;
-            fields["streetId"] = streetFields.StreetId;
-            fields["houseNumber"] = streetFields.HouseNumber;
+            fields["settlementId"] = hasSettlement ? settlements[settlement.SelectedIndex].SettlementId : null;
+            fields["streetId"] = hasStreet ? available[street.SelectedIndex].StreetId : null;
+            fields["houseNumber"] = hasStreet ? number.Text.Trim() : null;
         });
     }
 

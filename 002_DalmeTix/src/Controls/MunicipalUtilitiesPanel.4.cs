@@ -26,67 +26,18 @@ internal sealed partial class MunicipalUtilitiesPanel
         assignmentAction.Children.Add(tariffPicker);
         assignmentAction.Children.Add(addTariff);
         assignment.Children.Add(assignmentAction);
-        void showEffectiveTariffs(Guid? selected = null)
-        {
-            // Year and month come in as separate pickers, so the list is rebuilt only when both
-            // hold a value.
-            if (effective.Item1.SelectedItem is not int year || effective.Item2.SelectedItem is not int month) return;
-            var effectiveMonth = new DateOnly(year, month, 1);
-            // Months earlier than January 2023 are filtered as if January 2023 were chosen, so the
-            // picker never lists tariffs for an earlier period.
-            var earliest = new DateOnly(2023, 1, 1);
-            if (effectiveMonth < earliest)
-                effectiveMonth = earliest;
-            var effectiveDay = DateTime.DaysInMonth(effectiveMonth.Year, effectiveMonth.Month);
-            // A tariff is offered only if it covers the whole month: it must start on or before
-            // the first day and end on or after the last. For February 2024, effectiveDay is 29,
-            // so a tariff ending 2024-02-15 is left out. A tariff with no end date is open-ended.
-            var available = tariffs.Where(item => item.EffectiveFrom <= effectiveMonth
-                && (item.EffectiveTo ?? DateOnly.MaxValue) >= new DateOnly(effectiveMonth.Year, effectiveMonth.Month, effectiveDay))
-                .ToArray();
-            tariffPicker.ItemsSource = available;
-            // An explicit selection wins over the customer's stored tariff.
-            var preferredId = selected ?? customer.TariffId;
-            var preferred = Array.FindIndex(available, item => item.Id == preferredId);
-            // If the preferred tariff is not in range, the last available one is selected. With no
-            // available tariffs this sets -1, which leaves the picker empty.
-            tariffPicker.SelectedIndex = preferred < 0 ? available.Length - 1 : preferred;
-        }
-        effective.Item1.SelectionChanged += (_, _) => showEffectiveTariffs();
-        effective.Item2.SelectionChanged += (_, _) => showEffectiveTariffs();
-        showEffectiveTariffs();
         var creation = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed };
         form.Children.Add(creation);
-        string? newTariffFields = null;
-        Guid? request = null;
-        var saveAssignment = CustomerCellSave(customer, values => values["tariffId"] = GetTariffId());
-        addTariff.Click += (_, _) =>
-        {
-            creation.Children.Clear();
-            creation.Visibility = Visibility.Visible;
-            newTariffFields = TariffFields(creation);
-            Field(creation, T("За тековни потреби", "For continuing administration"), 250);
-            creation.Children.Add(Text(T("Нова тарифа се зачувува прво, а потоа се доделува само на оваа корисничка ставка.", "The new tariff is saved first and then assigned only to this service account.")));
-            // The id is replaced each time the creation panel is reopened. Retries of the same
-            // open panel pass the same id to SaveAsync.
-            request = Guid.NewGuid();
-        };
-        // While the creation panel is open, the picker is ignored, even if it still shows a
-        // selection.
-        Guid GetTariffId() => creation.Visibility == Visibility.Visible
-            ? NamedId(Values(creation, newTariffFields!), "tariffId")
-            : (tariffPicker.SelectedItem as Tariff)?.Id ?? throw new XNetApiException("tariff-required");
-        Task<bool> Assign() => Danger(T("Одобран Советник или Администратор", "approved Councillor or Administrator"),
-            T("Тарифата мења нови пресметки, но постојните издадени сметки остануваат непроменети.", "The tariff changes new calculations, but existing issued bills remain unchanged."),
-            async () =>
-            {
-                // The new tariff must be saved before the assignment because GetTariffId reads its
-                // id from the creation fields, not from the picker.
-                if (creation.Visibility == Visibility.Visible)
-                    await SaveAsync("tariffs.save", Values(creation, newTariffFields!), request!.Value);
-                await saveAssignment();
-            });
-        return Assign;
+        // The form's state lives in its closure: the tariff list follows the chosen month, "+"
+        // opens the new-tariff form, and the returned save creates a tariff or sends the
+        // assignment.
+        var scope = new lu { dhp = this, customer = customer, tariffs = tariffs, tariffPicker = tariffPicker, effective = effective, assignment = assignment, creation = creation };
+        scope.saveAssignment = CustomerCellSave(customer, scope.dhu);
+        effective.month.SelectionChanged += scope.dhs;
+        effective.year.SelectionChanged += scope.dht;
+        addTariff.Click += scope.dhw;
+        scope.dhr();
+        return scope.dhy;
     }
 
     private Func<Task> CustomerCellSave(Customer customer, Action<Dictionary<string, object>> update)
@@ -172,10 +123,8 @@ internal sealed partial class MunicipalUtilitiesPanel
     private void ShowBills(Ledger data)
     {
         var prepare = new Button { Content = T("Подготви пресметка", "Prepare billing") };
-        prepare.Click += (_, _) => Confirm(
-            T("Пресмета", "Calculate"),
-            T("Пресметката прикажува посебни износи за вода и отпад. Претходно издадени сметки остануваат непроменети.", "The calculation shows separate water and waste amounts. Existing issued bills remain unchanged."),
-            T("Пресметај", "Calculate"), () => RunAsync(ReadLedgerAsync), false);
+        var ledger = new mb { dik = this, prepare = prepare, data = data };
+        prepare.Click += ledger.dil;
         content.Children.Add(prepare);
         CustomerFormButton(T("Основа за наплата", "Billing basis"), BillingBasisForm);
         CustomerFormButton(T("Внеси читање со датум", "Record dated reading"), DatedReadingForm);
@@ -189,6 +138,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             .ThenBy(bill => bill.Document?.Number, StringComparer.Ordinal))
         {
             var card = LedgerCard(bill.Name);
+            var scope = new mc { bill = bill, dim = ledger };
             if (bill.Document is { } document)
             {
                 card.Children.Add(Text($"{document.Number} · {document.Issuer.Name} · {document.From:d}–{document.Through:d} · {Money(bill.Total)}"));
@@ -196,24 +146,25 @@ internal sealed partial class MunicipalUtilitiesPanel
                 // been credited. Both show a label.
                 if (document.OriginalId is not null || corrected.Contains(bill.Id)) card.Children.Add(Text(document.OriginalId is null ? T("Сторнирана", "Credited") : T("Сторно", "Credit note")));
                 var debtView = new Button { Content = T("Отвори документ", "Open document") };
-                debtView.Click += (_, _) => ShowBillDocument(bill);
+                var view = new md { view = debtView, diu = scope };
+                debtView.Click += view.div;
                 card.Children.Add(debtView);
-                FormButton(card, T("Евидентирај достава", "Record delivery"), delivery => DebtEvidenceForm(delivery, "sent"));
+                FormButton(card, T("Евидентирај достава", "Record delivery"), scope.dip);
                 // A credit note or debt status is offered only for an original bill that is not
                 // yet credited. Credit notes and credited bills get neither.
                 if (document.OriginalId is null && !corrected.Contains(bill.Id))
                 {
-                    FormButton(card, T("Издај сторно", "Issue credit note"), creditNote => BillingCreditForm(creditNote, bill));
-                    var paid = data.Payments.Where(payment => payment.BillId == bill.Id).Sum(payment => payment.Amount);
+                    FormButton(card, T("Издај сторно", "Issue credit note"), scope.diq);
+                    var paid = data.Payments.Where(scope.dir).Sum(payment => payment.Amount);
                     // A bill is overdue only when its due date is strictly before today and
                     // payments do not cover its total. Bills with no due date are never overdue.
                     if (document.DueOn is { } due && due < DateOnly.FromDateTime(DateTime.Today) && bill.Total > paid)
                     {
                         // DebtMarks may be null, in which case no status line is shown. The button
                         // still appears.
-                        var activeMark = data.DebtMarks?.FirstOrDefault(mark => mark.BillId == bill.Id);
+                        var activeMark = data.DebtMarks?.FirstOrDefault(scope.dis);
                         if (activeMark is not null) card.Children.Add(Text(ModeLabel(BillingDebtStatuses, activeMark.Status) + " · " + activeMark.Evidence));
-                        FormButton(card, T("Статус на долг", "Debt status"), mark => DebtStatusForm(mark, bill));
+                        FormButton(card, T("Статус на долг", "Debt status"), new me { mark = activeMark, diw = view }.dix);
                     }
                 }
             }
@@ -223,24 +174,25 @@ internal sealed partial class MunicipalUtilitiesPanel
                 card.Children.Add(Text(T("Отпад", "Waste") + " · " + Money(bill.Waste)));
                 card.Children.Add(Text(Money(bill.Total) + " · " + (bill.Issued ? T("Претходно издадена", "Previously issued") : T("Претходен нацрт", "Earlier draft"))));
                 // Only unissued drafts can be discarded.
-                if (!bill.Issued) FormButton(card, T("Отфрли нацрт", "Discard draft"), discard => DeleteForm(discard, bill.Name, "ledger.bill"));
+                if (!bill.Issued) FormButton(card, T("Отфрли нацрт", "Discard draft"), scope.dit);
             }
         }
     }
 
     private void ShowPayments(Ledger data)
     {
-        // This maps each credited original to its credit note's total. Two credit notes for the
-        // same original make ToDictionary throw.
+        // This maps each credited original to the sum of its credit notes' totals.
         var corrections = data.Bills.Where(bill => bill.Document?.OriginalId is not null)
-            .ToDictionary(bill => bill.Document!.OriginalId!.Value, bill => bill.Total);
+            .GroupBy(bill => bill.Document!.OriginalId!.Value)
+            .ToDictionary(credits => credits.Key, credits => credits.Sum(bill => bill.Total));
         var bills = data.Bills.Where(bill => bill.Document is not null)
             .OrderBy(bill => bill.Name, StringComparer.CurrentCultureIgnoreCase).ToArray();
         if (bills.Length == 0)
             content.Children.Add(Text(T("Нема издадени сметки за овој месец.", "There are no issued bills for this month.")));
         foreach (var bill in bills)
         {
-            var payments = data.Payments.Where(item => item.BillId == bill.Id)
+            var scope = new mg { bill = bill, dja = this };
+            var payments = data.Payments.Where(scope.djb)
                 .OrderByDescending(item => item.Day).ToArray();
             // The credit note's total is added to the original's. For example, 1200 plus a credit
             // note of -200 gives 1000 billed. Bills without a credit note add 0.
@@ -253,8 +205,7 @@ internal sealed partial class MunicipalUtilitiesPanel
                 card.Children.Add(Text($"{payment.Day:d} · {payment.Reference} · {payment.Amount:N2} MKD"));
             // A payment can be recorded only while something is still owed. Overpaid or settled
             // bills get no button.
-            if (balance > 0) FormButton(card, T("Внеси уплата", "Record payment"),
-                form => PaymentForm(form, bill));
+            if (balance > 0) FormButton(card, T("Внеси уплата", "Record payment"), scope.djc);
         }
     }
 
@@ -292,8 +243,8 @@ internal sealed partial class MunicipalUtilitiesPanel
     private void CustomerFormButton(string title, Func<StackPanel, Customer, Func<Task>> create)
     {
         var button = new Button { Content = title, HorizontalAlignment = HorizontalAlignment.Left };
-        button.Click += (_, _) => Pick(T("Внеси нов податок", "Add new information"), T("Изберете регистриран обврзник. Префрлањето или бришењето останува во управувањето со регистарот.", "Select a registered resident. Moving or deleting remains available in register management."),
-            picked => { if (picked is not null) Form(title, form => create(form, picked)); });
+        // The picker pages through customers; choosing one builds the form that create makes.
+        button.Click += new mi { djf = this, create = create, button = button }.djh;
         content.Children.Add(button);
     }
 }

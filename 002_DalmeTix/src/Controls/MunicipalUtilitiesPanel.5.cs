@@ -57,146 +57,7 @@ internal sealed partial class MunicipalUtilitiesPanel
         // while the new year loads.
         if (readingYear != year) content.Children.Clear();
         readingYear = year;
-        CustomerPage meters = await FetchCustomerPageAsync(0, null, true, false);
-        IEnumerable<int> months = Enumerable.Range(1, MonthsPerYear);
-        DateTime today = DateTime.Today;
-        int readMonths = year < today.Year ? MonthsPerYear : year == today.Year ? today.Month : 0;
-        // Months are read only up to the current month: a past year gets all months, the current
-        // year gets January through today's month, and a future year gets none, so no reads are
-        // issued. With no customers on the page no reads are issued either, and byMonth stays
-        // empty.
-        Reading[][] byMonth = meters.Rows.Length == 0 ? [] : await Task.WhenAll(months.Take(readMonths).Select(month => ReadAsync(month, meters.Rows.Length, lifetime.Token)));
-        // After the awaits the panel may be shutting down; stopping here leaves content untouched.
-        if (lifetime.IsCancellationRequested)
-            return;
-        // Only the newest non-future reading per entry, kind, meter and month is kept. Several
-        // readings in one month collapse to the one with the latest Day, so the grid shows one
-        // value per cell.
-        Dictionary<(Guid EntryId, string Kind, string Meter, int Month), decimal> latest = byMonth
-            .SelectMany(month => month)
-            .Where(reading => !reading.Future)
-            .GroupBy(reading => (reading.EntryId, reading.Kind, reading.Meter, reading.Day.Month))
-            .ToDictionary(group => group.Key, group => group.MaxBy(reading => reading.Day)!.Value);
-        ScrollViewer tableScroll = new()
-        {
-            HorizontalContentAlignment = HorizontalAlignment.Stretch,
-            HorizontalScrollMode = ScrollMode.Enabled,
-            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
-            VerticalScrollMode = ScrollMode.Disabled,
-            VerticalScrollBarVisibility = ScrollBarVisibility.Disabled
-        };
-        StackPanel navigation = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
-        content.Children.Clear();
-        content.Children.Add(tableScroll);
-        content.Children.Add(navigation);
-
-        // Rebuilds the whole table from the current latest map. Save calls it again after each
-        // stored reading, so the new value shows without another fetch, and the edited row is
-        // scrolled back into view.
-        void Render(CustomerPage page, int offset, int preferColumn)
-        {
-            // The old scroller and navigation are removed and replaced by new ones instead of
-            // being reused, so every render starts from an empty table.
-            content.Children.Remove(tableScroll);
-            content.Children.Remove(navigation);
-            tableScroll = new ScrollViewer
-            {
-                HorizontalContentAlignment = HorizontalAlignment.Stretch,
-                HorizontalScrollMode = ScrollMode.Enabled,
-                HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
-                VerticalScrollMode = ScrollMode.Disabled,
-                VerticalScrollBarVisibility = ScrollBarVisibility.Disabled
-            };
-            navigation = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            content.Children.Add(tableScroll);
-            content.Children.Add(navigation);
-            // Pads OriginalRows with nulls up to Rows.Length so index lookups never go out of
-            // range. A company row can map to null, which is why the month lookup checks Kind
-            // before dereferencing.
-            Customer?[] originalOfMeter = [.. page.OriginalRows, .. new Customer?[page.Rows.Length - page.OriginalRows.Length]];
-            List<string[]> rows = [
-                [T("Клиент", "Customer"), T("Контакт", "Contact"), T("Код", "Code"), T("Бројче", "Meter"),
-                    .. months.Select(month => new DateOnly(year, month, 1).ToString("MMM", UtilityCulture))]
-            ];
-            rows.AddRange(Enumerable.Range(0, page.Rows.Length).Select(index =>
-            {
-                Customer customer = page.Rows[index];
-                string[] row = [customer.Name, customer.Contact, $"{(customer.Kind == "household" ? "Д" : "Ф")} {customer.Code}",
-                    customer.Kind == "household" ? customer.Meter : "—",
-                    .. months.Select(month => customer.Kind != "household" || !latest.TryGetValue((originalOfMeter[index]!.EntryId, "household", customer.Meter, month), out decimal value) ? "" : TariffPanel.Amount(value))];
-                return row;
-            }));
-            double[] monthWidths = MeasureReadingColumns(rows.Skip(1).Select(row => row[4..]));
-            Grid tableGrid = new() { Padding = new Thickness(0, 0, 24, 0) };
-            tableGrid.RowDefinitions.Add(new() { Height = GridLength.Auto });
-            tableGrid.RowDefinitions.Add(new() { Height = GridLength.Auto });
-            Grid header = ReadingColumns(monthWidths, header: true, rows[0]);
-            header.Margin = new Thickness(0, 0, 0, 6);
-            tableGrid.Children.Add(header);
-            ListView table = new()
-            {
-                HorizontalContentAlignment = HorizontalAlignment.Stretch,
-                SelectionMode = ListViewSelectionMode.None
-            };
-            ScrollViewer.SetHorizontalScrollBarVisibility(table, ScrollBarVisibility.Disabled);
-            ScrollViewer.SetHorizontalScrollMode(table, ScrollMode.Disabled);
-            table.ContainerContentChanging += (_, args) =>
-            {
-                args.ItemContainer.Background = listTransparent;
-                args.ItemContainer.Padding = new Thickness(4, 6, 4, 6);
-                if (args.Item is Grid row)
-                    tableGrid.MinWidth = Math.Max(tableGrid.MinWidth, row.ColumnDefinitions.Sum(column => Math.Max(column.Width.Value, column.MinWidth)) + 4 * (row.ColumnDefinitions.Count - 1) + 56);
-            };
-            Grid.SetRow(table, 1);
-            tableGrid.Children.Add(table);
-            tableScroll.Content = tableGrid;
-            int shown = page.Rows.Length;
-            // With an empty page the range reads 0–offset instead of offset+1–offset.
-            title.Text = $"{T("Бројчи", "Meters")} {year} · {T("Прикажани", "Shown")} {(shown == 0 ? 0 : offset + 1)}–{offset + shown}";
-
-            void Save(Customer customer, int row, DateOnly month, decimal value)
-            {
-                // Row is one-based because rows[0] is the header, so the customer index is row -
-                // 1.
-                latest[(originalOfMeter[row - 1]!.EntryId, "household", customer.Meter, month.Month)] = value;
-                Render(page, offset, row - 1);
-            }
-
-            List<Grid> items = [];
-            for (int index = 0; index < page.Rows.Length; index++)
-            {
-                Customer customer = page.Rows[index];
-                int row = index + 1;
-                bool household = customer.Kind == "household";
-                // Household rows get only the four text columns here; their month columns are
-                // filled by buttons below. Company rows render all values as plain text.
-                Grid item = ReadingColumns(monthWidths, false, household ? rows[row][..4] : rows[row]);
-
-                Button MonthCell(DateOnly month, string text, Customer current)
-                {
-                    Button cell = ReadingCell(current, month, text, () => table.ScrollIntoView(item), value => Save(current, row, month, value));
-                    AutomationProperties.SetName(cell, $"{customer.Name} · {current.Meter} · {month.ToString("MMMM yyyy", UtilityCulture)}");
-                    cell.Background = listTransparent;
-                    return cell;
-                }
-
-                if (household)
-                    foreach (int month in months)
-                    {
-                        // rows[row][3 + month] is the month value, because months start at 1 after
-                        // four leading columns. Column 4 + month is used because ReadingColumns
-                        // places value k in grid column k + 1.
-                        Button cell = MonthCell(new DateOnly(year, month, 1), rows[row][3 + month], customer);
-                        Grid.SetColumn(cell, 4 + month);
-                        item.Children.Add(cell);
-                    }
-                items.Add(item);
-            }
-            table.ItemsSource = items;
-            if (preferColumn >= 0 && preferColumn < items.Count)
-                table.ScrollIntoView(items[preferColumn]);
-        }
-        Render(meters, 0, -1);
+        await ShowUtilityMeters();
     }
 
     private Button ReadingCell(Customer customer, DateOnly month, string text, Action selectRow, Action<decimal> saved)
@@ -272,39 +133,24 @@ internal sealed partial class MunicipalUtilitiesPanel
         Button save = new() { Content = T("Зачувај", "Save"), IsEnabled = false };
         form.Children.Add(save);
 
-        ReadingContext? context = null;
-        decimal? attemptedValue = null;
-        Guid requestId = Guid.Empty;
-        bool open = false;
-        // The open flag guards the async callbacks: results that arrive after the flyout has
-        // closed are dropped, so they do not touch a hidden form.
-        flyout.Opened += (_, _) => { open = true; UpdateContent(); };
-        flyout.Closed += (_, _) => open = false;
+        // The closure loads the month's context when the flyout opens and saves the reading with
+        // the replaced reading's id and version; Evaluate is its update of the figures.
+        mu scope = new() { dlb = this, customer = customer, month = month, culture = culture, previous = previous, rateLabel = rateLabel, input = input, feedback = feedback, flyout = flyout, saved = saved, save = save };
+        scope.dlk = Evaluate;
+        flyout.Opened += (_, _) => { UpdateContent(); scope.me(); };
+        flyout.Closed += (_, _) => scope.open = false;
 
         void UpdateContent()
         {
             // Each opening resets the form and reloads the context, so a reopened flyout never
             // reuses a previous previous-reading or rate.
-            context = null;
-            attemptedValue = null;
-            requestId = Guid.Empty;
+            scope.context = null;
+            input.IsEnabled = false;
             difference.Text = previous.Text = rateLabel.Text = "—";
             // The zero charge is built with the culture's decimal separator so it matches the look
             // of the formatted amounts.
             amount.Text = "0" + culture.NumberFormat.NumberDecimalSeparator + "00";
             warning.Visibility = Visibility.Collapsed;
-            RunAsync(async () =>
-            {
-                ReadingContext loaded = await FetchReadingContextAsync(customer, month);
-                if (!open) return;
-                context = loaded;
-                feedback.Text = "";
-                previous.Text = TariffPanel.Amount(loaded.previous);
-                rateLabel.Text = loaded.label;
-                input.IsEnabled = true;
-                input.Focus(FocusState.Programmatic);
-                Evaluate();
-            }, message => feedback.Text = message);
         }
 
         void Evaluate()
@@ -313,64 +159,30 @@ internal sealed partial class MunicipalUtilitiesPanel
             difference.Text = "—";
             amount.Text = "0" + culture.NumberFormat.NumberDecimalSeparator + "00";
             save.IsEnabled = false;
-            if (context is not { } current || !TryReadingAmount(input.Text, out decimal value))
+            if (scope.context is not { } current || !TryReadingAmount(input.Text, out decimal value))
                 return;
             // A reading below the previous one is rejected with a warning. Equal values are
-            // allowed, which gives zero consumption.
-            decimal used = value - current.previous;
-            if (used < 0)
+            // allowed, which gives zero consumption; a first reading has nothing to compare.
+            if (current.PreviousValue is decimal before)
             {
-                warning.Visibility = Visibility.Visible;
-                return;
+                decimal used = value - before;
+                if (used < 0)
+                {
+                    warning.Visibility = Visibility.Visible;
+                    return;
+                }
+                difference.Text = used.ToString("0.##", culture);
+                // The charge is consumption times the rate, rounded to 2 decimals; e.g. 12.5 m³ × 48.3
+                // gives 603.75.
+                if (current.WaterRate is decimal rate) amount.Text = Money(Math.Round(used * rate, 2));
             }
-            difference.Text = TariffPanel.Amount(used);
-            // The charge is consumption times the rate, rounded to 2 decimals; e.g. 12.5 m³ × 48.3
-            // gives 603.75.
-            amount.Text = TariffPanel.Amount(Math.Round(used * current.rate, 2));
             // Save is enabled only once the input is enabled, that is after the context has
             // loaded.
             save.IsEnabled = input.IsEnabled;
         }
 
-        save.Click += (_, _) =>
-        {
-            // The same checks as Evaluate are repeated here because the state can change between
-            // enabling and clicking.
-            if (context is not { } current || !TryReadingAmount(input.Text, out decimal value) || value < current.previous)
-                return;
-            // The request id is kept while the same value is resubmitted, so a retry after a
-            // failure reuses it. A different value gets a new id.
-            if (attemptedValue != value)
-            {
-                attemptedValue = value;
-                requestId = Guid.NewGuid();
-            }
-            save.IsEnabled = input.IsEnabled = false;
-            feedback.Text = "";
-            Guid known = requestId;
-            RunAsync(async () =>
-            {
-                try
-                {
-                    await SaveReadingAsync(customer, null, month, value, saved: false, known);
-                    flyout.Hide();
-                    saved(value);
-                }
-                finally
-                {
-                    // Whether the save succeeds or fails, an open form is re-enabled and
-                    // re-evaluated. After a success the flyout has already been hidden, so open is
-                    // normally false by then.
-                    if (open)
-                    {
-                        input.IsEnabled = true;
-                        Evaluate();
-                    }
-                }
-            }, message => feedback.Text = message);
-        };
-
-        input.TextChanged += (_, _) => { if (open) Evaluate(); };
+        save.Click += async (_, _) => await scope.mh();
+        input.TextChanged += (_, _) => { if (scope.open) Evaluate(); };
         input.PreviewKeyDown += (_, args) =>
         {
             if (args.Key == Windows.System.VirtualKey.Escape)
@@ -454,15 +266,16 @@ internal sealed partial class MunicipalUtilitiesPanel
             return;
         content.Children.Clear();
         StackPanel tools = AddTools(true);
-        FormButton(tools, T("Додај тарифа", "Add tariff"), AddTariffForm, TariffScrollGutter);
+        FormButton(tools, T("Додај тарифа", "Add tariff"), PublicTariffForm, TariffScrollGutter);
         foreach ((string, string, string) group in TariffKinds)
         {
             content.Children.Add(Text(group.Item1 == "household" ? T("Домаќинства", "Households") : T("Фирми", "Companies"), 20));
-            // Versions are grouped by TariffId, and the groups are ordered by the name of an
-            // arbitrary version within each group.
+            // Versions are grouped by Id, and the groups are ordered by the name of an arbitrary
+            // version within each group.
+            TariffGroupScope kindScope = new() { group = group, owner = this };
             IGrouping<Guid, Tariff>[] due = tariffs
-                .Where(tariff => tariff.Kind == group.Item1)
-                .GroupBy(tariff => tariff.TariffId)
+                .Where(kindScope.Matches)
+                .GroupBy(tariff => tariff.Id)
                 .OrderBy(versions => versions.First().Name, StringComparer.CurrentCultureIgnoreCase)
                 .ToArray();
             if (due.Length == 0)
@@ -473,7 +286,8 @@ internal sealed partial class MunicipalUtilitiesPanel
                 // while every version is listed below it, newest first.
                 Tariff latest = versions.MaxBy(tariff => tariff.ValidFrom)!;
                 StackPanel card = LedgerCard(latest.Name);
-                FormButton(card, T("Додај нови цени", "Add new prices"), form => AddPricesForm(form, latest), TariffScrollGutter);
+                LatestTariffScope latestScope = new() { latest = latest, group = kindScope };
+                FormButton(card, T("Додај нови цени", "Add new prices"), latestScope.NewTariffForm, TariffScrollGutter);
                 foreach (Tariff tariff in versions.OrderByDescending(version => version.ValidFrom))
                 {
                     string validFrom = tariff.ValidFrom.ToString("MMMM yyyy", UtilityCulture);
@@ -484,15 +298,16 @@ internal sealed partial class MunicipalUtilitiesPanel
                         if (price is decimal rate)
                             AddRow(prices, new[] { service, rate.ToString("0.00####") });
                     card.Children.Add(prices);
-                    FormButton(card, T("Уреди цени", "Edit prices") + " · " + validFrom, form => EditPricesForm(form, tariff), TariffScrollGutter);
-                    // Billing rules are matched by TariffId alone, so every version of a tariff
-                    // lists the same acts.
-                    foreach (BillingRule rule in billing.Rules.Where(candidate => candidate.TariffId == tariff.TariffId))
+                    TariffScope tariffScope = new() { tariff = tariff, latest = latestScope };
+                    FormButton(card, T("Уреди цени", "Edit prices") + " · " + validFrom, tariffScope.EditTariffForm, TariffScrollGutter);
+                    // Billing rules are matched by the tariff revision, so each version lists its
+                    // own acts.
+                    foreach (BillingRule rule in billing.Rules.Where(tariffScope.IsForRevision))
                     {
                         card.Children.Add(Text($"{rule.Issuer.Name} · {ModeLabel(BillingServices, rule.Service)} · {rule.From:d}–{rule.Through:d}", 14));
-                        FormButton(card, T("Повлечи акт", "Withdraw act"), form => WithdrawRuleForm(form, rule), 0);
+                        FormButton(card, T("Повлечи акт", "Withdraw act"), new BillingRuleScope { rule = rule, tariffScope = tariffScope }.WithdrawForm, 0);
                     }
-                    FormButton(card, T("Додај издавач и акт", "Add issuer and act"), form => AddRuleForm(form, tariff), TariffScrollGutter);
+                    FormButton(card, T("Додај издавач и акт", "Add issuer and act"), tariffScope.NewBillingRuleForm, TariffScrollGutter);
                 }
             }
         }

@@ -55,51 +55,34 @@ internal sealed partial class MunicipalUtilitiesPanel
         from.year.IsEnabled = !edit;
         var reference = Field(form, T("Број на одлука или референца до ценовник", "Decision number or price list reference"), 240);
         reference.Text = tariff?.Reference ?? "";
-        var rates = TariffRates(tariff);
+        // The scope builds the price fields pre-filled with the tariff's rates and the payload that
+        // saves go through: id and revision when editing, validFrom, name, reference and prices.
+        var scope = new TariffFormScope { form = form, tariff = tariff, edit = edit, kind = kind, name = name, from = from, reference = reference, rates = TariffRates(tariff) };
+        var rates = scope.rates;
         var water = TariffBillingPicker(
             form,
             T("Начин на наплата за вода", "Water billing method"),
             ("measured", "По потрошувачка (со водомер)", "By consumption (metered)"),
             rates[0].Item2.HasValue, rates[1].Item2.HasValue,
             tariff is null ? "measured" : "none");
-        var waterMetered = DecimalField(form, rates[0].Item1, PriceVisibility(water, "measured"), visible: true);
-        var waterFlat = DecimalField(form, rates[1].Item1, PriceVisibility(water, "flat"), visible: true);
+        var waterMetered = scope.waterMetered = scope.RateField(0);
+        var waterFlat = scope.waterFlat = scope.RateField(1);
         var waste = TariffBillingPicker(
             form,
             T("Начин на наплата за отпад", "Waste billing method"),
             ("measured", "По количина или површина", "By quantity or area"),
             rates.Skip(3).Any(rate => rate.Item2.HasValue), rates[2].Item2.HasValue,
             "none");
-        var wasteFlat = DecimalField(form, rates[2].Item1, PriceVisibility(waste, "flat"), visible: true);
-        var wasteArea = DecimalField(form, rates[3].Item1, PriceVisibility(waste, "measured"), visible: true);
-        var wasteWeight = DecimalField(form, rates[4].Item1, PriceVisibility(waste, "measured"), visible: true);
-        var wasteVolume = DecimalField(form, rates[5].Item1, PriceVisibility(waste, "measured"), visible: true);
-        water.SelectionChanged += (_, _) =>
-        {
-            waterMetered.Visibility = PriceVisibility(water, "measured");
-            waterFlat.Visibility = PriceVisibility(water, "flat");
-        };
-        waste.SelectionChanged += (_, _) =>
-        {
-            wasteFlat.Visibility = PriceVisibility(waste, "flat");
-            wasteArea.Visibility = PriceVisibility(waste, "measured");
-            wasteWeight.Visibility = PriceVisibility(waste, "measured");
-            wasteVolume.Visibility = PriceVisibility(waste, "measured");
-        };
-        return () => new
-        {
-            kind = kind.SelectedItem is ComboBoxItem item ? (string)item.Tag : "household",
-            name = name.Text,
-            from = UtilityMonthValue(from),
-            reference = reference.Text,
-            timeZone = "Europe/Skopje",
-            waterMetered = VisiblePrice(waterMetered),
-            waterFlat = VisiblePrice(waterFlat),
-            wasteFlat = VisiblePrice(wasteFlat),
-            wasteArea = VisiblePrice(wasteArea),
-            wasteWeight = VisiblePrice(wasteWeight),
-            wasteVolumePerMember = VisiblePrice(wasteVolume)
-        };
+        var wasteFlat = scope.wasteFlat = scope.RateField(2);
+        var wasteArea = scope.wasteArea = scope.RateField(3);
+        var wasteWeight = scope.wasteWeight = scope.RateField(4);
+        var wasteVolume = scope.wasteVolume = scope.RateField(5);
+        scope.water = water;
+        scope.waste = waste;
+        water.SelectionChanged += scope.OnWaterModeChanged;
+        waste.SelectionChanged += scope.OnWasteModeChanged;
+        scope.UpdatePriceVisibility();
+        return scope.BuildPayload;
     }
     ComboBox TariffBillingPicker(Panel form, string label, ValueTuple<string, string, string> measured,
         bool hasMeasured, bool hasFlat, string initial)

@@ -4,10 +4,6 @@ namespace DalmeTix.Controls;
 
 internal sealed partial class MunicipalUtilitiesPanel
 {
-    private sealed record BillingOptions(
-        BillingRule[] Rules,
-        DateOnly Today);
-
     private sealed record BillingLine(
         string Service,
         string Unit,
@@ -58,12 +54,14 @@ internal sealed partial class MunicipalUtilitiesPanel
         string BasisEvidence,
         decimal PastDue,
         Guid RuleId,
-        string Number,
-        DateOnly? IssuedOn,
-        DateOnly? DueOn,
-        Guid? OriginalId,
-        string? OriginalNumber,
-        string? Reason,
-        decimal ExpiredPastDue,
-        BillingDebtItem[]? DebtDetails);
+        // Correction fields: a re-created document keeps the original's number
+        // and refers back to it through OriginalId / OriginalNumber.
+        string? Number = null,
+        DateOnly? IssuedOn = null,
+        DateOnly? DueOn = null,
+        Guid? OriginalId = null,
+        string? OriginalNumber = null,
+        string? Reason = null,
+        decimal ExpiredPastDue = 0,
+        BillingDebtItem[]? DebtDetails = null);
 }

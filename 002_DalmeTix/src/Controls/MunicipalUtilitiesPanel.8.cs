@@ -5,21 +5,6 @@ namespace DalmeTix.Controls;
 
 sealed partial class MunicipalUtilitiesPanel
 {
-    sealed partial record BillDocument(
-        BillingIssuer Issuer, DateOnly From, DateOnly Through,
-        string Address, string Settlement, string CustomerTaxNumber,
-        BillingLine[] Lines, MeterUse Meter, string BasisEvidence,
-        decimal PastDue,
-        Guid RuleId,
-        // Correction fields: a re-created document keeps the original's number
-        // and refers back to it through OriginalId / OriginalNumber.
-        string Number = null,
-        DateOnly? IssuedOn = null, DateOnly? DueOn = null,
-        Guid? OriginalId = null, string OriginalNumber = null,
-        string Reason = null,
-        decimal ExpiredPastDue = 0,
-        BillingDebtItem[] DebtDetails = null);
-
     sealed record BillingDelivery(Guid Id, Guid BillId, DateOnly Day, string Method, string Reference);
 
     /// <summary>
@@ -44,7 +29,4 @@ sealed partial class MunicipalUtilitiesPanel
     /// together when a preview is built.
     /// </summary>
     sealed record BillingPreview(BillingReview[] Rows, int Unassigned);
-
-    sealed partial record Team(
-        Guid OrganId, string Name, StructureName[] OfficialNames);
 }

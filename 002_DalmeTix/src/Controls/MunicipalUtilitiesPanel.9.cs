@@ -34,15 +34,4 @@ internal sealed partial class MunicipalUtilitiesPanel
     private sealed record Register(
         bool Mayor, DateOnly Today, Guid[] Managed, Team[] Teams,
         Program[] Programs, Order[] Orders);
-
-    /// <summary>
-    /// Customer keeps both display text (Settlement, Address) and optional ids (SettlementId,
-    /// StreetId) that may be null.
-    /// </summary>
-    private sealed record Customer(
-        Guid EntryId, string Kind, string Name, string Settlement, string Address,
-        string WaterMode, string MeterNumber, string WasteMode, long Version,
-        Guid? TariffId, string? TariffName,
-        Guid? SettlementId, Guid? StreetId, string? HouseNumber,
-        CustomerMatches Matches);
 }

@@ -125,6 +125,17 @@ internal sealed partial class MunicipalUtilitiesPanel
         this.language = language;
         this.openTeam = openTeam;
         this.page = page;
+        content = new StackPanel { Spacing = 12 };
+        status = Text("", 14);
+        lifetime = new CancellationTokenSource();
+        listTransparent = new SolidColorBrush(Colors.Transparent);
+        listRowHighlight = new SolidColorBrush(Windows.UI.Color.FromArgb(0x1C, 255, 255, 255));
+        listSelectedBorder = new SolidColorBrush(Windows.UI.Color.FromArgb(0x18, 255, 255, 255));
+        customerMatchBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0x8A, 0xDA, 0xCB));
+        readingCellHover = new SolidColorBrush(Windows.UI.Color.FromArgb(0x23, 255, 255, 255));
+        readingYear = DateTime.Today.Year;
+        // Payments and reports open on the current utility month.
+        ledgerMonth = CurrentUtilityMonth();
         if (page == "bills")
         {
             // The bills page opens on the month before the current utility month.
@@ -246,6 +257,9 @@ internal sealed partial class MunicipalUtilitiesPanel
                 "dalmetix-utility-draft-tariff-changed" => T("Тарифата или начинот на наплата е променет. Отфрли го нацртот и подготви нов.", "The tariff or billing method changed. Discard this draft and prepare a new one."),
                 "dalmetix-utility-payment-exceeds-balance" => T("Уплатата е поголема од преостанатиот долг.", "The payment exceeds the remaining balance."),
                 "dalmetix-invalid-data" => T("Провери ги полињата, датумите и количините.", "Check the fields, dates and quantities."),
+                "dalmetix-settlement-required" => T("Избери населено место за избраната улица.", "Select the settlement of the chosen street."),
+                "dalmetix-street-address-required" => T("Внеси улица и куќен број заедно или ниту едно.", "Enter the street and house number together, or neither."),
+                "tariff-required" => T("Избери тарифа или „Без тарифа“.", "Select a tariff or “No tariff”."),
                 string code when code?.StartsWith("dalmetix-utility-billing-", StringComparison.Ordinal) == true => BillingProblem(code),
                 _ => (ex is FormatException) ? T("Провери ги задолжителните полиња.", "Check the required fields.")
                     : T("Евиденцијата е привремено недостапна. Обиди се повторно со „Освежи“.", "Records are temporarily unavailable. Select Refresh to try again.")
