@@ -131,33 +131,13 @@ internal sealed partial class MunicipalDirectoryPanel
             holder.Tag is ResidentOption[] candidates && member.SelectedIndex > 0 && member.SelectedIndex - 1 < candidates.Length
                 ? candidates[member.SelectedIndex - 1] : null;
 
-        Task SearchResidentsAsync() => RunAsync(async () =>
+        // The editor holds the form for its lookups and its save.
+        var editor = new HouseholdEditor
         {
-            var query = search.Text.Trim();
-            // One character is refused, but an empty query is allowed and lists residents without
-            // a filter.
-            if (query.Length == 1)
-            {
-                searchStatus.Text = T("Внеси најмалку два знака за пребарување.", "Enter at least two characters to search.");
-                return;
-            }
-            var lookup = await ReadResidentsAsync(query);
-            // Each search starts a new request key, so a save after new results is not treated as
-            // a repeat of an earlier save.
-            requestId = Guid.NewGuid();
-            // Keeps the holder picked in the list if there is one, otherwise the holder already on
-            // the record.
-            RenderOptions(lookup.Rows, SelectedHolder() ?? currentHolder);
-            // No rows with an empty query means no residents exist yet, while no rows with a query
-            // means nothing matched.
-            searchStatus.Text = lookup.Rows.Length == 0
-                ? query.Length == 0
-                    ? T("Прво додај жител во „Жители“.", "First add a resident under Residents.")
-                    : T("Нема жители за ова пребарување.", "No residents match this search.")
-                : lookup.HasMore
-                    ? T("Прикажани се првите 30 жители. За потесен избор, пребарај по име или адреса.", "Showing the first 30 residents. Search by name or address to narrow the results.")
-                    : T("Можете да изберете жител што ќе се додаде како член.", "You can choose a resident to add as a member.");
-        }, feedback);
+            panel = this, entry = entry, search = search, settlement = settlement, address = address, addressDetail = addressDetail,
+            searchStatus = searchStatus, feedback = feedback, members = members, currentHolder = currentHolder,
+            ApplyHolders = (rows, selected) => RenderOptions(rows, selected), SelectedHolder = SelectedHolder, SelectedMember = SelectedMember
+        };
 
         holder.SelectionChanged += (_, _) =>
         {
@@ -184,39 +164,10 @@ internal sealed partial class MunicipalDirectoryPanel
             RenderOptions([], currentHolder);
         }
 
-        lookupButton.Click += async (_, _) => await SearchResidentsAsync();
-
-        search.KeyDown += async (_, args) =>
-        {
-            if (args.Key != Windows.System.VirtualKey.Enter)
-            {
-                return;
-            }
-
-            args.Handled = true;
-            await SearchResidentsAsync();
-        };
-
-        flyout.Opened += async (_, _) =>
-        {
-            // The outer catch keeps an XNetApiException from escaping this async event handler.
-            try
-            {
-                await RunAsync(async () =>
-                {
-                    var rows = (await ReadResidentsAsync(null)).Rows;
-                    RenderOptions(rows, currentHolder);
-                    searchStatus.Text = rows.Length == 0
-                        ? T("Сè уште нема внесени жители. Внесете прво жител во жителите.",
-                            "No residents have been added yet. Add a resident first in Residents.")
-                        : T("Отворете го списокот за избор на жител или остави го полето слободно.",
-                            "Open the list to choose a resident, or leave it empty.");
-                }, feedback);
-            }
-            catch (XNetApiException)
-            {
-            }
-        };
+        lookupButton.Click += editor.OnSearchClick;
+        search.KeyDown += editor.OnSearchKeyDown;
+        // Opening lists the residents, so a holder can be picked without searching.
+        flyout.Opened += async (_, _) => await RunAsync(editor.LookupAsync, feedback);
         // The flyout stays open while a write is running, so its result and feedback still have a
         // visible form.
         flyout.Closing += (_, args) => args.Cancel = busy;
@@ -227,51 +178,37 @@ internal sealed partial class MunicipalDirectoryPanel
         requestId = Guid.NewGuid();
         save.Click += async (_, _) =>
         {
+            // The holder box's Tag holds the candidates from the last render. options is the
+            // fallback when Tag holds no list.
+            IReadOnlyList<ResidentOption> candidates = holder.Tag is IReadOnlyList<ResidentOption> tagged
+                ? tagged
+                : options;
             // Saving needs a holder: the one picked, or the one already linked to the entry.
-            if (SelectedHolder() is not { } chosenHolder)
+            if (SelectedHolder() is null)
             {
                 feedback.Text = T("Изберете носител.", "Choose a holder.");
                 return;
             }
-            var saved = false;
-            await RunAsync(async () =>
+
+            if (member.SelectedIndex > 0 && candidates.Count == 0)
             {
-                var count = members.Value;
-                // NaN means the count field is empty and is saved as null; any other value must be a
-                // whole number from 1 to 999.
-                if (!double.IsNaN(count) && (count < 1d || count > 999d || Math.Truncate(count) != count))
-                {
-                    throw new XNetApiException("dalmetix-invalid-data");
-                }
-                var detail = addressDetail.Text.Trim();
-                var values = new Dictionary<string, object?>
-                {
-                    ["kind"] = Kind,
-                    ["entryId"] = entry?.EntryId,
-                    ["expectedVersion"] = entry?.Version ?? 0L,
-                    ["residentId"] = chosenHolder.EntryId,
-                    ["settlement"] = Required(settlement),
-                    ["address"] = Required(address),
-                    ["memberCount"] = double.IsNaN(count) ? null : (int?)(int)count,
-                    ["addressDetail"] = detail.Length == 0 ? null : detail
-                };
-                if (SelectedMember() is { } chosenMember)
-                {
-                    // The holder cannot also be chosen as the household's member.
-                    if (chosenMember.EntryId == chosenHolder.EntryId)
-                    {
-                        throw new XNetApiException("dalmetix-household-holder-in-use");
-                    }
-                    values["memberId"] = chosenMember.EntryId;
-                }
-                // A new household reuses requestId, so clicking Save again with the same selections
-                // sends the same key. An edit gets a new key on every click.
-                await workspace.WriteAsync("directory.save", values, lifetime.Token, entry == null ? requestId : Guid.NewGuid());
-                // Set only after the write returns; a failed write throws first and leaves saved
-                // false.
-                saved = true;
-            }, feedback);
-            if (saved)
+                feedback.Text = T("Нема жител за додавање како член.", "No resident is available to add as a member.");
+                return;
+            }
+
+            // The same resident picked in both boxes cannot be holder and member at once.
+            if (SelectedMember() is { } chosenMember && chosenMember.EntryId == SelectedHolder()!.EntryId)
+            {
+                feedback.Text = T("Членот не може да биде исто лице како носителот.",
+                    "Member cannot be the same resident as the holder.");
+                return;
+            }
+            // A new household reuses requestId, so clicking Save again with the same selections
+            // sends the same key. An edit gets a new key on every click.
+            editor.requestId = entry == null ? requestId : Guid.NewGuid();
+            var household = new HouseholdSave { editor = editor };
+            await RunAsync(household.SaveAsync, feedback);
+            if (household.saved)
             {
                 flyout.Hide();
                 await RunAsync(LoadAsync);
@@ -537,11 +474,6 @@ internal sealed partial class MunicipalDirectoryPanel
 
         return (role, RoleValue, HouseholdForRole);
     }
-
-    private async Task<ResidentLookup> ReadResidentsAsync(string? query) =>
-        JsonSerializer.Deserialize<ResidentLookup>(
-            await workspace.ReadAsync("directory.residents.lookup", lifetime.Token, new { q = string.IsNullOrEmpty(query) ? null : query }),
-            StructureWorkspace.Json) ?? throw new XNetApiException("invalid-response");
 
     private async Task<Settlement[]> ReadSettlementsAsync(bool includeSummary = false, string kind = "resident")
     {

@@ -41,7 +41,7 @@ internal sealed partial class MunicipalDirectoryPanel
             statusButton.Background = new SolidColorBrush(Colors.Transparent);
             statusButton.BorderThickness = new Thickness(0);
             if (entry.HouseholdRole == "head") statusButton.Foreground = new SolidColorBrush(Color.FromArgb(255, 93, 172, 255));
-            statusButton.Click += (_, _) => _ = RunAsync(() => ShowResidentHouseholdStatusAsync(statusButton, entry));
+            statusButton.Click += new MemberRowControl { panel = this, entry = entry, statusButton = statusButton }.OnStatusClick;
             // Marking the double tap handled keeps a double click on the status button from also
             // opening the resident editor through the card's double-tap handler.
             statusButton.DoubleTapped += (_, args) => args.Handled = true;
@@ -60,7 +60,10 @@ internal sealed partial class MunicipalDirectoryPanel
             var deleteLabel = T("Избриши жител", "Delete resident");
             // Resident cards open the editor on double tap only, not single tap. The delete action
             // exists only when the user can manage, so otherwise the card shows no delete button.
-            var card = DirectoryCard(row, T("Уреди жител", "Edit resident"), deleteLabel, anchor => _ = RunAsync(() => ShowResidentAsync(anchor, entry)), canManage ? () => ConfirmDirectoryDeleteAsync(deleteLabel, entry.Name, "directory.residents.delete", new { targetKind = "resident", targetId = entry.EntryId, expectedVersion = entry.Version }) : null, false, true);
+            var resident = new ResidentRowControl { entry = entry, panel = this };
+            var remove = new ResidentDeleteControl { deleteLabel = deleteLabel, row = resident };
+            var card = DirectoryCard(row, T("Уреди жител", "Edit resident"), deleteLabel, resident.Edit, canManage ? remove.DeleteAsync : null, false, true);
+            remove.card = card;
             TrackResidentCardLayout(card);
             body.Children.Add(card);
         }

@@ -22,7 +22,8 @@ internal sealed partial class MunicipalDirectoryPanel
         Control[]? enterOrder = null,
         double? presenterMaxWidth = null)
     {
-        // canSave only sets the initial state: with it false, Save does nothing.
+        // canSave only sets the initial state; the finally block re-enables Save after any
+        // attempt.
         var flyout = new Flyout { Content = form, Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft };
         if (presenterMaxWidth is { } maxWidth)
         {
@@ -40,8 +41,97 @@ internal sealed partial class MunicipalDirectoryPanel
         var cancel = new Button { Content = T("Откажи","Cancel") };
         buttons.Children.Add(save);
         buttons.Children.Add(cancel);
-        // One request id per opening: retries of a failed save reuse it, reopening starts anew.
-        BindEditorForm(flyout, first, enterOrder ?? [first], save, cancel, feedback, write, Guid.NewGuid());
+        var request = Guid.NewGuid();
+        var active = false;
+        flyout.Opened += (_,_) =>
+        {
+            active = true;
+            // A fresh request id per opening: retries of a failed save within one opening reuse
+            // the same id, while reopening the form starts a new request.
+            request = Guid.NewGuid();
+            feedback.Text = "";
+            first.Focus(FocusState.Programmatic);
+        };
+        flyout.Closing += (_, args) =>
+        {
+            // Veto closing while a save is running, so an in-flight write cannot lose its form; a
+            // form whose Save starts disabled still closes, and once the lifetime is cancelled the
+            // flyout may always close.
+            if (busy && !lifetime.IsCancellationRequested)
+            {
+                args.Cancel = true;
+            }
+        };
+
+        cancel.Click += (_,_) => { active = false; flyout.Hide(); };
+        save.Click += async (_,_) =>
+        {
+            if (!active || lifetime.IsCancellationRequested)
+            {
+                return;
+            }
+            save.IsEnabled = false;
+            feedback.Text = "";
+            var saved = false;
+            try
+            {
+                // Capture the id before awaiting so the write is tied to the opening that started
+                // it, even if the flyout is reopened meanwhile. RunAsync reports any failure in
+                // the form's feedback line.
+                var requestId = request;
+                await RunAsync(async () => { await write(requestId); saved = true; }, feedback);
+                // Cancel or a cancelled lifetime during the await clears active; the result is
+                // then dropped instead of hiding a flyout the user already left or reopened.
+                if (!saved || !active || lifetime.IsCancellationRequested)
+                {
+                    return;
+                }
+                active = false;
+                save.IsEnabled = true;
+                flyout.Hide();
+            }
+            finally
+            {
+                // Re-enabled on every path, including the early return and errors, so Closing
+                // stops vetoing and the user can retry or dismiss.
+                save.IsEnabled = true;
+            }
+            // The list is reloaded after a save so it shows the saved entry.
+            await RunAsync(LoadAsync);
+        };
+
+        if (enterOrder is not null)
+        {
+            for (var i = 0; i < enterOrder.Length; i++)
+            {
+                var field = enterOrder[i];
+                var next = i + 1 < enterOrder.Length ? enterOrder[i + 1] : null;
+                field.PreviewKeyDown += (_, args) =>
+                {
+                    if (args.Key != Windows.System.VirtualKey.Enter
+                        || !ReferenceEquals(FocusManager.GetFocusedElement(field.XamlRoot), field))
+                    {
+                        return;
+                    }
+                    args.Handled = true;
+                    // Enter moves to the next enabled field; on the last field, or when the next
+                    // is disabled, it submits via the automation peer, which raises Click like a
+                    // real press.
+                    if (next is not null && next.IsEnabled)
+                    {
+                        next.Focus(FocusState.Programmatic);
+                        return;
+                    }
+                    // When saving is not allowed or already running, Enter is swallowed and does
+                    // nothing.
+                    if (save.IsEnabled)
+                    {
+                        save.Focus(FocusState.Programmatic);
+                        new ButtonAutomationPeer(save).Invoke();
+                    }
+                };
+            }
+        }
         flyout.ShowAt(anchor);
     }
 

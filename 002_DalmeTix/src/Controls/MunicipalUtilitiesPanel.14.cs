@@ -136,5 +136,99 @@ namespace DalmeTix.Controls
                 }
             }
         }
+
+        private Flyout ReadingDialog(
+            Customer customer,
+            DateOnly month,
+            ReadingContext? context,
+            TextBlock previous,
+            CultureInfo culture,
+            Action<decimal> saved)
+        {
+            mu scope = new() { dlb = this, customer = customer, month = month, context = context, previous = previous, culture = culture, saved = saved };
+            Task SaveReadingAsync() => scope.mh();
+            var rateLabel = new TextBlock { Foreground = new SolidColorBrush(Colors.Gray) };
+            var input = new TextBox { AcceptsReturn = false };
+            var warning = new Grid
+            {
+                Visibility = Visibility.Collapsed,
+                Padding = new Thickness(10),
+                Background = MagentaTint(),
+                CornerRadius = new CornerRadius(4)
+            };
+            warning.Children.Add(new TextBlock
+            {
+                Text = T(
+                    "Внимание: се внесува помала вредност од минатата.",
+                    "Warning: the new reading is lower than the previous reading."),
+                TextWrapping = TextWrapping.Wrap,
+                Foreground = MagentaBrush()
+            });
+            var save = new Button
+            {
+                Content = T("Зачувај", "Save"),
+                Margin = new Thickness(0, 16, 0, 0),
+                IsEnabled = false
+            };
+            var difference = ReferenceValue();
+            var amount = ReferenceValue();
+            void updateAmount()
+            {
+                // Consumption stays null when there is no previous value or the text does not
+                // parse.
+                var consumption = context?.PreviousValue is { } old && TryReadingAmount(input.Text, out var current)
+                    ? current - old : default(Nullable<decimal>);
+                // A negative consumption shows the warning and blocks saving.
+                var noticed = consumption is < 0;
+                warning.Visibility = noticed ? Visibility.Visible : Visibility.Collapsed;
+                // Saving also needs a loaded context, so the button stays disabled until one
+                // exists.
+                save.IsEnabled = context is not null && !noticed;
+                // With no stored reading day, the current month uses today. Earlier or later
+                // months use their last day, for example 2024-02-01 becomes 2024-02-29.
+                var day = context?.Current?.Day
+                    ?? (month == CurrentUtilityMonth() ? DateOnly.FromDateTime(DateTime.Today) : month.AddMonths(1).AddDays(-1));
+                // A gap of more than 30 days since the previous reading hides both figures. For
+                // example, 1 March to 2 April is 32 days.
+                var suspicious = context?.PeriodProblem == true
+                    || context?.PreviousDay is { } previousDay && day.DayNumber - previousDay.DayNumber > 30;
+                difference.Text = suspicious || consumption is null ? "—" : $"{consumption.Value.ToString("0.##", culture)} m³";
+                // The charge needs a non-negative consumption and a known rate. It is rounded half
+                // away from zero, so 12.5 m³ × 1.23 = 15.375 becomes 15.38.
+                amount.Text = suspicious || consumption is not >= 0 || context?.WaterRate is not { } waterRate
+                    ? "—"
+                    : $"{decimal.Round(consumption.Value * waterRate, 2, MidpointRounding.AwayFromZero).ToString("N2", culture)} {T("ден.", "MKD")}";
+            }
+            input.TextChanged += (_, _) => updateAmount();
+            input.KeyDown += async (_, keyEvent) =>
+            {
+                if (keyEvent.Key != Windows.System.VirtualKey.Enter) return;
+                // Marking Enter as handled keeps the key from reaching other handlers while the
+                // reading is saved.
+                keyEvent.Handled = true;
+                await SaveReadingAsync();
+            };
+            var feedback = new TextBlock { Foreground = new SolidColorBrush(Colors.IndianRed), Visibility = Visibility.Collapsed, TextWrapping = TextWrapping.Wrap };
+            // The feedback line is shown only while it has text, so clearing the text hides it
+            // again.
+            feedback.RegisterPropertyChangedCallback(TextBlock.TextProperty, (_, _) => feedback.Visibility = feedback.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible);
+            var attemptedValue = default(Nullable<decimal>);
+            var requestId = Guid.Empty;
+            var flyout = new Flyout();
+            var open = false;
+            // The open flag is reset when the flyout closes in any way, not only after a save.
+            flyout.Closed += (_, _) => open = false;
+
+            save.Click += async (_, _) => await SaveReadingAsync();
+            (scope.rateLabel, scope.input, scope.feedback, scope.flyout, scope.save, scope.dlk) = (rateLabel, input, feedback, flyout, save, updateAmount);
+            return flyout;
+        }
+
+        private static SolidColorBrush MagentaTint() => new(Windows.UI.Color.FromArgb(0x26, 0xD1, 0x3C, 0x8F));
+
+        private static SolidColorBrush MagentaBrush() => new(Windows.UI.Color.FromArgb(0xFF, 0xF0, 0x7C, 0xC0));
+
+        /// <summary>A right-aligned figure beside its label, "—" until it is known.</summary>
+        private static TextBlock ReferenceValue() => new() { Text = "—", TextAlignment = TextAlignment.Right };
     }
 }

@@ -57,8 +57,151 @@ internal sealed partial class MunicipalUtilitiesPanel
         // while the new year loads.
         if (readingYear != year) content.Children.Clear();
         readingYear = year;
-        await ShowUtilityMeters();
+        CustomerPage meters = await FetchCustomerPageAsync(0, null, true, false);
+        IEnumerable<int> months = Enumerable.Range(1, MonthsPerYear);
+        DateTime today = DateTime.Today;
+        int readMonths = year < today.Year ? MonthsPerYear : year == today.Year ? today.Month : 0;
+        // Months are read only up to the current month: a past year gets all months, the current
+        // year gets January through today's month, and a future year gets none, so no reads are
+        // issued. With no customers on the page no reads are issued either, and byMonth stays
+        // empty.
+        Reading[][] byMonth = meters.Rows.Length == 0 ? [] : await Task.WhenAll(months.Take(readMonths).Select(month => ReadMonthAsync(new DateOnly(year, month, 1))));
+        // After the awaits the panel may be shutting down; stopping here leaves content untouched.
+        if (lifetime.IsCancellationRequested)
+            return;
+        // Only the newest non-future reading per entry, kind, meter and month is kept. Several
+        // readings in one month collapse to the one with the latest Day, so the grid shows one
+        // value per cell.
+        Dictionary<(Guid EntryId, string Kind, string Meter, int Month), decimal> latest = byMonth
+            .SelectMany(month => month)
+            .Where(reading => reading.Day <= DateOnly.FromDateTime(today))
+            .GroupBy(reading => (reading.EntryId, reading.Kind, reading.Meter, reading.Day.Month))
+            .ToDictionary(group => group.Key, group => group.MaxBy(reading => reading.Day)!.Value);
+        ScrollViewer tableScroll = new()
+        {
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            HorizontalScrollMode = ScrollMode.Enabled,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalScrollMode = ScrollMode.Disabled,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Disabled
+        };
+        StackPanel navigation = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
+        content.Children.Clear();
+        content.Children.Add(tableScroll);
+        content.Children.Add(navigation);
+
+        // Rebuilds the whole table from the current latest map. Save calls it again after each
+        // stored reading, so the new value shows without another fetch, and the edited row is
+        // scrolled back into view.
+        void Render(CustomerPage page, int offset, int preferColumn)
+        {
+            // The old scroller and navigation are removed and replaced by new ones instead of
+            // being reused, so every render starts from an empty table.
+            content.Children.Remove(tableScroll);
+            content.Children.Remove(navigation);
+            tableScroll = new ScrollViewer
+            {
+                HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                HorizontalScrollMode = ScrollMode.Enabled,
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+                VerticalScrollMode = ScrollMode.Disabled,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Disabled
+            };
+            navigation = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+            content.Children.Add(tableScroll);
+            content.Children.Add(navigation);
+            // Each row's readings are keyed by its own entry; the month lookup checks Kind before
+            // dereferencing.
+            Customer?[] originalOfMeter = [.. page.Rows];
+            List<string[]> rows = [
+                [T("Клиент", "Customer"), T("Адреса", "Address"), T("Тип", "Type"), T("Бројче", "Meter"),
+                    .. months.Select(month => new DateOnly(year, month, 1).ToString("MMM", UtilityCulture))]
+            ];
+            rows.AddRange(Enumerable.Range(0, page.Rows.Length).Select(index =>
+            {
+                Customer customer = page.Rows[index];
+                string[] row = [customer.Name, string.Join(", ", new[] { customer.Settlement, customer.Address }.Where(value => value.Length > 0)), CustomerKindLabel(customer),
+                    customer.Kind == "household" ? customer.MeterNumber : "—",
+                    .. months.Select(month => customer.Kind != "household" || !latest.TryGetValue((originalOfMeter[index]!.EntryId, "household", customer.MeterNumber, month), out decimal value) ? "" : value.ToString("0.##", UtilityCulture))];
+                return row;
+            }));
+            double[] monthWidths = MeasureReadingColumns(rows.Skip(1).Select(row => row[4..]));
+            Grid tableGrid = new() { Padding = new Thickness(0, 0, 24, 0) };
+            tableGrid.RowDefinitions.Add(new() { Height = GridLength.Auto });
+            tableGrid.RowDefinitions.Add(new() { Height = GridLength.Auto });
+            Grid header = ReadingColumns(monthWidths, header: true, rows[0]);
+            header.Margin = new Thickness(0, 0, 0, 6);
+            tableGrid.Children.Add(header);
+            ListView table = new()
+            {
+                HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                SelectionMode = ListViewSelectionMode.None
+            };
+            ScrollViewer.SetHorizontalScrollBarVisibility(table, ScrollBarVisibility.Disabled);
+            ScrollViewer.SetHorizontalScrollMode(table, ScrollMode.Disabled);
+            table.ContainerContentChanging += (_, args) =>
+            {
+                args.ItemContainer.Background = listTransparent;
+                args.ItemContainer.Padding = new Thickness(4, 6, 4, 6);
+                if (args.Item is Grid row)
+                    tableGrid.MinWidth = Math.Max(tableGrid.MinWidth, row.ColumnDefinitions.Sum(column => Math.Max(column.Width.Value, column.MinWidth)) + 4 * (row.ColumnDefinitions.Count - 1) + 56);
+            };
+            Grid.SetRow(table, 1);
+            tableGrid.Children.Add(table);
+            tableScroll.Content = tableGrid;
+            int shown = page.Rows.Length;
+            // With an empty page the range reads 0–offset instead of offset+1–offset.
+            title.Text = $"{T("Бројчи", "Meters")} {year} · {T("Прикажани", "Shown")} {(shown == 0 ? 0 : offset + 1)}–{offset + shown}";
+
+            void Save(Customer customer, int row, DateOnly month, decimal value)
+            {
+                // Row is one-based because rows[0] is the header, so the customer index is row -
+                // 1.
+                latest[(originalOfMeter[row - 1]!.EntryId, "household", customer.MeterNumber, month.Month)] = value;
+                Render(page, offset, row - 1);
+            }
+
+            List<Grid> items = [];
+            for (int index = 0; index < page.Rows.Length; index++)
+            {
+                Customer customer = page.Rows[index];
+                int row = index + 1;
+                bool household = customer.Kind == "household";
+                // Household rows get only the four text columns here; their month columns are
+                // filled by buttons below. Company rows render all values as plain text.
+                Grid item = ReadingColumns(monthWidths, false, household ? rows[row][..4] : rows[row]);
+
+                Button MonthCell(DateOnly month, string text, Customer current)
+                {
+                    Button cell = ReadingCell(current, month, text, () => table.ScrollIntoView(item), value => Save(current, row, month, value));
+                    AutomationProperties.SetName(cell, $"{customer.Name} · {current.MeterNumber} · {month.ToString("MMMM yyyy", UtilityCulture)}");
+                    cell.Background = listTransparent;
+                    return cell;
+                }
+
+                if (household)
+                    foreach (int month in months)
+                    {
+                        // rows[row][3 + month] is the month value, because months start at 1 after
+                        // four leading columns. Column 4 + month is used because ReadingColumns
+                        // places value k in grid column k + 1.
+                        Button cell = MonthCell(new DateOnly(year, month, 1), rows[row][3 + month], customer);
+                        Grid.SetColumn(cell, 4 + month);
+                        item.Children.Add(cell);
+                    }
+                items.Add(item);
+            }
+            table.ItemsSource = items;
+            if (preferColumn >= 0 && preferColumn < items.Count)
+                table.ScrollIntoView(items[preferColumn]);
+        }
+        Render(meters, 0, -1);
     }
+
+    /// <summary>The readings recorded in one month, read from the month's ledger.</summary>
+    private async Task<Reading[]> ReadMonthAsync(DateOnly month) =>
+        (JsonSerializer.Deserialize<MonthlyReadings>(await workspace.ReadAsync("utilities.ledger.list", lifetime.Token, new { month }), StructureWorkspace.Json)
+            ?? throw new XNetApiException("invalid-response")).Readings;
 
     private Button ReadingCell(Customer customer, DateOnly month, string text, Action selectRow, Action<decimal> saved)
     {
