@@ -450,8 +450,9 @@ public sealed class MainWindow : DalmeTixWindow{
   if(section=="dalmetix-utilities")
   {
    // Department heads get the full utilities workspace; other employees get the utilities panel
-   // with an optional link to their organ's team page.
-   if(access.Role=="department_head"){OpenUtilitiesWorkspace(model,user.UserId,page.OrganId);return;}void back(object? _,RoutedEventArgs __){RenderWorkspaceContent();}Action? action=null;if(page.OrganId is{}utilityOrgan)action=()=>{workspaceContent.Children.Clear();Grid workspace=new();workspace.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});workspace.RowDefinitions.Add(new RowDefinition());var retreat=Button(T("Назад кон комунално","Back to municipal services"),back);retreat.Margin=new(24,12,0,0);workspace.Children.Add(retreat);var staff=new MunicipalTeamPanel(model,language,user.UserId,false,[],lifetime.Token,utilityOrgan);Grid.SetRow(staff.View,1);workspace.Children.Add(staff.View);workspaceContent.Children.Add(workspace);staff.OpenAsync();};workspaceContent.Children.Add(new MunicipalUtilitiesPanel(model,language,action,access.Role=="department_head").View);return;
+   // with its customers view (this page exists only for the services department) and an optional
+   // link to their organ's team page.
+   if(access.Role=="department_head"){OpenUtilitiesWorkspace(model,user.UserId,page.OrganId);return;}void back(object? _,RoutedEventArgs __){RenderWorkspaceContent();}Action? action=null;if(page.OrganId is{}utilityOrgan)action=()=>{workspaceContent.Children.Clear();Grid workspace=new();workspace.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});workspace.RowDefinitions.Add(new RowDefinition());var retreat=Button(T("Назад кон комунално","Back to municipal services"),back);retreat.Margin=new(24,12,0,0);workspace.Children.Add(retreat);var staff=new MunicipalTeamPanel(model,language,user.UserId,false,[],lifetime.Token,utilityOrgan);Grid.SetRow(staff.View,1);workspace.Children.Add(staff.View);workspaceContent.Children.Add(workspace);staff.OpenAsync();};workspaceContent.Children.Add(new MunicipalUtilitiesPanel(model,language,action,true).View);return;
   }
   if(section=="dalmetix-cases"){workspaceContent.Children.Add(new CasesPanel(model,language).View);return;}
   if(MunicipalDirectoryPanel.IsSection(section)){OpenMunicipalDirectory(access);return;}

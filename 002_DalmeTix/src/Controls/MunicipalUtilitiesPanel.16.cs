@@ -100,7 +100,7 @@ sealed partial class MunicipalUtilitiesPanel
                 var selection = new List<(BillingReview Row, CheckBox Toggle)>();
                 foreach (BillingReview row in preview.Rows)
                 {
-                    var card = LedgerCard(row.Name);
+                    var card = LedgerCard(row.Name, results);
                     card.Children.Add(Text(row.Address));
                     // Only rows with a bill document get a checkbox, and each one starts checked.
                     if (row.Bill?.Document is { } document)
@@ -111,7 +111,6 @@ sealed partial class MunicipalUtilitiesPanel
                         foreach (BillingLine line in document.Lines) card.Children.Add(Text(BillingLineText(line)));
                     }
                     else card.Children.Add(Text(BillingProblem(row.Problem)));
-                    results.Children.Add(card);
                 }
                 // The request id is kept across retries of the same selection, so a repeated issue
                 // of the same rows goes out with the same id.

@@ -18,11 +18,12 @@ internal sealed partial class MunicipalUtilitiesPanel
     private string CustomerKindLabel(Customer customer) =>
         customer.Kind == "household" ? T("Домаќинство", "Household") : T("Фирма", "Company");
 
-    private StackPanel LedgerCard(string title)
+    /// <summary>A titled card, added to parent, or to the page content when none is given.</summary>
+    private StackPanel LedgerCard(string title, Panel? parent = null)
     {
         StackPanel panel = new() { Spacing = 6, Padding = new Thickness(12) };
         panel.Children.Add(Text(title, 18));
-        content.Children.Add(new Border { Child = panel, CornerRadius = new CornerRadius(8), Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(0x1C, 255, 255, 255)) });
+        (parent ?? content).Children.Add(new Border { Child = panel, CornerRadius = new CornerRadius(8), Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(0x1C, 255, 255, 255)) });
         return panel;
     }
 
