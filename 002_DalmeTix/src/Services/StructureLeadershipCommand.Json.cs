@@ -34,15 +34,15 @@ internal sealed record StructureDraft(Guid VersionId, long Revision, string Stat
 
 /// <summary>
 /// A unit or position proposed in a draft, known by a temporary id until the draft is published;
-/// labels fall back as a unit's do.
+/// labels fall back as an official unit's or position's do.
 /// </summary>
 internal sealed record StructureDraftUnit(Guid TemporaryId, string Kind, string Code, Guid? ParentTemporaryId, StructureName[] OfficialNames)
 {
-    internal string Label(string language) => StructureName.Pick(OfficialNames, language, TemporaryId);
+    internal string Label(string language) => new StructureUnit(TemporaryId, ParentTemporaryId, Kind, OfficialNames).Label(language);
 }
 internal sealed record StructureDraftPosition(Guid TemporaryId, Guid UnitTemporaryId, string Code, string TitleKind, int Capacity, StructureName[] OfficialNames)
 {
-    internal string Label(string language) => StructureName.Pick(OfficialNames, language, TemporaryId);
+    internal string Label(string language) => new StructurePosition(TemporaryId, UnitTemporaryId, Capacity, OfficialNames, default, null, TitleKind).Label(language);
 }
 internal sealed record StructurePerson(Guid PersonId, int? UserId, string Name, Guid? LinkedPersonId = null);
 /// <summary>

@@ -7,13 +7,7 @@ namespace DalmeTix.Services;
 // The parts of a structure snapshot: the structure version, every unit (with its official
 // names), the positions of a unit and which positions lead a unit.
 internal sealed record StructureVersion(Guid VersionId, long Revision, string Status, DateOnly? ValidFrom, DateOnly? ValidTo);
-internal sealed record StructureName(string LanguageTag, string Text)
-{
-    /// <summary>The name in the language, else the first name with its tag, else the id.</summary>
-    internal static string Pick(StructureName[] names, string language, Guid id) =>
-        names.FirstOrDefault(name => string.Equals(name.LanguageTag, language, StringComparison.OrdinalIgnoreCase))?.Text
-        ?? (names.FirstOrDefault() is { } first ? $"{first.Text} ({first.LanguageTag})" : id.ToString());
-}
+internal sealed record StructureName(string LanguageTag, string Text);
 internal sealed record StructureUnit(Guid UnitId, Guid? ParentUnitId, string Kind, StructureName[] OfficialNames)
 {
     /// <summary>
