@@ -49,11 +49,7 @@ namespace DalmeTix.Controls
             content.Children.Add(navigation);
             await loadPage(offset);
 
-            async Task<Reading[]> fetchMonthlyReadings(int month)
-            {
-                var response = JsonSerializer.Deserialize<MonthlyReadings>(await workspace.ReadAsync("utilities.ledger.list", lifetime.Token, new { month = new DateOnly(year, month, 1) }), StructureWorkspace.Json);
-                return response?.Readings ?? throw new XNetApiException("invalid-response");
-            }
+            Task<Reading[]> fetchMonthlyReadings(int month) => ReadMonthAsync(new DateOnly(year, month, 1));
 
             async Task loadPage(int offset)
             {

@@ -65,18 +65,18 @@ internal sealed partial class MunicipalUtilitiesPanel
             ("measured", "По потрошувачка (со водомер)", "By consumption (metered)"),
             rates[0].Item2.HasValue, rates[1].Item2.HasValue,
             tariff is null ? "measured" : "none");
-        var waterMetered = scope.waterMetered = scope.RateField(0);
-        var waterFlat = scope.waterFlat = scope.RateField(1);
+        scope.waterMetered = scope.RateField(0);
+        scope.waterFlat = scope.RateField(1);
         var waste = TariffBillingPicker(
             form,
             T("Начин на наплата за отпад", "Waste billing method"),
             ("measured", "По количина или површина", "By quantity or area"),
             rates.Skip(3).Any(rate => rate.Item2.HasValue), rates[2].Item2.HasValue,
             "none");
-        var wasteFlat = scope.wasteFlat = scope.RateField(2);
-        var wasteArea = scope.wasteArea = scope.RateField(3);
-        var wasteWeight = scope.wasteWeight = scope.RateField(4);
-        var wasteVolume = scope.wasteVolume = scope.RateField(5);
+        scope.wasteFlat = scope.RateField(2);
+        scope.wasteArea = scope.RateField(3);
+        scope.wasteWeight = scope.RateField(4);
+        scope.wasteVolume = scope.RateField(5);
         scope.water = water;
         scope.waste = waste;
         water.SelectionChanged += scope.OnWaterModeChanged;
