@@ -332,7 +332,7 @@ public sealed class MainWindow : DalmeTixWindow{
   var profile=new StackPanel{Spacing=7,Margin=new(20,22,20,24),Width=268};
   profile.Children.Add(new PersonPicture{DisplayName=signedInUser!.DisplayName,Width=174,Height=174,HorizontalAlignment=HorizontalAlignment.Center,Margin=new(0,0,0,12)});
   var profileName=Text(signedInUser.DisplayName,23,"#E9EFEC",true);profileName.TextAlignment=TextAlignment.Center;profile.Children.Add(profileName);
-  var access=signedInUser.Access!;var workingModules=access.Role=="mayor"?WorkModules.Load(access.MunicipalityCode,signedInUser.UserId)??[]:null;
+  var access=signedInUser.Access!;var workingModules=access.Role=="mayor"?WorkModules.Load(access.MunicipalityCode,signedInUser.UserId):null;
   var roleText=access.Role switch{"mayor"=>T("Градоначалник","Mayor"),"council_chair"=>T("Претседател на Совет","Council chair"),"department_head"=>T("Раководител","Department head"),_=>T("Вработен","Employee")};
   var role=Text(roleText+" · "+CityName,13,Accent,false);role.TextAlignment=TextAlignment.Center;profile.Children.Add(role);
   navigation.PaneHeader=profile;
@@ -450,9 +450,8 @@ public sealed class MainWindow : DalmeTixWindow{
   if(section=="dalmetix-utilities")
   {
    // Department heads get the full utilities workspace; other employees get the utilities panel
-   // with its customers view (this page exists only for the services department) and an optional
-   // link to their organ's team page.
-   if(access.Role=="department_head"){OpenUtilitiesWorkspace(model,user.UserId,page.OrganId);return;}void back(object? _,RoutedEventArgs __){RenderWorkspaceContent();}Action? action=null;if(page.OrganId is{}utilityOrgan)action=()=>{workspaceContent.Children.Clear();Grid workspace=new();workspace.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});workspace.RowDefinitions.Add(new RowDefinition());var retreat=Button(T("Назад кон комунално","Back to municipal services"),back);retreat.Margin=new(24,12,0,0);workspace.Children.Add(retreat);var staff=new MunicipalTeamPanel(model,language,user.UserId,false,[],lifetime.Token,utilityOrgan);Grid.SetRow(staff.View,1);workspace.Children.Add(staff.View);workspaceContent.Children.Add(workspace);staff.OpenAsync();};workspaceContent.Children.Add(new MunicipalUtilitiesPanel(model,language,action,true).View);return;
+   // with an optional link to their organ's team page.
+   if(access.Role=="department_head"){OpenUtilitiesWorkspace(model,user.UserId,page.OrganId);return;}void back(object? _,RoutedEventArgs __){RenderWorkspaceContent();}Action? action=null;if(page.OrganId is{}utilityOrgan)action=()=>{workspaceContent.Children.Clear();Grid workspace=new();workspace.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});workspace.RowDefinitions.Add(new RowDefinition());var retreat=Button(T("Назад кон комунално","Back to municipal services"),back);retreat.Margin=new(24,12,0,0);workspace.Children.Add(retreat);var staff=new MunicipalTeamPanel(model,language,user.UserId,false,[],lifetime.Token,utilityOrgan);Grid.SetRow(staff.View,1);workspace.Children.Add(staff.View);workspaceContent.Children.Add(workspace);staff.OpenAsync();};workspaceContent.Children.Add(new MunicipalUtilitiesPanel(model,language,action,access.Role=="department_head").View);return;
   }
   if(section=="dalmetix-cases"){workspaceContent.Children.Add(new CasesPanel(model,language).View);return;}
   if(MunicipalDirectoryPanel.IsSection(section)){OpenMunicipalDirectory(access);return;}

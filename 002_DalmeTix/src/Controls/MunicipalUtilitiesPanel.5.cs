@@ -46,7 +46,7 @@ internal sealed partial class MunicipalUtilitiesPanel
         ComboBox yearPicker = CreateUtilityYearPicker(readingYear);
         AutomationProperties.SetName(yearPicker, T("Година", "Year"));
         actions.Children.Add(yearPicker);
-        ActionButton(actions, T("Прикажи", "Show"), () => { if (yearPicker.SelectedItem is int year) RunAsync(() => ReadMeterYearAsync(year)); });
+        ActionButton(actions, T("Прикажи", "Show"), () => { if (yearPicker.SelectedItem is int year) { readingYear = year; RunAsync(ShowUtilityMeters); } });
         Grid.SetColumn(actions, 1);
         header.Children.Add(actions);
         return header;

@@ -281,7 +281,7 @@ internal sealed partial class MunicipalUtilitiesPanel
 
     private Task RefreshAsync() => page switch
     {
-        "readings" => ReadMeterYearAsync(readingYear),
+        "readings" => ShowUtilityMeters(),
         "tariffs" => ReadTariffsAsync(),
         _ when showCustomers => ReadCustomersAsync(customerOffset, true),
         null or "cleanliness" => ReadCleanlinessAsync(),
