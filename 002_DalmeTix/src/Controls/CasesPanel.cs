@@ -196,15 +196,17 @@ internal sealed class CasesPanel
         {
             AddText(body, T("Нема предмети за твоето овластување.", "There are no cases within your permissions."), 14);
         }
+        int shown = offset;
         if (offset > 0)
         {
             // Pages move in steps of 50 rows, matching the offset sent with the list request;
-            // Previous is shown only when offset is above zero.
-            AddButton(toolbar, T("Претходни", "Previous"), async () => { offset -= 50; await ListAsync(); });
+            // Previous is shown only when offset is above zero. A failed load puts the offset back
+            // to the page still shown.
+            AddButton(toolbar, T("Претходни", "Previous"), async () => { offset -= 50; try { await ListAsync(); } catch { offset = shown; throw; } });
         }
         if (data.HasMore)
         {
-            AddButton(toolbar, T("Следни", "Next"), async () => { offset += 50; await ListAsync(); });
+            AddButton(toolbar, T("Следни", "Next"), async () => { offset += 50; try { await ListAsync(); } catch { offset = shown; throw; } });
         }
     }
 

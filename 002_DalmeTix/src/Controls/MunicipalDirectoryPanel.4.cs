@@ -63,7 +63,10 @@ internal sealed partial class MunicipalDirectoryPanel
             }
         };
 
-        cancel.Click += (_,_) => { active = false; flyout.Hide(); };
+        // Only a real close ends the opening; a Cancel vetoed while a save runs leaves the form
+        // live, so the save's result still closes it.
+        flyout.Closed += (_,_) => active = false;
+        cancel.Click += (_,_) => flyout.Hide();
         save.Click += async (_,_) =>
         {
             if (!active || lifetime.IsCancellationRequested)
@@ -80,8 +83,8 @@ internal sealed partial class MunicipalDirectoryPanel
                 // the form's feedback line.
                 var requestId = request;
                 await RunAsync(async () => { await write(requestId); saved = true; }, feedback);
-                // Cancel or a cancelled lifetime during the await clears active; the result is
-                // then dropped instead of hiding a flyout the user already left or reopened.
+                // A close or a cancelled lifetime during the await drops the result instead of
+                // hiding a flyout the user already left or reopened.
                 if (!saved || !active || lifetime.IsCancellationRequested)
                 {
                     return;

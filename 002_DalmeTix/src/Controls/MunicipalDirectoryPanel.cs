@@ -210,9 +210,10 @@ internal sealed partial class MunicipalDirectoryPanel
             AddResidentFilter(tools, T("Неопределени", "Unspecified"), () => showUnspecified, value => showUnspecified = value);
         }
         // Paging moves in fixed steps of 50, matching the step-back above; Previous is shown only
-        // when offset is above 0.
-        if (offset > 0) Button(tools, T("Претходни", "Previous"), async () => { offset -= 50; await LoadAsync(); });
-        if (directory.HasMore) Button(tools, T("Следни", "Next"), async () => { offset += 50; await LoadAsync(); });
+        // when offset is above 0. A failed load puts the offset back to the page still shown.
+        int shown = offset;
+        if (offset > 0) Button(tools, T("Претходни", "Previous"), async () => { offset -= 50; try { await LoadAsync(); } catch { offset = shown; throw; } });
+        if (directory.HasMore) Button(tools, T("Следни", "Next"), async () => { offset += 50; try { await LoadAsync(); } catch { offset = shown; throw; } });
         // The empty message differs when any resident filter is off, so an empty result is not
         // mistaken for an empty directory.
         if (directory.Rows.Length == 0) body.Children.Add(new TextBlock { Text = Kind == "resident" && (!showHeads || !showMembers || !showUnspecified) ?

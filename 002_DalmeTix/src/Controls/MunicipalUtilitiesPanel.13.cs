@@ -446,14 +446,15 @@ internal sealed partial class MunicipalUtilitiesPanel
         internal async System.Threading.Tasks.Task djr()
         {
             // Previous and Next move by one CustomerPageSize and reload with the current query.
+            // A failed load puts the offset back to the page still shown.
             this.offset -= DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize;
-            await this.djn();
+            try { await this.djn(); } catch { this.offset += DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize; throw; }
         }
 
         internal async System.Threading.Tasks.Task djt()
         {
             this.offset += DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize;
-            await this.djn();
+            try { await this.djn(); } catch { this.offset -= DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize; throw; }
         }
 
         internal void CustomerChanged(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b)

@@ -210,7 +210,12 @@ namespace DalmeTix.Controls
             feedback.RegisterPropertyChangedCallback(TextBlock.TextProperty, (_, _) => feedback.Visibility = feedback.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible);
             var attemptedValue = default(Nullable<decimal>);
             var requestId = Guid.Empty;
-            var flyout = new Flyout();
+            // The form holds the rate, the input, the warning, the difference and charge, the
+            // feedback line and Save.
+            var flyout = new Flyout
+            {
+                Content = new StackPanel { Spacing = 8, Width = 320, Children = { rateLabel, input, warning, difference, amount, feedback, save } }
+            };
             var open = false;
             // The open flag is reset when the flyout closes in any way, not only after a save.
             flyout.Closed += (_, _) => open = false;

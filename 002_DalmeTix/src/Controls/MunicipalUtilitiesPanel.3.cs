@@ -241,12 +241,11 @@ internal sealed partial class MunicipalUtilitiesPanel
     {
         var settlements = catalog?.Settlements.Rows ?? [];
         var streets = catalog?.Streets.Rows ?? [];
-        // When the customer has no settlement id both fallbacks compare against null, so they only
-        // find entries whose own settlement id is null; in practice this resolves to the
-        // customer's id or null.
+        // When the customer has no settlement id, it is taken from the customer's street, or else
+        // from the settlement whose name the record holds.
         var settlementId = customer.SettlementId
-            ?? streets.FirstOrDefault(item => item.SettlementId == customer.SettlementId)?.SettlementId
-            ?? settlements.FirstOrDefault(place => place.SettlementId == customer.SettlementId)?.SettlementId;
+            ?? streets.FirstOrDefault(item => item.StreetId == customer.StreetId)?.SettlementId
+            ?? settlements.FirstOrDefault(place => string.Equals(place.Name, customer.Settlement?.Trim(), StringComparison.CurrentCultureIgnoreCase))?.SettlementId;
         var streetId = customer.StreetId;
         var houseNumber = customer.HouseNumber;
         // Records with a settlement but no street id are matched against that settlement's streets

@@ -142,9 +142,10 @@ internal sealed partial class MunicipalUtilitiesPanel
             ledgerMonth = CurrentUtilityMonth().AddMonths(-1);
         }
         // The customers/cleanliness toggle exists only on the combined panel with no explicit
-        // page. showCustomers, however, is also true when a customers page is requested directly.
+        // page, which opens on customers. showCustomers is also true when a customers page is
+        // requested directly; any other explicit page keeps its own content.
         this.hasCustomers = hasCustomers && page == null;
-        showCustomers = hasCustomers || page == "customers";
+        showCustomers = this.hasCustomers || page == "customers";
         StackPanel stackPanel = new()
         {
             Padding = new(TariffScrollGutter),

@@ -80,6 +80,7 @@ internal sealed partial class StructurePanel
             {
                 return ResponsibilityLabel(item, snapshot);
             });
+            refreshBeforeWrite = false;
             return;
         }
         var version = snapshot.StructureVersion;

@@ -127,7 +127,7 @@ internal sealed class AccessPanel(Func<string,string,string> translate,Func<stri
         mustRefresh=false;ListView();message.Text="";
         if(owner)showMunicipalities?.Invoke(cities.Select(city=>(city.Code,CityLabel(city))).ToArray(),code);
     }
-    private void Clear(string title){if(owner)message.Text="";View.Children.Clear();View.Children.Add(Text(title,21));View.Children.Add(message);}
+    private void Clear(string title){message.Text="";View.Children.Clear();View.Children.Add(Text(title,21));View.Children.Add(message);}
     private string CityLabel(City city)=>t(city.NameMk,city.NameEn)+" · "+city.Code;
     private void ListView()
     {
