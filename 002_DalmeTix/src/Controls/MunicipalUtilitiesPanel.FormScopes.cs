@@ -9,10 +9,10 @@ namespace DalmeTix.Controls;
 
 internal sealed partial class MunicipalUtilitiesPanel
 {
-    private sealed partial class lu
+    private sealed partial class CustomerTariffScope
     {
-        public DalmeTix.Controls.MunicipalUtilitiesPanel dhp;
-        public System.Action dhq;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel utilitiesPanel;
+        public System.Action backToAssignmentAction;
         public DalmeTix.Controls.MunicipalUtilitiesPanel.Customer customer;
         public System.Collections.Generic.List<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff> tariffs;
         public Microsoft.UI.Xaml.Controls.ComboBox tariffPicker;
@@ -23,7 +23,7 @@ internal sealed partial class MunicipalUtilitiesPanel
         public System.Nullable<System.Guid> request;
         public System.Func<System.Threading.Tasks.Task> saveAssignment;
 
-        internal void dhr(
+        internal void FillTariffPicker(
           System.Nullable<System.Guid> selectTariff = default (System.Nullable<System.Guid>))
         {
             DalmeTix.Controls.MunicipalUtilitiesPanel.TariffFilter filter = new DalmeTix.Controls.MunicipalUtilitiesPanel.TariffFilter();
@@ -48,7 +48,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             Microsoft.UI.Xaml.Controls.ItemCollection items = this.tariffPicker.Items;
             Microsoft.UI.Xaml.Controls.ComboBoxItem comboBoxItem = new Microsoft.UI.Xaml.Controls.ComboBoxItem();
             // "No tariff" is always index 0, ahead of the sorted tariffs.
-            comboBoxItem.Content = (object) this.dhp.T("Без тарифа", "No tariff");
+            comboBoxItem.Content = (object) this.utilitiesPanel.T("Без тарифа", "No tariff");
             items.Add((object) comboBoxItem);
             filter.month = DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective);
             // Only tariffs of the customer's kind that are valid from the chosen month or earlier
@@ -77,17 +77,17 @@ internal sealed partial class MunicipalUtilitiesPanel
         /// Both selection handlers rebuild the list, because a change of month changes which
         /// tariffs pass the filter.
         /// </summary>
-        internal void dhs(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b)
+        internal void OnMonthChanged(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b)
         {
-            this.dhr();
+            this.FillTariffPicker();
         }
 
-        internal void dht(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b)
+        internal void OnYearChanged(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b)
         {
-            this.dhr();
+            this.FillTariffPicker();
         }
 
-        internal void dhu(System.Collections.Generic.Dictionary<string, object> fields)
+        internal void SetAssignmentFields(System.Collections.Generic.Dictionary<string, object> fields)
         {
             Microsoft.UI.Xaml.Controls.ComboBoxItem selectedItem = this.tariffPicker.SelectedItem as Microsoft.UI.Xaml.Controls.ComboBoxItem;
             // An empty selection is reported as a format error instead of saving a missing tariff.
@@ -100,7 +100,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             fields["tariffFrom"] = (object) DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective);
         }
 
-        internal void dhv()
+        internal void CloseCreation()
         {
             // Leaving the creation view drops its fields and request key. A later save then goes
             // through saveAssignment.
@@ -112,16 +112,16 @@ internal sealed partial class MunicipalUtilitiesPanel
             this.tariffPicker.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);
         }
 
-        internal void dhw(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
+        internal void OnAddTariffClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
         {
             // Ignored while a save is in progress, so the view cannot switch under a running
             // request.
-            if (this.dhp.busy)
+            if (this.utilitiesPanel.busy)
                 return;
             // The new tariff form is prefilled with the customer's kind and the chosen month.
-            this.newTariffFields = this.dhp.TariffFields(this.creation, null, false, this.customer.Kind, new System.Nullable<System.DateOnly>(DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective)));
+            this.newTariffFields = this.utilitiesPanel.TariffFields(this.creation, null, false, this.customer.Kind, new System.Nullable<System.DateOnly>(DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective)));
             this.request = new System.Nullable<System.Guid>(System.Guid.NewGuid());
-            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(this.creation, this.dhp.T("Назад кон тарифата", "Back to assignment"), this.dhq ?? (this.dhq = new System.Action(this.BackToAssignment)));
+            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(this.creation, this.utilitiesPanel.T("Назад кон тарифата", "Back to assignment"), this.backToAssignmentAction ?? (this.backToAssignmentAction = new System.Action(this.BackToAssignment)));
             this.assignment.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
             this.creation.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
         }
@@ -129,12 +129,12 @@ internal sealed partial class MunicipalUtilitiesPanel
         internal void BackToAssignment()
         {
             // Going back is blocked while busy, for the same reason as opening the form.
-            if (this.dhp.busy)
+            if (this.utilitiesPanel.busy)
                 return;
-            this.dhv();
+            this.CloseCreation();
         }
 
-        internal async System.Threading.Tasks.Task<bool> dhy()
+        internal async System.Threading.Tasks.Task<bool> SaveTariffOrAssignmentAsync()
         {
             DalmeTix.Controls.MunicipalUtilitiesPanel.TariffMatch created = new DalmeTix.Controls.MunicipalUtilitiesPanel.TariffMatch();
             if (this.newTariffFields == null)
@@ -143,15 +143,15 @@ internal sealed partial class MunicipalUtilitiesPanel
                 return true;
             }
             // The same request Guid is sent on every save from one open creation form, and a new
-            // one is made each time the form opens (see dhw).
-            System.Text.Json.JsonElement result = await this.dhp.workspace.WriteAsync("utilities.tariffs.save", this.newTariffFields(), this.dhp.lifetime.Token, this.request);
+            // one is made each time the form opens (see OnAddTariffClick).
+            System.Text.Json.JsonElement result = await this.utilitiesPanel.workspace.WriteAsync("utilities.tariffs.save", this.newTariffFields(), this.utilitiesPanel.lifetime.Token, this.request);
             // A reply without a "recordId" Guid is treated as invalid. Nothing has changed locally
             // yet, so the picker and the view stay as they were.
             if (!result.TryGetProperty("recordId", out System.Text.Json.JsonElement recordId) || !recordId.TryGetGuid(out created.id))
                 throw new DalmeTix.Services.XNetApiException("invalid-response");
             // The full tariff list is fetched again instead of adding the new record locally. If
             // the refreshed list lacks the created id, the response counts as invalid.
-            DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff[] array = await this.dhp.FetchTariffsAsync();
+            DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff[] array = await this.utilitiesPanel.FetchTariffsAsync();
             this.tariffs.Clear();
             this.tariffs.AddRange((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>) array);
             DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff tariff = System.Linq.Enumerable.FirstOrDefault<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>) this.tariffs, new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, bool>(created.Matches)) ?? throw new DalmeTix.Services.XNetApiException("invalid-response");
@@ -164,10 +164,10 @@ internal sealed partial class MunicipalUtilitiesPanel
                 this.effective.Item2.SelectedIndex = tariff.ValidFrom.Year - DalmeTix.Controls.MunicipalUtilitiesPanel.FirstUtilityYear;
                 this.effective.Item1.SelectedIndex = tariff.ValidFrom.Month - 1;
             }
-            // dhr runs before dhv so that the picker is rebuilt with the new tariff selected.
+            // FillTariffPicker runs before CloseCreation so that the picker is rebuilt with the new tariff selected.
             // Focus then returns to that picker.
-            this.dhr(new System.Nullable<System.Guid>(created.id));
-            this.dhv();
+            this.FillTariffPicker(new System.Nullable<System.Guid>(created.id));
+            this.CloseCreation();
             // Returns false after creating a tariff, which leaves the user on the assignment view.
             // Returns true only after saving the assignment.
             bool flag1 = false;
@@ -178,7 +178,7 @@ internal sealed partial class MunicipalUtilitiesPanel
     private sealed class TariffFilter
     {
         public System.DateOnly month;
-        public DalmeTix.Controls.MunicipalUtilitiesPanel.lu owner;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerTariffScope owner;
 
         internal bool Matches(DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff tariff)
         {
@@ -198,53 +198,53 @@ internal sealed partial class MunicipalUtilitiesPanel
         }
     }
 
-    private sealed class mb
+    private sealed class BillsScope
     {
-        public DalmeTix.Controls.MunicipalUtilitiesPanel dik;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel utilitiesPanel;
         public Microsoft.UI.Xaml.Controls.Button prepare;
         public DalmeTix.Controls.MunicipalUtilitiesPanel.Ledger data;
 
-        internal void dil(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
+        internal void OnPrepareClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
         {
-            _ = this.dik.RunAsync(() => this.dik.Prepare(this.prepare));
+            _ = this.utilitiesPanel.RunAsync(() => this.utilitiesPanel.Prepare(this.prepare));
         }
     }
 
-    private sealed class mc
+    private sealed class BillScope
     {
         public DalmeTix.Controls.MunicipalUtilitiesPanel.Bill bill;
-        public DalmeTix.Controls.MunicipalUtilitiesPanel.mb dim;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.BillsScope billsScope;
         public System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery, bool> deliveryFilter;
 
         /// <summary>
         /// Deliveries, payments and debt marks are tied to a bill only by BillId.
         /// </summary>
-        internal bool dio(DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery delivery)
+        internal bool DeliveryMatches(DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery delivery)
         {
             return delivery.BillId == this.bill.Id;
         }
 
-        internal System.Func<System.Threading.Tasks.Task> dip(Microsoft.UI.Xaml.Controls.StackPanel form)
+        internal System.Func<System.Threading.Tasks.Task> DeliveryForm(Microsoft.UI.Xaml.Controls.StackPanel form)
         {
-            return this.dim.dik.BillingDeliveryForm(form, this.bill);
+            return this.billsScope.utilitiesPanel.BillingDeliveryForm(form, this.bill);
         }
 
-        internal System.Func<System.Threading.Tasks.Task> diq(Microsoft.UI.Xaml.Controls.StackPanel form)
+        internal System.Func<System.Threading.Tasks.Task> CreditForm(Microsoft.UI.Xaml.Controls.StackPanel form)
         {
-            return this.dim.dik.BillingCreditForm(form, this.bill);
+            return this.billsScope.utilitiesPanel.BillingCreditForm(form, this.bill);
         }
 
-        internal bool dir(DalmeTix.Controls.MunicipalUtilitiesPanel.Payment payment)
+        internal bool PaymentMatches(DalmeTix.Controls.MunicipalUtilitiesPanel.Payment payment)
         {
             return payment.BillId == this.bill.Id;
         }
 
-        internal bool dis(DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDebtMark item)
+        internal bool DebtMarkMatches(DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDebtMark item)
         {
             return item.BillId == this.bill.Id;
         }
 
-        internal System.Func<System.Threading.Tasks.Task> dit(Microsoft.UI.Xaml.Controls.StackPanel form)
+        internal System.Func<System.Threading.Tasks.Task> DiscardForm(Microsoft.UI.Xaml.Controls.StackPanel form)
         {
             DalmeTix.Controls.MunicipalUtilitiesPanel.DiscardRequest discard = new DalmeTix.Controls.MunicipalUtilitiesPanel.DiscardRequest();
             discard.owner = this;
@@ -255,60 +255,60 @@ internal sealed partial class MunicipalUtilitiesPanel
         }
     }
 
-    private sealed class md
+    private sealed class BillDocumentScope
     {
         public Microsoft.UI.Xaml.Controls.Button view;
-        public DalmeTix.Controls.MunicipalUtilitiesPanel.mc diu;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.BillScope billScope;
 
-        internal void div(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
+        internal void OnOpenDocumentClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
         {
             // A ledger without deliveries shows the bill with an empty delivery list. The filter
             // delegate is created once and cached.
-            this.diu.dim.dik.ShowBillDocument(this.view, this.diu.bill, System.Linq.Enumerable.ToArray<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>(System.Linq.Enumerable.Where<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>) (this.diu.dim.data.Deliveries ?? System.Array.Empty<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>()), this.diu.deliveryFilter ?? (this.diu.deliveryFilter = new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery, bool>((DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery delivery) => delivery.BillId == this.diu.bill.Id)))));
+            this.billScope.billsScope.utilitiesPanel.ShowBillDocument(this.view, this.billScope.bill, System.Linq.Enumerable.ToArray<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>(System.Linq.Enumerable.Where<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>) (this.billScope.billsScope.data.Deliveries ?? System.Array.Empty<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>()), this.billScope.deliveryFilter ?? (this.billScope.deliveryFilter = new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery, bool>((DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery delivery) => delivery.BillId == this.billScope.bill.Id)))));
         }
     }
 
-    private sealed class me
+    private sealed class DebtStatusScope
     {
         public DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDebtMark mark;
-        public DalmeTix.Controls.MunicipalUtilitiesPanel.md diw;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.BillDocumentScope documentScope;
 
-        internal System.Func<System.Threading.Tasks.Task> dix(Microsoft.UI.Xaml.Controls.StackPanel form)
+        internal System.Func<System.Threading.Tasks.Task> DebtForm(Microsoft.UI.Xaml.Controls.StackPanel form)
         {
-            return this.diw.diu.dim.dik.BillingDebtForm(form, this.diw.diu.bill, this.mark);
+            return this.documentScope.billScope.billsScope.utilitiesPanel.BillingDebtForm(form, this.documentScope.billScope.bill, this.mark);
         }
     }
 
     private sealed class DiscardRequest
     {
         public System.Guid request;
-        public DalmeTix.Controls.MunicipalUtilitiesPanel.mc owner;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.BillScope owner;
 
         internal System.Threading.Tasks.Task Save()
         {
-            return this.owner.dim.dik.SaveAsync("ledger.discard", (object) new { id = this.owner.bill.Id }, this.request);
+            return this.owner.billsScope.utilitiesPanel.SaveAsync("ledger.discard", (object) new { id = this.owner.bill.Id }, this.request);
         }
     }
 
-    private sealed class mg
+    private sealed class PaymentScope
     {
         public DalmeTix.Controls.MunicipalUtilitiesPanel.Bill bill;
-        public DalmeTix.Controls.MunicipalUtilitiesPanel dja;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel utilitiesPanel;
 
-        internal bool djb(DalmeTix.Controls.MunicipalUtilitiesPanel.Payment payment)
+        internal bool PaymentMatches(DalmeTix.Controls.MunicipalUtilitiesPanel.Payment payment)
         {
             return payment.BillId == this.bill.Id;
         }
 
-        internal System.Func<System.Threading.Tasks.Task> djc(Microsoft.UI.Xaml.Controls.StackPanel form)
+        internal System.Func<System.Threading.Tasks.Task> RecordPaymentForm(Microsoft.UI.Xaml.Controls.StackPanel form)
         {
-            return this.dja.PaymentForm(form, this.bill);
+            return this.utilitiesPanel.PaymentForm(form, this.bill);
         }
     }
 
-    private sealed class mi
+    private sealed class CustomerPickerScope
     {
-        public DalmeTix.Controls.MunicipalUtilitiesPanel djf;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel utilitiesPanel;
         public System.Func<Microsoft.UI.Xaml.Controls.StackPanel, DalmeTix.Controls.MunicipalUtilitiesPanel.Customer, System.Func<System.Threading.Tasks.Task>> create;
         public Microsoft.UI.Xaml.Controls.Button button;
         public System.Func<System.Threading.Tasks.Task> showPicker;
@@ -316,19 +316,19 @@ internal sealed partial class MunicipalUtilitiesPanel
         /// <summary>
         /// The picker is opened through RunAsync, and the delegate is cached for later clicks.
         /// </summary>
-        internal async void djh(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
+        internal async void OnButtonClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
         {
-            await this.djf.RunAsync(this.showPicker ?? (this.showPicker = new System.Func<System.Threading.Tasks.Task>(this.ShowPickerAsync)));
+            await this.utilitiesPanel.RunAsync(this.showPicker ?? (this.showPicker = new System.Func<System.Threading.Tasks.Task>(this.ShowPickerAsync)));
         }
 
         internal async System.Threading.Tasks.Task ShowPickerAsync()
         {
-            DalmeTix.Controls.MunicipalUtilitiesPanel.mj mjVar = new DalmeTix.Controls.MunicipalUtilitiesPanel.mj();
-            mjVar.djj = this;
+            DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPicker customerPicker = new DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPicker();
+            customerPicker.buttonScope = this;
             Microsoft.UI.Xaml.Controls.StackPanel element = new Microsoft.UI.Xaml.Controls.StackPanel();
             element.Spacing = 8.0;
             element.Width = 360.0;
-            mjVar.popup = new Microsoft.UI.Xaml.Controls.Flyout()
+            customerPicker.popup = new Microsoft.UI.Xaml.Controls.Flyout()
             {
                 Content = ((Microsoft.UI.Xaml.UIElement) new Microsoft.UI.Xaml.Controls.ScrollViewer()
                 {
@@ -337,88 +337,88 @@ internal sealed partial class MunicipalUtilitiesPanel
                 })
             };
             // The search text is limited to 120 characters.
-            mjVar.search = DalmeTix.Controls.MunicipalUtilitiesPanel.Field(element, this.djf.T("Име, адреса или водомер", "Name, address or meter"), 120);
-            mjVar.picker = new Microsoft.UI.Xaml.Controls.ComboBox()
+            customerPicker.search = DalmeTix.Controls.MunicipalUtilitiesPanel.Field(element, this.utilitiesPanel.T("Име, адреса или водомер", "Name, address or meter"), 120);
+            customerPicker.picker = new Microsoft.UI.Xaml.Controls.ComboBox()
             {
-                Header = ((object) this.djf.T("Корисник", "Customer")),
+                Header = ((object) this.utilitiesPanel.T("Корисник", "Customer")),
                 HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch
             };
-            mjVar.fields = new Microsoft.UI.Xaml.Controls.StackPanel()
+            customerPicker.fields = new Microsoft.UI.Xaml.Controls.StackPanel()
             {
                 Spacing = 8.0
             };
-            mjVar.feedback = DalmeTix.Controls.MunicipalUtilitiesPanel.Text("", 14);
+            customerPicker.feedback = DalmeTix.Controls.MunicipalUtilitiesPanel.Text("", 14);
             // Paging starts at offset 0 with no query, so the first load lists customers
             // unfiltered.
-            mjVar.offset = 0;
-            mjVar.hasMore = false;
-            mjVar.query = ((string) null);
+            customerPicker.offset = 0;
+            customerPicker.hasMore = false;
+            customerPicker.query = ((string) null);
             Microsoft.UI.Xaml.Controls.StackPanel panel = new Microsoft.UI.Xaml.Controls.StackPanel();
             panel.Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal;
             panel.Spacing = 4.0;
-            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.djf.T("Пребарај", "Search"), new System.Action(mjVar.djo));
-            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.djf.T("Претходни", "Previous"), new System.Action(mjVar.djq));
-            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.djf.T("Следни", "Next"), new System.Action(mjVar.djs));
+            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.utilitiesPanel.T("Пребарај", "Search"), new System.Action(customerPicker.Search));
+            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.utilitiesPanel.T("Претходни", "Previous"), new System.Action(customerPicker.ShowPrevious));
+            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.utilitiesPanel.T("Следни", "Next"), new System.Action(customerPicker.ShowNext));
             element.Children.Add((Microsoft.UI.Xaml.UIElement) panel);
-            element.Children.Add((Microsoft.UI.Xaml.UIElement) mjVar.picker);
-            element.Children.Add((Microsoft.UI.Xaml.UIElement) mjVar.fields);
-            element.Children.Add((Microsoft.UI.Xaml.UIElement) mjVar.feedback);
+            element.Children.Add((Microsoft.UI.Xaml.UIElement) customerPicker.picker);
+            element.Children.Add((Microsoft.UI.Xaml.UIElement) customerPicker.fields);
+            element.Children.Add((Microsoft.UI.Xaml.UIElement) customerPicker.feedback);
             // The handler is attached before the first load, so the fields can be built from the
             // loaded selection.
-            mjVar.picker.SelectionChanged += new Microsoft.UI.Xaml.Controls.SelectionChangedEventHandler(mjVar.CustomerChanged);
+            customerPicker.picker.SelectionChanged += new Microsoft.UI.Xaml.Controls.SelectionChangedEventHandler(customerPicker.CustomerChanged);
             // The first page loads before the popup shows. It is not shown if the panel's lifetime
             // ended meanwhile.
-            await mjVar.djn();
-            if (!this.djf.lifetime.IsCancellationRequested)
-                mjVar.popup.ShowAt((Microsoft.UI.Xaml.FrameworkElement) this.button);
+            await customerPicker.LoadPageAsync();
+            if (!this.utilitiesPanel.lifetime.IsCancellationRequested)
+                customerPicker.popup.ShowAt((Microsoft.UI.Xaml.FrameworkElement) this.button);
         }
     }
 
-    private sealed class ml
+    private sealed class CustomerSaveScope
     {
-        public DalmeTix.Controls.MunicipalUtilitiesPanel.mj djv;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPicker customerPicker;
         public System.Func<System.Threading.Tasks.Task> save;
 
         /// <summary>
         /// Saves through RunAsync with the picker's feedback line; the picker closes after a save.
         /// </summary>
-        internal void djx()
+        internal void SaveAndClose()
         {
-            _ = this.djv.djj.djf.RunAsync(async () =>
+            _ = this.customerPicker.buttonScope.utilitiesPanel.RunAsync(async () =>
             {
                 await this.save();
-                this.djv.popup.Hide();
-            }, this.djv.feedback);
+                this.customerPicker.popup.Hide();
+            }, this.customerPicker.feedback);
         }
     }
 
-    private sealed partial class mj
+    private sealed partial class CustomerPicker
     {
         /// <summary>
         /// Loads the page of customers at offset for the query; a customer's Tag is the record
         /// the form is built for.
         /// </summary>
-        internal async System.Threading.Tasks.Task djn()
+        internal async System.Threading.Tasks.Task LoadPageAsync()
         {
-            DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPage page = await this.djj.djf.FetchCustomerPageAsync(this.offset, this.query);
+            DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPage page = await this.buttonScope.utilitiesPanel.FetchCustomerPageAsync(this.offset, this.query);
             this.hasMore = page.HasMore;
             this.picker.Items.Clear();
             foreach (DalmeTix.Controls.MunicipalUtilitiesPanel.Customer customer in page.Rows)
                 this.picker.Items.Add(new Microsoft.UI.Xaml.Controls.ComboBoxItem { Content = $"{customer.Name} · {customer.Settlement} {customer.Address}", Tag = customer });
-            this.feedback.Text = page.Rows.Length == 0 ? this.djj.djf.T("Нема корисници за прикажување.", "There are no customers to display.") : "";
+            this.feedback.Text = page.Rows.Length == 0 ? this.buttonScope.utilitiesPanel.T("Нема корисници за прикажување.", "There are no customers to display.") : "";
         }
 
-        internal void djo() => _ = this.djj.djf.RunAsync(this.djk ??= this.djp, this.feedback);
+        internal void Search() => _ = this.buttonScope.utilitiesPanel.RunAsync(this.searchAction ??= this.SearchAsync, this.feedback);
 
         /// <summary>Previous stops at the first page and Next at the last one.</summary>
-        internal void djq()
+        internal void ShowPrevious()
         {
-            if (this.offset > 0) _ = this.djj.djf.RunAsync(this.djl ??= this.djr, this.feedback);
+            if (this.offset > 0) _ = this.buttonScope.utilitiesPanel.RunAsync(this.previousAction ??= this.ShowPreviousAsync, this.feedback);
         }
 
-        internal void djs()
+        internal void ShowNext()
         {
-            if (this.hasMore) _ = this.djj.djf.RunAsync(this.djm ??= this.djt, this.feedback);
+            if (this.hasMore) _ = this.buttonScope.utilitiesPanel.RunAsync(this.nextAction ??= this.ShowNextAsync, this.feedback);
         }
 
         public int offset;
@@ -429,32 +429,32 @@ internal sealed partial class MunicipalUtilitiesPanel
         public Microsoft.UI.Xaml.Controls.TextBox search;
         public Microsoft.UI.Xaml.Controls.TextBlock feedback;
         public Microsoft.UI.Xaml.Controls.Flyout popup;
-        public DalmeTix.Controls.MunicipalUtilitiesPanel.mi djj;
-        public System.Func<System.Threading.Tasks.Task> djk;
-        public System.Func<System.Threading.Tasks.Task> djl;
-        public System.Func<System.Threading.Tasks.Task> djm;
+        public DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPickerScope buttonScope;
+        public System.Func<System.Threading.Tasks.Task> searchAction;
+        public System.Func<System.Threading.Tasks.Task> previousAction;
+        public System.Func<System.Threading.Tasks.Task> nextAction;
 
-        internal async System.Threading.Tasks.Task djp()
+        internal async System.Threading.Tasks.Task SearchAsync()
         {
             this.offset = 0;
             // A blank search is sent as a null query. A new search always restarts at the first
             // page.
             this.query = string.IsNullOrWhiteSpace(this.search.Text) ? (string) null : this.search.Text.Trim();
-            await this.djn();
+            await this.LoadPageAsync();
         }
 
-        internal async System.Threading.Tasks.Task djr()
+        internal async System.Threading.Tasks.Task ShowPreviousAsync()
         {
             // Previous and Next move by one CustomerPageSize and reload with the current query.
             // A failed load puts the offset back to the page still shown.
             this.offset -= DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize;
-            try { await this.djn(); } catch { this.offset += DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize; throw; }
+            try { await this.LoadPageAsync(); } catch { this.offset += DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize; throw; }
         }
 
-        internal async System.Threading.Tasks.Task djt()
+        internal async System.Threading.Tasks.Task ShowNextAsync()
         {
             this.offset += DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize;
-            try { await this.djn(); } catch { this.offset -= DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize; throw; }
+            try { await this.LoadPageAsync(); } catch { this.offset -= DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPageSize; throw; }
         }
 
         internal void CustomerChanged(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b)
@@ -464,12 +464,12 @@ internal sealed partial class MunicipalUtilitiesPanel
             DalmeTix.Controls.MunicipalUtilitiesPanel.Customer customer = tag as DalmeTix.Controls.MunicipalUtilitiesPanel.Customer;
             if (customer == null)
                 return;
-            DalmeTix.Controls.MunicipalUtilitiesPanel.ml mlVar = new DalmeTix.Controls.MunicipalUtilitiesPanel.ml();
-            mlVar.djv = this;
+            DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerSaveScope saveScope = new DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerSaveScope();
+            saveScope.customerPicker = this;
             // The create callback builds the customer-specific fields into the form and returns
             // the save action that the Save button runs.
-            mlVar.save = this.djj.create(this.fields, customer);
-            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(this.fields, this.djj.djf.T("Зачувај", "Save"), new System.Action(mlVar.djx));
+            saveScope.save = this.buttonScope.create(this.fields, customer);
+            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(this.fields, this.buttonScope.utilitiesPanel.T("Зачувај", "Save"), new System.Action(saveScope.SaveAndClose));
         }
     }
 }

@@ -141,8 +141,8 @@ namespace DalmeTix.Controls
             CultureInfo culture,
             Action<decimal> saved)
         {
-            mu scope = new() { dlb = this, customer = customer, month = month, context = context, previous = previous, culture = culture, saved = saved };
-            Task SaveReadingAsync() => scope.mh();
+            ReadingFlyoutScope scope = new() { utilitiesPanel = this, customer = customer, month = month, context = context, previous = previous, culture = culture, saved = saved };
+            Task SaveReadingAsync() => scope.SubmitAsync();
             var rateLabel = new TextBlock { Foreground = new SolidColorBrush(Colors.Gray) };
             var input = new TextBox { AcceptsReturn = false };
             var warning = new Grid
@@ -221,7 +221,7 @@ namespace DalmeTix.Controls
             flyout.Closed += (_, _) => open = false;
 
             save.Click += async (_, _) => await SaveReadingAsync();
-            (scope.rateLabel, scope.input, scope.feedback, scope.flyout, scope.save, scope.dlk) = (rateLabel, input, feedback, flyout, save, updateAmount);
+            (scope.rateLabel, scope.input, scope.feedback, scope.flyout, scope.save, scope.evaluate) = (rateLabel, input, feedback, flyout, save, updateAmount);
             return flyout;
         }
 

@@ -10,13 +10,13 @@ namespace DalmeTix.Controls;
 
 internal sealed partial class MunicipalUtilitiesPanel
 {
-    private sealed partial class mu
+    private sealed partial class ReadingFlyoutScope
     {
-        public MunicipalUtilitiesPanel dlb;
+        public MunicipalUtilitiesPanel utilitiesPanel;
         public bool open;
-        public Func<Task> dlf;
-        public Func<Task> dlm;
-        public Action dlk;
+        public Func<Task> readContextAction;
+        public Func<Task> saveAction;
+        public Action evaluate;
         public Customer customer;
         public DateOnly month;
         public ReadingContext? context;
@@ -31,17 +31,17 @@ internal sealed partial class MunicipalUtilitiesPanel
         public decimal? attemptedValue;
         public Guid requestId;
 
-        internal async void me()
+        internal async void LoadContext()
         {
-            // open is set before loading so that mf can tell whether the flyout is still open when
+            // open is set before loading so that ReadContextAsync can tell whether the flyout is still open when
             // the reply arrives.
             open = true;
-            await dlb.RunAsync(dlf ??= mf, feedback);
+            await utilitiesPanel.RunAsync(readContextAction ??= ReadContextAsync, feedback);
         }
 
-        internal async Task mf()
+        internal async Task ReadContextAsync()
         {
-            JsonElement result = await dlb.workspace.ReadAsync("utilities.ledger.reading.context", dlb.lifetime.Token, new
+            JsonElement result = await utilitiesPanel.workspace.ReadAsync("utilities.ledger.reading.context", utilitiesPanel.lifetime.Token, new
             {
                 entryId = customer.EntryId,
                 kind = customer.Kind,
@@ -50,25 +50,25 @@ internal sealed partial class MunicipalUtilitiesPanel
             });
             // The context reply may arrive after the flyout was closed or the panel disposed; its
             // result is dropped then so closed controls are not filled.
-            if (!open || dlb.lifetime.IsCancellationRequested)
+            if (!open || utilitiesPanel.lifetime.IsCancellationRequested)
             {
                 return;
             }
             context = JsonSerializer.Deserialize<ReadingContext>(result, StructureWorkspace.Json) ?? throw new XNetApiException("invalid-response");
-            previous.Text = (context.PreviousValue is decimal previousValue) ? string.Concat(previousValue.ToString("0.##", culture), " m³ · ", context.PreviousDay?.ToString("d", culture)) : dlb.T("Нема читање", "No reading");
-            rateLabel.Text = (context.WaterRate is decimal waterRate) ? $"{context.TariffName} · {waterRate.ToString("0.00####", culture)} {dlb.T("ден/m³", "MKD/m³")}" : dlb.T("Нема важечка цена за вода со водомер.", "No effective metered-water rate.");
+            previous.Text = (context.PreviousValue is decimal previousValue) ? string.Concat(previousValue.ToString("0.##", culture), " m³ · ", context.PreviousDay?.ToString("d", culture)) : utilitiesPanel.T("Нема читање", "No reading");
+            rateLabel.Text = (context.WaterRate is decimal waterRate) ? $"{context.TariffName} · {waterRate.ToString("0.00####", culture)} {utilitiesPanel.T("ден/m³", "MKD/m³")}" : utilitiesPanel.T("Нема важечка цена за вода со водомер.", "No effective metered-water rate.");
             // An existing reading for the month is shown for editing; with none the box starts
             // empty.
             input.Text = context.Current?.Value.ToString("0.##", culture) ?? "";
             // Input stays disabled until the context has loaded, because the save path reads
             // context.Current.
             input.IsEnabled = true;
-            dlk();
+            evaluate();
             input.Focus(FocusState.Programmatic);
             input.SelectAll();
         }
 
-        internal async Task mg()
+        internal async Task WriteReadingAsync()
         {
             if (!TryReadingAmount(input.Text, out decimal value))
             {
@@ -87,7 +87,7 @@ internal sealed partial class MunicipalUtilitiesPanel
                     // stays idempotent.
                     requestId = Guid.NewGuid();
                 }
-                JsonElement response = await dlb.workspace.WriteAsync("utilities.ledger.reading.save", new
+                JsonElement response = await utilitiesPanel.workspace.WriteAsync("utilities.ledger.reading.save", new
                 {
                     entryId = customer.EntryId,
                     kind = customer.Kind,
@@ -96,7 +96,7 @@ internal sealed partial class MunicipalUtilitiesPanel
                     value = value,
                     replacingId = current?.Id,
                     replacingVersion = current?.Version ?? 0L
-                }, dlb.lifetime.Token, requestId);
+                }, utilitiesPanel.lifetime.Token, requestId);
                 ReadingReceipt readingReceipt = response.Deserialize<ReadingReceipt>(StructureWorkspace.Json);
                 // A receipt without a record id or with a version of zero or below is treated as a
                 // failed save rather than a success.
@@ -107,7 +107,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             }
             // Cancellation is checked after the write, so a panel torn down mid-save does not hide
             // the flyout or raise saved.
-            if (dlb.lifetime.IsCancellationRequested)
+            if (utilitiesPanel.lifetime.IsCancellationRequested)
             {
                 return;
             }
@@ -115,7 +115,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             saved(value);
         }
 
-        internal async Task mh()
+        internal async Task SubmitAsync()
         {
             // Ignores the request while context is still loading or save is disabled, for example
             // from a key press that bypasses the button.
@@ -123,7 +123,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             {
                 return;
             }
-            await dlb.RunAsync(dlm ??= mg, feedback);
+            await utilitiesPanel.RunAsync(saveAction ??= WriteReadingAsync, feedback);
         }
     }
 
@@ -436,12 +436,5 @@ internal sealed partial class MunicipalUtilitiesPanel
         public (string Title, decimal? Value)[] rates;
 
         public StackPanel form;
-    }
-
-    private sealed partial class ne
-    {
-        public MunicipalUtilitiesPanel dmq;
-
-        public Button anchor;
     }
 }

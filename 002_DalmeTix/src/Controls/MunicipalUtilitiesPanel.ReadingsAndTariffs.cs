@@ -279,9 +279,9 @@ internal sealed partial class MunicipalUtilitiesPanel
 
         // The closure loads the month's context when the flyout opens and saves the reading with
         // the replaced reading's id and version; Evaluate is its update of the figures.
-        mu scope = new() { dlb = this, customer = customer, month = month, culture = culture, previous = previous, rateLabel = rateLabel, input = input, feedback = feedback, flyout = flyout, saved = saved, save = save };
-        scope.dlk = Evaluate;
-        flyout.Opened += (_, _) => { UpdateContent(); scope.me(); };
+        ReadingFlyoutScope scope = new() { utilitiesPanel = this, customer = customer, month = month, culture = culture, previous = previous, rateLabel = rateLabel, input = input, feedback = feedback, flyout = flyout, saved = saved, save = save };
+        scope.evaluate = Evaluate;
+        flyout.Opened += (_, _) => { UpdateContent(); scope.LoadContext(); };
         flyout.Closed += (_, _) => scope.open = false;
 
         void UpdateContent()
@@ -325,7 +325,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             save.IsEnabled = input.IsEnabled;
         }
 
-        save.Click += async (_, _) => await scope.mh();
+        save.Click += async (_, _) => await scope.SubmitAsync();
         input.TextChanged += (_, _) => { if (scope.open) Evaluate(); };
         input.PreviewKeyDown += (_, args) =>
         {

@@ -31,13 +31,13 @@ internal sealed partial class MunicipalUtilitiesPanel
         // The form's state lives in its closure: the tariff list follows the chosen month, "+"
         // opens the new-tariff form, and the returned save creates a tariff or sends the
         // assignment.
-        var scope = new lu { dhp = this, customer = customer, tariffs = tariffs, tariffPicker = tariffPicker, effective = effective, assignment = assignment, creation = creation };
-        scope.saveAssignment = CustomerCellSave(customer, scope.dhu);
-        effective.month.SelectionChanged += scope.dhs;
-        effective.year.SelectionChanged += scope.dht;
-        addTariff.Click += scope.dhw;
-        scope.dhr();
-        return scope.dhy;
+        var scope = new CustomerTariffScope { utilitiesPanel = this, customer = customer, tariffs = tariffs, tariffPicker = tariffPicker, effective = effective, assignment = assignment, creation = creation };
+        scope.saveAssignment = CustomerCellSave(customer, scope.SetAssignmentFields);
+        effective.month.SelectionChanged += scope.OnMonthChanged;
+        effective.year.SelectionChanged += scope.OnYearChanged;
+        addTariff.Click += scope.OnAddTariffClick;
+        scope.FillTariffPicker();
+        return scope.SaveTariffOrAssignmentAsync;
     }
 
     private Func<Task> CustomerCellSave(Customer customer, Action<Dictionary<string, object>> update)
@@ -123,8 +123,8 @@ internal sealed partial class MunicipalUtilitiesPanel
     private void ShowBills(Ledger data)
     {
         var prepare = new Button { Content = T("Подготви пресметка", "Prepare billing") };
-        var ledger = new mb { dik = this, prepare = prepare, data = data };
-        prepare.Click += ledger.dil;
+        var ledger = new BillsScope { utilitiesPanel = this, prepare = prepare, data = data };
+        prepare.Click += ledger.OnPrepareClick;
         content.Children.Add(prepare);
         CustomerFormButton(T("Основа за наплата", "Billing basis"), BillingBasisForm);
         CustomerFormButton(T("Внеси читање со датум", "Record dated reading"), DatedReadingForm);
@@ -138,7 +138,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             .ThenBy(bill => bill.Document?.Number, StringComparer.Ordinal))
         {
             var card = LedgerCard(bill.Name);
-            var scope = new mc { bill = bill, dim = ledger };
+            var scope = new BillScope { bill = bill, billsScope = ledger };
             if (bill.Document is { } document)
             {
                 card.Children.Add(Text($"{document.Number} · {document.Issuer.Name} · {document.From:d}–{document.Through:d} · {Money(bill.Total)}"));
@@ -146,25 +146,25 @@ internal sealed partial class MunicipalUtilitiesPanel
                 // been credited. Both show a label.
                 if (document.OriginalId is not null || corrected.Contains(bill.Id)) card.Children.Add(Text(document.OriginalId is null ? T("Сторнирана", "Credited") : T("Сторно", "Credit note")));
                 var debtView = new Button { Content = T("Отвори документ", "Open document") };
-                var view = new md { view = debtView, diu = scope };
-                debtView.Click += view.div;
+                var view = new BillDocumentScope { view = debtView, billScope = scope };
+                debtView.Click += view.OnOpenDocumentClick;
                 card.Children.Add(debtView);
-                FormButton(card, T("Евидентирај достава", "Record delivery"), scope.dip);
+                FormButton(card, T("Евидентирај достава", "Record delivery"), scope.DeliveryForm);
                 // A credit note or debt status is offered only for an original bill that is not
                 // yet credited. Credit notes and credited bills get neither.
                 if (document.OriginalId is null && !corrected.Contains(bill.Id))
                 {
-                    FormButton(card, T("Издај сторно", "Issue credit note"), scope.diq);
-                    var paid = data.Payments.Where(scope.dir).Sum(payment => payment.Amount);
+                    FormButton(card, T("Издај сторно", "Issue credit note"), scope.CreditForm);
+                    var paid = data.Payments.Where(scope.PaymentMatches).Sum(payment => payment.Amount);
                     // A bill is overdue only when its due date is strictly before today and
                     // payments do not cover its total. Bills with no due date are never overdue.
                     if (document.DueOn is { } due && due < DateOnly.FromDateTime(DateTime.Today) && bill.Total > paid)
                     {
                         // DebtMarks may be null, in which case no status line is shown. The button
                         // still appears.
-                        var activeMark = data.DebtMarks?.FirstOrDefault(scope.dis);
+                        var activeMark = data.DebtMarks?.FirstOrDefault(scope.DebtMarkMatches);
                         if (activeMark is not null) card.Children.Add(Text(ModeLabel(BillingDebtStatuses, activeMark.Status) + " · " + activeMark.Evidence));
-                        FormButton(card, T("Статус на долг", "Debt status"), new me { mark = activeMark, diw = view }.dix);
+                        FormButton(card, T("Статус на долг", "Debt status"), new DebtStatusScope { mark = activeMark, documentScope = view }.DebtForm);
                     }
                 }
             }
@@ -174,7 +174,7 @@ internal sealed partial class MunicipalUtilitiesPanel
                 card.Children.Add(Text(T("Отпад", "Waste") + " · " + Money(bill.Waste)));
                 card.Children.Add(Text(Money(bill.Total) + " · " + (bill.Issued ? T("Претходно издадена", "Previously issued") : T("Претходен нацрт", "Earlier draft"))));
                 // Only unissued drafts can be discarded.
-                if (!bill.Issued) FormButton(card, T("Отфрли нацрт", "Discard draft"), scope.dit);
+                if (!bill.Issued) FormButton(card, T("Отфрли нацрт", "Discard draft"), scope.DiscardForm);
             }
         }
     }
@@ -191,8 +191,8 @@ internal sealed partial class MunicipalUtilitiesPanel
             content.Children.Add(Text(T("Нема издадени сметки за овој месец.", "There are no issued bills for this month.")));
         foreach (var bill in bills)
         {
-            var scope = new mg { bill = bill, dja = this };
-            var payments = data.Payments.Where(scope.djb)
+            var scope = new PaymentScope { bill = bill, utilitiesPanel = this };
+            var payments = data.Payments.Where(scope.PaymentMatches)
                 .OrderByDescending(item => item.Day).ToArray();
             // The credit note's total is added to the original's. For example, 1200 plus a credit
             // note of -200 gives 1000 billed. Bills without a credit note add 0.
@@ -205,7 +205,7 @@ internal sealed partial class MunicipalUtilitiesPanel
                 card.Children.Add(Text($"{payment.Day:d} · {payment.Reference} · {payment.Amount:N2} MKD"));
             // A payment can be recorded only while something is still owed. Overpaid or settled
             // bills get no button.
-            if (balance > 0) FormButton(card, T("Внеси уплата", "Record payment"), scope.djc);
+            if (balance > 0) FormButton(card, T("Внеси уплата", "Record payment"), scope.RecordPaymentForm);
         }
     }
 
@@ -244,7 +244,7 @@ internal sealed partial class MunicipalUtilitiesPanel
     {
         var button = new Button { Content = title, HorizontalAlignment = HorizontalAlignment.Left };
         // The picker pages through customers; choosing one builds the form that create makes.
-        button.Click += new mi { djf = this, create = create, button = button }.djh;
+        button.Click += new CustomerPickerScope { utilitiesPanel = this, create = create, button = button }.OnButtonClick;
         content.Children.Add(button);
     }
 }
