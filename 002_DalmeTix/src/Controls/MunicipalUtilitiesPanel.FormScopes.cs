@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.UI;
+using DalmeTix.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
@@ -23,52 +24,36 @@ internal sealed partial class MunicipalUtilitiesPanel
         public System.Nullable<System.Guid> request;
         public System.Func<System.Threading.Tasks.Task> saveAssignment;
 
-        internal void FillTariffPicker(
-          System.Nullable<System.Guid> selectTariff = default (System.Nullable<System.Guid>))
+        internal void FillTariffPicker(Guid? selectTariff = null)
         {
             DalmeTix.Controls.MunicipalUtilitiesPanel.TariffFilter filter = new DalmeTix.Controls.MunicipalUtilitiesPanel.TariffFilter();
             filter.owner = this;
-            System.Nullable<System.Guid> b;
-            Microsoft.UI.Xaml.Controls.ComboBoxItem c;
             // An explicit selectTariff wins. Otherwise the current picker choice is kept, or the
             // customer's tariff if nothing is chosen yet. This must be read before Items.Clear
             // wipes the selection.
-            System.Nullable<System.Guid> e = selectTariff;
-            System.Nullable<System.Guid> s;
-            if (!e.HasValue)
+            Guid? selected = selectTariff;
+            if (!selected.HasValue)
             {
-                c = this.tariffPicker.SelectedItem as Microsoft.UI.Xaml.Controls.ComboBoxItem;
                 // The "No tariff" item has no Tag, so keeping it yields a null Guid.
-                s = (object) c != null ? c.Tag as System.Nullable<System.Guid> : this.customer.TariffId;
+                selected = this.tariffPicker.SelectedItem is ComboBoxItem current ? current.Tag as Guid? : this.customer.TariffId;
             }
-            else
-                s = e;
-            b = s;
             this.tariffPicker.Items.Clear();
-            Microsoft.UI.Xaml.Controls.ItemCollection items = this.tariffPicker.Items;
-            Microsoft.UI.Xaml.Controls.ComboBoxItem comboBoxItem = new Microsoft.UI.Xaml.Controls.ComboBoxItem();
             // "No tariff" is always index 0, ahead of the sorted tariffs.
-            comboBoxItem.Content = (object) this.utilitiesPanel.T("Без тарифа", "No tariff");
-            items.Add((object) comboBoxItem);
+            this.tariffPicker.Items.Add(new ComboBoxItem { Content = this.utilitiesPanel.T("Без тарифа", "No tariff") });
             filter.month = DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective);
             // Only tariffs of the customer's kind that are valid from the chosen month or earlier
             // are listed. There is one entry per Guid key, ordered by name with current-culture
             // case-insensitive comparison.
-            foreach (DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff m in this.tariffs.Where(filter.Matches).GroupBy(tariff => tariff.Id).Select(revisions => revisions.MaxBy(tariff => tariff.ValidFrom)!).OrderBy(tariff => tariff.Name, System.StringComparer.CurrentCultureIgnoreCase))
+            foreach (Tariff tariff in this.tariffs.Where(filter.Matches).GroupBy(tariff => tariff.Id).Select(revisions => revisions.MaxBy(tariff => tariff.ValidFrom)!).OrderBy(tariff => tariff.Name, StringComparer.CurrentCultureIgnoreCase))
             {
-                Microsoft.UI.Xaml.Controls.ComboBoxItem add = new Microsoft.UI.Xaml.Controls.ComboBoxItem();
-                add.Content = (object) m.Name;
-                add.Tag = (object) m.Id;
-                Microsoft.UI.Xaml.Controls.ComboBoxItem comboBoxItem2 = add;
-                this.tariffPicker.Items.Add((object) comboBoxItem2);
-                System.Guid id = m.Id;
-                e = b;
-                if (e.HasValue && id == e.GetValueOrDefault())
-                    this.tariffPicker.SelectedItem = (object) comboBoxItem2;
+                ComboBoxItem item = new ComboBoxItem { Content = tariff.Name, Tag = tariff.Id };
+                this.tariffPicker.Items.Add(item);
+                if (selected == tariff.Id)
+                    this.tariffPicker.SelectedItem = item;
             }
             // When no tariff is wanted, "No tariff" is selected. When one is wanted, only a
             // matching item is selected.
-            if (b.HasValue)
+            if (selected.HasValue)
                 return;
             this.tariffPicker.SelectedIndex = 0;
         }
@@ -94,10 +79,10 @@ internal sealed partial class MunicipalUtilitiesPanel
             if (selectedItem == null)
                 throw new System.FormatException();
             // A null tariffId comes from the "No tariff" item.
-            fields["tariffId"] = (object) ((Microsoft.UI.Xaml.FrameworkElement) selectedItem).Tag as System.Nullable<System.Guid>;
+            fields["tariffId"] = selectedItem.Tag as Guid?;
             // The assignment always carries the chosen month as its start, even when the tariff is
             // null.
-            fields["tariffFrom"] = (object) DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective);
+            fields["tariffFrom"] = UtilityMonthValue(this.effective);
         }
 
         internal void CloseCreation()
@@ -107,8 +92,8 @@ internal sealed partial class MunicipalUtilitiesPanel
             this.creation.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
             this.creation.Children.Clear();
             this.assignment.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-            this.newTariffFields = (System.Func<object>) null;
-            this.request = new System.Nullable<System.Guid>();
+            this.newTariffFields = null;
+            this.request = null;
             this.tariffPicker.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);
         }
 
@@ -119,9 +104,9 @@ internal sealed partial class MunicipalUtilitiesPanel
             if (this.utilitiesPanel.busy)
                 return;
             // The new tariff form is prefilled with the customer's kind and the chosen month.
-            this.newTariffFields = this.utilitiesPanel.TariffFields(this.creation, null, false, this.customer.Kind, new System.Nullable<System.DateOnly>(DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective)));
-            this.request = new System.Nullable<System.Guid>(System.Guid.NewGuid());
-            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(this.creation, this.utilitiesPanel.T("Назад кон тарифата", "Back to assignment"), this.backToAssignmentAction ?? (this.backToAssignmentAction = new System.Action(this.BackToAssignment)));
+            this.newTariffFields = this.utilitiesPanel.TariffFields(this.creation, null, false, this.customer.Kind, UtilityMonthValue(this.effective));
+            this.request = Guid.NewGuid();
+            ActionButton(this.creation, this.utilitiesPanel.T("Назад кон тарифата", "Back to assignment"), this.backToAssignmentAction ??= this.BackToAssignment);
             this.assignment.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
             this.creation.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
         }
@@ -153,25 +138,24 @@ internal sealed partial class MunicipalUtilitiesPanel
             // the refreshed list lacks the created id, the response counts as invalid.
             DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff[] array = await this.utilitiesPanel.FetchTariffsAsync();
             this.tariffs.Clear();
-            this.tariffs.AddRange((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>) array);
-            DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff tariff = System.Linq.Enumerable.FirstOrDefault<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff>) this.tariffs, new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.Tariff, bool>(created.Matches)) ?? throw new DalmeTix.Services.XNetApiException("invalid-response");
+            this.tariffs.AddRange(array);
+            Tariff tariff = this.tariffs.FirstOrDefault(created.Matches) ?? throw new XNetApiException("invalid-response");
             // A tariff that starts after the chosen month would fail TariffFilter and be missing
             // from the picker. So the month pickers move to its start. For example, if
             // FirstUtilityYear were 2020, a start of 2025-03 selects year index 5 and month index
             // 2.
             if (tariff.ValidFrom > DalmeTix.Controls.MunicipalUtilitiesPanel.UtilityMonthValue(this.effective))
             {
-                this.effective.Item2.SelectedIndex = tariff.ValidFrom.Year - DalmeTix.Controls.MunicipalUtilitiesPanel.FirstUtilityYear;
-                this.effective.Item1.SelectedIndex = tariff.ValidFrom.Month - 1;
+                this.effective.year.SelectedIndex = tariff.ValidFrom.Year - FirstUtilityYear;
+                this.effective.month.SelectedIndex = tariff.ValidFrom.Month - 1;
             }
             // FillTariffPicker runs before CloseCreation so that the picker is rebuilt with the new tariff selected.
             // Focus then returns to that picker.
-            this.FillTariffPicker(new System.Nullable<System.Guid>(created.id));
+            this.FillTariffPicker(created.id);
             this.CloseCreation();
             // Returns false after creating a tariff, which leaves the user on the assignment view.
             // Returns true only after saving the assignment.
-            bool flag1 = false;
-            return flag1;
+            return false;
         }
     }
 
@@ -248,10 +232,10 @@ internal sealed partial class MunicipalUtilitiesPanel
         {
             DalmeTix.Controls.MunicipalUtilitiesPanel.DiscardRequest discard = new DalmeTix.Controls.MunicipalUtilitiesPanel.DiscardRequest();
             discard.owner = this;
-            form.Children.Add((Microsoft.UI.Xaml.UIElement) DalmeTix.Controls.MunicipalUtilitiesPanel.Text(this.bill.Name, 14));
+            form.Children.Add(Text(this.bill.Name, 14));
             // One request Guid per discard form. Repeated saves from the same form reuse it.
             discard.request = System.Guid.NewGuid();
-            return new System.Func<System.Threading.Tasks.Task>(discard.Save);
+            return discard.Save;
         }
     }
 
@@ -264,7 +248,7 @@ internal sealed partial class MunicipalUtilitiesPanel
         {
             // A ledger without deliveries shows the bill with an empty delivery list. The filter
             // delegate is created once and cached.
-            this.billScope.billsScope.utilitiesPanel.ShowBillDocument(this.view, this.billScope.bill, System.Linq.Enumerable.ToArray<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>(System.Linq.Enumerable.Where<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>((System.Collections.Generic.IEnumerable<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>) (this.billScope.billsScope.data.Deliveries ?? System.Array.Empty<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery>()), this.billScope.deliveryFilter ?? (this.billScope.deliveryFilter = new System.Func<DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery, bool>((DalmeTix.Controls.MunicipalUtilitiesPanel.BillingDelivery delivery) => delivery.BillId == this.billScope.bill.Id)))));
+            this.billScope.billsScope.utilitiesPanel.ShowBillDocument(this.view, this.billScope.bill, (this.billScope.billsScope.data.Deliveries ?? []).Where(this.billScope.deliveryFilter ??= delivery => delivery.BillId == this.billScope.bill.Id).ToArray());
         }
     }
 
@@ -286,7 +270,7 @@ internal sealed partial class MunicipalUtilitiesPanel
 
         internal System.Threading.Tasks.Task Save()
         {
-            return this.owner.billsScope.utilitiesPanel.SaveAsync("ledger.discard", (object) new { id = this.owner.bill.Id }, this.request);
+            return this.owner.billsScope.utilitiesPanel.SaveAsync("ledger.discard", new { id = this.owner.bill.Id }, this.request);
         }
     }
 
@@ -318,7 +302,7 @@ internal sealed partial class MunicipalUtilitiesPanel
         /// </summary>
         internal async void OnButtonClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
         {
-            await this.utilitiesPanel.RunAsync(this.showPicker ?? (this.showPicker = new System.Func<System.Threading.Tasks.Task>(this.ShowPickerAsync)));
+            await this.utilitiesPanel.RunAsync(this.showPicker ??= this.ShowPickerAsync);
         }
 
         internal async System.Threading.Tasks.Task ShowPickerAsync()
@@ -326,51 +310,51 @@ internal sealed partial class MunicipalUtilitiesPanel
             DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPicker customerPicker = new DalmeTix.Controls.MunicipalUtilitiesPanel.CustomerPicker();
             customerPicker.buttonScope = this;
             Microsoft.UI.Xaml.Controls.StackPanel element = new Microsoft.UI.Xaml.Controls.StackPanel();
-            element.Spacing = 8.0;
-            element.Width = 360.0;
+            element.Spacing = 8;
+            element.Width = 360;
             customerPicker.popup = new Microsoft.UI.Xaml.Controls.Flyout()
             {
-                Content = ((Microsoft.UI.Xaml.UIElement) new Microsoft.UI.Xaml.Controls.ScrollViewer()
+                Content = new ScrollViewer()
                 {
-                    Content = ((Microsoft.UI.Xaml.UIElement) element),
-                    MaxHeight = 520.0
-                })
+                    Content = element,
+                    MaxHeight = 520
+                }
             };
             // The search text is limited to 120 characters.
             customerPicker.search = DalmeTix.Controls.MunicipalUtilitiesPanel.Field(element, this.utilitiesPanel.T("Име, адреса или водомер", "Name, address or meter"), 120);
             customerPicker.picker = new Microsoft.UI.Xaml.Controls.ComboBox()
             {
-                Header = ((object) this.utilitiesPanel.T("Корисник", "Customer")),
+                Header = this.utilitiesPanel.T("Корисник", "Customer"),
                 HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch
             };
             customerPicker.fields = new Microsoft.UI.Xaml.Controls.StackPanel()
             {
-                Spacing = 8.0
+                Spacing = 8
             };
             customerPicker.feedback = DalmeTix.Controls.MunicipalUtilitiesPanel.Text("", 14);
             // Paging starts at offset 0 with no query, so the first load lists customers
             // unfiltered.
             customerPicker.offset = 0;
             customerPicker.hasMore = false;
-            customerPicker.query = ((string) null);
+            customerPicker.query = null;
             Microsoft.UI.Xaml.Controls.StackPanel panel = new Microsoft.UI.Xaml.Controls.StackPanel();
             panel.Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal;
-            panel.Spacing = 4.0;
-            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.utilitiesPanel.T("Пребарај", "Search"), new System.Action(customerPicker.Search));
-            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.utilitiesPanel.T("Претходни", "Previous"), new System.Action(customerPicker.ShowPrevious));
-            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(panel, this.utilitiesPanel.T("Следни", "Next"), new System.Action(customerPicker.ShowNext));
-            element.Children.Add((Microsoft.UI.Xaml.UIElement) panel);
-            element.Children.Add((Microsoft.UI.Xaml.UIElement) customerPicker.picker);
-            element.Children.Add((Microsoft.UI.Xaml.UIElement) customerPicker.fields);
-            element.Children.Add((Microsoft.UI.Xaml.UIElement) customerPicker.feedback);
+            panel.Spacing = 4;
+            ActionButton(panel, this.utilitiesPanel.T("Пребарај", "Search"), customerPicker.Search);
+            ActionButton(panel, this.utilitiesPanel.T("Претходни", "Previous"), customerPicker.ShowPrevious);
+            ActionButton(panel, this.utilitiesPanel.T("Следни", "Next"), customerPicker.ShowNext);
+            element.Children.Add(panel);
+            element.Children.Add(customerPicker.picker);
+            element.Children.Add(customerPicker.fields);
+            element.Children.Add(customerPicker.feedback);
             // The handler is attached before the first load, so the fields can be built from the
             // loaded selection.
-            customerPicker.picker.SelectionChanged += new Microsoft.UI.Xaml.Controls.SelectionChangedEventHandler(customerPicker.CustomerChanged);
+            customerPicker.picker.SelectionChanged += customerPicker.CustomerChanged;
             // The first page loads before the popup shows. It is not shown if the panel's lifetime
             // ended meanwhile.
             await customerPicker.LoadPageAsync();
             if (!this.utilitiesPanel.lifetime.IsCancellationRequested)
-                customerPicker.popup.ShowAt((Microsoft.UI.Xaml.FrameworkElement) this.button);
+                customerPicker.popup.ShowAt(this.button);
         }
     }
 
@@ -439,7 +423,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             this.offset = 0;
             // A blank search is sent as a null query. A new search always restarts at the first
             // page.
-            this.query = string.IsNullOrWhiteSpace(this.search.Text) ? (string) null : this.search.Text.Trim();
+            this.query = string.IsNullOrWhiteSpace(this.search.Text) ? null : this.search.Text.Trim();
             await this.LoadPageAsync();
         }
 
@@ -459,8 +443,8 @@ internal sealed partial class MunicipalUtilitiesPanel
 
         internal void CustomerChanged(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b)
         {
-            ((Microsoft.UI.Xaml.Controls.Panel) this.fields).Children.Clear();
-            object tag = ((Microsoft.UI.Xaml.FrameworkElement) (((Microsoft.UI.Xaml.Controls.Primitives.Selector) this.picker).SelectedItem as Microsoft.UI.Xaml.Controls.ComboBoxItem))?.Tag;
+            this.fields.Children.Clear();
+            object tag = (this.picker.SelectedItem as ComboBoxItem)?.Tag;
             DalmeTix.Controls.MunicipalUtilitiesPanel.Customer customer = tag as DalmeTix.Controls.MunicipalUtilitiesPanel.Customer;
             if (customer == null)
                 return;
@@ -469,7 +453,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             // The create callback builds the customer-specific fields into the form and returns
             // the save action that the Save button runs.
             saveScope.save = this.buttonScope.create(this.fields, customer);
-            DalmeTix.Controls.MunicipalUtilitiesPanel.ActionButton(this.fields, this.buttonScope.utilitiesPanel.T("Зачувај", "Save"), new System.Action(saveScope.SaveAndClose));
+            ActionButton(this.fields, this.buttonScope.utilitiesPanel.T("Зачувај", "Save"), saveScope.SaveAndClose);
         }
     }
 }
