@@ -397,11 +397,11 @@ internal sealed partial class MunicipalUtilitiesPanel
 
         internal TextBox RateField(int index)
         {
-            var (text, num) = this.rates[index];
+            var (text, rate) = this.rates[index];
             TextBox textBox = MunicipalUtilitiesPanel.Field(this.form, text, 20);
             // Rates are shown with two to six decimals, for example 45.5 as "45.50" and 12.123456
             // as "12.123456".
-            textBox.Text = num?.ToString("0.00####", CultureInfo.CurrentCulture) ?? "";
+            textBox.Text = rate?.ToString("0.00####", CultureInfo.CurrentCulture) ?? "";
             return textBox;
         }
 

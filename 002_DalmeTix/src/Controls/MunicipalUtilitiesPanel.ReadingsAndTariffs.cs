@@ -411,9 +411,9 @@ internal sealed partial class MunicipalUtilitiesPanel
         content.Children.Clear();
         StackPanel tools = AddTools(true);
         FormButton(tools, T("Додај тарифа", "Add tariff"), PublicTariffForm, TariffScrollGutter);
-        foreach ((string, string, string) group in TariffKinds)
+        foreach (var group in TariffKinds)
         {
-            content.Children.Add(Text(group.Item1 == "household" ? T("Домаќинства", "Households") : T("Фирми", "Companies"), 20));
+            content.Children.Add(Text(group.Code == "household" ? T("Домаќинства", "Households") : T("Фирми", "Companies"), 20));
             // Versions are grouped by Id, and the groups are ordered by the name of an arbitrary
             // version within each group.
             TariffGroupScope kindScope = new() { group = group, owner = this };

@@ -9,7 +9,7 @@ internal sealed partial class MunicipalUtilitiesPanel
     /// Callers read this array by position (0 metered water through 5 volume per member), so the
     /// order must not change.
     /// </summary>
-    ValueTuple<string, decimal?>[] TariffRates(Tariff? tariff) =>
+    (string Title, decimal? Value)[] TariffRates(Tariff? tariff) =>
     [
         (T("Вода со водомер (ден/m³)", "Metered water (MKD/m³)"), tariff?.WaterMetered),
         (T("Вода паушално (ден/месец)", "Flat-rate water (MKD/month)"), tariff?.WaterFlat),
@@ -63,7 +63,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             form,
             T("Начин на наплата за вода", "Water billing method"),
             ("measured", "По потрошувачка (со водомер)", "By consumption (metered)"),
-            rates[0].Item2.HasValue, rates[1].Item2.HasValue,
+            rates[0].Value.HasValue, rates[1].Value.HasValue,
             tariff is null ? "measured" : "none");
         scope.waterMetered = scope.RateField(0);
         scope.waterFlat = scope.RateField(1);
@@ -71,7 +71,7 @@ internal sealed partial class MunicipalUtilitiesPanel
             form,
             T("Начин на наплата за отпад", "Waste billing method"),
             ("measured", "По количина или површина", "By quantity or area"),
-            rates.Skip(3).Any(rate => rate.Item2.HasValue), rates[2].Item2.HasValue,
+            rates.Skip(3).Any(rate => rate.Value.HasValue), rates[2].Value.HasValue,
             "none");
         scope.wasteFlat = scope.RateField(2);
         scope.wasteArea = scope.RateField(3);
@@ -84,10 +84,10 @@ internal sealed partial class MunicipalUtilitiesPanel
         scope.UpdatePriceVisibility();
         return scope.BuildPayload;
     }
-    ComboBox TariffBillingPicker(Panel form, string label, ValueTuple<string, string, string> measured,
+    ComboBox TariffBillingPicker(Panel form, string label, (string Code, string Macedonian, string English) measured,
         bool hasMeasured, bool hasFlat, string initial)
     {
-        var modes = new List<ValueTuple<string, string, string>> { measured, ("flat", "Паушал", "Flat rate"), ("none", "Без цена", "No price") };
+        var modes = new List<(string Code, string Macedonian, string English)> { measured, ("flat", "Паушал", "Flat rate"), ("none", "Без цена", "No price") };
         // "Both" is offered only when both kinds of price already exist. It goes at index 2, just
         // before "none".
         if (hasMeasured && hasFlat) modes.Insert(2, ("both", "Двата начина", "Both methods"));
@@ -137,33 +137,33 @@ internal sealed partial class MunicipalUtilitiesPanel
         // consecutive years starting there. Index 3 gives FirstUtilityYear + 3.
         return new(FirstUtilityYear + picker.year.SelectedIndex, picker.month.SelectedIndex + 1, 1);
     }
-    static readonly ValueTuple<string, string, string>[] BillingDebtStatuses =
+    static readonly (string Code, string Macedonian, string English)[] BillingDebtStatuses =
     [
         ("due", "Стасан долг", "Past due"),
         ("disputed", "Оспорен долг", "Disputed"),
         ("expired", "Застарен долг", "Time-barred"),
         ("expired-objected", "Застарен долг со приговор", "Time-barred with objection")
     ];
-    static readonly ValueTuple<string, string, string>[] BillingServices =
+    static readonly (string Code, string Macedonian, string English)[] BillingServices =
     [
         ("water", "Водни услуги", "Water services"),
         ("waste", "Комунален отпад", "Municipal waste"),
         ("both", "Вода и отпад", "Water and waste")
     ];
-    static readonly ValueTuple<string, string, string>[] BillingDeliveryMethods =
+    static readonly (string Code, string Macedonian, string English)[] BillingDeliveryMethods =
     [
         ("print", "Лично", "In person"),
         ("post", "По пошта", "Post"),
         ("electronic", "Електронски", "Electronic")
     ];
-    static readonly ValueTuple<string, string, string>[] WaterModes =
+    static readonly (string Code, string Macedonian, string English)[] WaterModes =
     [
         ("unknown", "За проверка", "Needs review"),
         ("metered", "Со водомер", "Metered"),
         ("flat", "Паушално", "Flat-rate"),
         ("inactive", "Нема услуга", "No service")
     ];
-    static readonly ValueTuple<string, string, string>[] WasteModes =
+    static readonly (string Code, string Macedonian, string English)[] WasteModes =
     [
         ("unknown", "За проверка", "Needs review"),
         ("flat", "Паушално", "Flat-rate"),
@@ -172,7 +172,7 @@ internal sealed partial class MunicipalUtilitiesPanel
         ("volume-per-member", "По m³ по член", "Per m³ per member"),
         ("inactive", "Нема услуга", "No service")
     ];
-    static readonly ValueTuple<string, string, string>[] TariffKinds =
+    static readonly (string Code, string Macedonian, string English)[] TariffKinds =
     [
         ("household", "Домаќинство", "Household"),
         ("company", "Фирма", "Company")
@@ -189,7 +189,7 @@ internal sealed partial class MunicipalUtilitiesPanel
         // An empty status text takes up no space in the layout.
         status.Visibility = status.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
     }
-    internal static void Select(ComboBox picker, Guid? selected, IEnumerable<ValueTuple<Guid, string>> items)
+    internal static void Select(ComboBox picker, Guid? selected, IEnumerable<(Guid, string)> items)
     {
         while (picker.Items.Count > 1) picker.Items.RemoveAt(picker.Items.Count - 1);
         // With no match or a null selection, the first entry stays selected.
