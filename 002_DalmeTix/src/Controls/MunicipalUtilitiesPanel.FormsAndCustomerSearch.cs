@@ -174,14 +174,14 @@ internal sealed partial class MunicipalUtilitiesPanel
         customerLookup.TextChanged += (_, _) => QueueCustomerLookup();
         return header;
     }
-    private ComboBox AddCustomerFilter(string allLabel, double width, (string Mode, string English, string Macedonian)[]? modes = null)
+    private ComboBox AddCustomerFilter(string allLabel, double width, (string Code, string Macedonian, string English)[]? modes = null)
     {
         ComboBox value = new() { Width = width };
         AutomationProperties.SetName(value, allLabel);
         // The first item has no Tag, so selecting it reads as a null filter, meaning "all".
         value.Items.Add(new ComboBoxItem { Content = allLabel });
-        foreach ((string mode, string english, string macedonian) in modes ?? [])
-            value.Items.Add(new ComboBoxItem { Content = T(english, macedonian), Tag = mode });
+        foreach ((string mode, string macedonian, string english) in modes ?? [])
+            value.Items.Add(new ComboBoxItem { Content = T(macedonian, english), Tag = mode });
         value.SelectedIndex = 0;
         value.SelectionChanged += (_, _) => QueueCustomerLookup();
         customerTools.Children.Add(value);
