@@ -160,10 +160,10 @@ internal sealed partial class MunicipalUtilitiesPanel
             }
             // The fee mode counts only while the waste section is shown; with waste hidden it is
             // sent as null even if a fee was chosen earlier.
-            string item = (this.waste.Visibility == Visibility.Visible && this.fee.SelectedIndex >= 0) ? MunicipalUtilitiesPanel.SelectedMode(this.fee) : null;
+            string feeMode = (this.waste.Visibility == Visibility.Visible && this.fee.SelectedIndex >= 0) ? MunicipalUtilitiesPanel.SelectedMode(this.fee) : null;
             // Waste billing requires a fee mode; "none" is a valid choice, but no selection is
             // not.
-            if (this.waste.Visibility == Visibility.Visible && item == null)
+            if (this.waste.Visibility == Visibility.Visible && feeMode == null)
             {
                 throw new FormatException();
             }
@@ -193,7 +193,7 @@ internal sealed partial class MunicipalUtilitiesPanel
                 treatmentAct = MunicipalUtilitiesPanel.BillingOptionalText(this.treatmentAct),
                 waterVat = MunicipalUtilitiesPanel.VisiblePrice(this.waterVat),
                 wasteVat = MunicipalUtilitiesPanel.VisiblePrice(this.wasteVat),
-                feeMode = item,
+                feeMode = feeMode,
                 feeVat = MunicipalUtilitiesPanel.VisiblePrice(this.feeVat),
                 useFee = MunicipalUtilitiesPanel.BillingOptionalAmount(this.useFee),
                 dischargeFee = MunicipalUtilitiesPanel.BillingOptionalAmount(this.dischargeFee),
@@ -367,21 +367,21 @@ internal sealed partial class MunicipalUtilitiesPanel
             var prices = new { WaterMetered = MunicipalUtilitiesPanel.VisiblePrice(this.waterMetered), WaterFlat = MunicipalUtilitiesPanel.VisiblePrice(this.waterFlat), WasteFlat = MunicipalUtilitiesPanel.VisiblePrice(this.wasteFlat), WasteArea = MunicipalUtilitiesPanel.VisiblePrice(this.wasteArea), WasteWeight = MunicipalUtilitiesPanel.VisiblePrice(this.wasteWeight), WasteVolumePerMember = MunicipalUtilitiesPanel.VisiblePrice(this.wasteVolume) };
             // Measured waste can be priced by area, weight or volume per member; one of the three
             // is enough.
-            bool flag = prices.WasteArea.HasValue || prices.WasteWeight.HasValue || prices.WasteVolumePerMember.HasValue;
+            bool hasWastePrice = prices.WasteArea.HasValue || prices.WasteWeight.HasValue || prices.WasteVolumePerMember.HasValue;
             // Fails when both modes are "none", or when a visible price box has no value; measured
             // waste needs only one of its three prices.
-            if ((MunicipalUtilitiesPanel.SelectedMode(this.water) == "none" && MunicipalUtilitiesPanel.SelectedMode(this.waste) == "none") || (this.waterMetered.Visibility == Visibility.Visible && !prices.WaterMetered.HasValue) || (this.waterFlat.Visibility == Visibility.Visible && !prices.WaterFlat.HasValue) || (this.wasteFlat.Visibility == Visibility.Visible && !prices.WasteFlat.HasValue) || (this.wasteArea.Visibility == Visibility.Visible && !flag))
+            if ((MunicipalUtilitiesPanel.SelectedMode(this.water) == "none" && MunicipalUtilitiesPanel.SelectedMode(this.waste) == "none") || (this.waterMetered.Visibility == Visibility.Visible && !prices.WaterMetered.HasValue) || (this.waterFlat.Visibility == Visibility.Visible && !prices.WaterFlat.HasValue) || (this.wasteFlat.Visibility == Visibility.Visible && !prices.WasteFlat.HasValue) || (this.wasteArea.Visibility == Visibility.Visible && !hasWastePrice))
             {
                 throw new XNetApiException("dalmetix-utility-tariff-form-price-required");
             }
             Guid? id = this.tariff?.Id;
             // The revision is sent only when editing, so the server can check the stored revision;
             // a new tariff sends null.
-            Guid? item = (this.edit ? this.tariff?.Revision : null);
+            Guid? revision = (this.edit ? this.tariff?.Revision : null);
             return new
             {
                 id = id,
-                revision = item,
+                revision = revision,
                 kind = MunicipalUtilitiesPanel.SelectedMode(this.kind),
                 name = MunicipalUtilitiesPanel.Required(this.name),
                 validFrom = MunicipalUtilitiesPanel.UtilityMonthValue(this.from),
