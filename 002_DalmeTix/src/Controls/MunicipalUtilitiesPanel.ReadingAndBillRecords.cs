@@ -4,19 +4,19 @@ using System.Text.Json.Serialization;
 namespace DalmeTix.Controls;
 
 /// <summary>
-/// Oblast <em>Obecní služby</em>: odečty měřidel, doklady o spotřebě služeb (voda, odpad) a platby na ně.
+/// The <em>municipal utilities</em> area: meter readings, bills for the services used (water, waste) and their payments.
 /// </summary>
 internal sealed partial class MunicipalUtilitiesPanel
 {
-    /// <summary>Neměnná řada voleb.</summary>
+    /// <summary>A fixed row of choices.</summary>
     sealed record AddressOptions<T>(T[] Rows);
 
-    /// <summary>Dvě volby adresy: obce a ulice.</summary>
+    /// <summary>The two address choices: settlements and streets.</summary>
     sealed record CustomerAddressCatalog(
         AddressOptions<CustomerSettlement> Settlements,
         AddressOptions<CustomerStreet> Streets);
 
-    /// <summary>Odečet měřidla.</summary>
+    /// <summary>A meter reading.</summary>
     sealed record Reading(
         Guid Id,
         Guid EntryId,
@@ -27,8 +27,8 @@ internal sealed partial class MunicipalUtilitiesPanel
         long Version = 1);
 
     /// <summary>
-    /// Doklad o spotřebě služeb: pro vodu i odpad způsob, množství, sazba a částka,
-    /// k tomu ceník, příznak vystavení a dokument.
+    /// A bill for the services used: for water and for waste the mode, quantity, rate and amount,
+    /// with the tariff, whether it was issued, and its document.
     /// </summary>
     sealed record Bill(
         Guid Id,
@@ -60,6 +60,6 @@ internal sealed partial class MunicipalUtilitiesPanel
         internal decimal Total => Water + Waste;
     }
 
-    /// <summary>Platba na doklad.</summary>
+    /// <summary>A payment on a bill.</summary>
     sealed partial record Payment(Guid Id, Guid BillId, DateOnly Day, decimal Amount, string Reference);
 }
