@@ -248,7 +248,7 @@ internal sealed partial class MunicipalUtilitiesPanel
         {
             // A ledger without deliveries shows the bill with an empty delivery list. The filter
             // delegate is created once and cached.
-            this.billScope.billsScope.utilitiesPanel.ShowBillDocument(this.view, this.billScope.bill, (this.billScope.billsScope.data.Deliveries ?? []).Where(this.billScope.deliveryFilter ??= delivery => delivery.BillId == this.billScope.bill.Id).ToArray());
+            this.billScope.billsScope.utilitiesPanel.ShowBillDocument(this.view, this.billScope.bill, (this.billScope.billsScope.data.Deliveries ?? []).Where(this.billScope.deliveryFilter ??= this.billScope.DeliveryMatches).ToArray());
         }
     }
 
